@@ -1,0 +1,48 @@
+using UnityEngine;
+using UnityEngine.UI;
+namespace BraneRex.UI.UGUI
+{
+    public class ButtonEventListener : MonoBehaviour
+    {
+        public DelegateE.GameObjectDelegate onClick;
+        /// <summary>
+        /// Each call adds another listener to the button's onClick, so calling it again makes
+        /// onClick fire more than once per click.
+        /// </summary>
+        public static ButtonEventListener Get(GameObject go)
+        {
+            ButtonEventListener listener = go.GetComponent<ButtonEventListener>();
+            if (listener == null)
+            {
+                listener = go.AddComponent<ButtonEventListener>();
+            }
+            Button btn = go.GetComponent<Button>();
+            if (btn != null)
+            {
+                // Objects without a Button still get the component, but nothing calls OnClick for
+                // them here.
+                btn.onClick.AddListener(listener.OnClick);
+            }
+            return listener;
+        }
+
+        public static ButtonEventListener Get(Button btn)
+        {
+            ButtonEventListener listener = btn.gameObject.GetComponent<ButtonEventListener>();
+            if (listener == null)
+            {
+                listener = btn.gameObject.AddComponent<ButtonEventListener>();
+            }
+            btn.onClick.AddListener(listener.OnClick);
+            return listener;
+        }
+
+        void OnClick()
+        {
+            if (onClick != null)
+            {
+                onClick(this.gameObject);
+            }
+        }
+    }
+}
