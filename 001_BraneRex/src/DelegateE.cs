@@ -1,3 +1,4 @@
+using System;
 using UnityEngine;
 
 /// <summary>
@@ -15,4 +16,12 @@ public static class DelegateE
     public delegate void Vector3Delegate(Vector3 data);
     public delegate void Vector3ArrayDelegate(Vector3[] data);
     public delegate void FloatArrayDelegate(float[] data);
+
+    /// <summary>
+    /// True when handler is in the invocation list of source (false for a null source).
+    /// </summary>
+    public static bool HasDelegate<T>(this T source, T handler) where T : Delegate
+    {
+        return source != null && Array.IndexOf(source.GetInvocationList(), handler) >= 0;
+    }
 }

@@ -1,4 +1,4 @@
-using BraneRex.CSharp;
+using BraneRex;
 using BraneRex.IO;
 using System.Collections.Generic;
 using UnityEngine;

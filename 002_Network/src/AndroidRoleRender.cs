@@ -5,7 +5,7 @@ using DG.Tweening;
 /// Android subclass: runs the gyroscope while a face is tracked and tweens head and eye bones
 /// toward each tracked rotation instead of snapping.
 /// </summary>
-public class AndroidRoleRender : NamaRoleRender
+public class AndroidRoleRender : RoleRenderBase
 {
     public override void Init(Role role , RoleController controller)
     {

@@ -1,6 +1,4 @@
 using UnityEngine;
-using immortal.stage;
-
 /// <summary>
 /// For each listed renderer, swaps every material's shader for the one ShaderManager returns under
 /// the same shader name.

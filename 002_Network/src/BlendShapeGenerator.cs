@@ -665,7 +665,7 @@ public class ElnoriaBlendShapeGenerator : BlendShapeGeneratorBase
 
         // The config decides whether the head is rebuilt by the local native library or by the
         // server. Both paths report back through handlefaceupCallback.
-        if (GameConfig.Ins.baseConfig.faceupDataSaveMode == Config.FaceupDataSaveMode.Local)
+        if (GameConfig.Ins.baseConfig.faceupDataSaveMode == FaceupDataSaveMode.WithProcess)
         {
             P2AWorker.P2AProcessHeadFacePup(origin_bs_bytes, faceupWeights, handlefaceupCallback, "", "");
         }

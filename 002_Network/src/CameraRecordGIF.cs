@@ -3,7 +3,6 @@ using BraneRex.IO;
 using BraneRex.UnityRenderer;
 using NatCorder;
 using NatCorder.Clocks;
-using immortal.utils;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -4,7 +4,6 @@ using NatCorder.Inputs;
 using NatCorder.Clocks;
 using BraneRex.Date;
 using BraneRex.UnityRenderer;
-using uTools;
 /// <summary>
 /// Single-instance helper that renders a copy of a camera into its own texture and hands each frame
 /// to the registered callbacks.

@@ -9,7 +9,7 @@ using UnityEngine.Animations;
 public class CustomAnimator : MonoBehaviour
 {
     public RuntimeAnimatorController animatorController;
-    public Avatar avatar;
+    public UnityEngine.Avatar avatar;
     public bool applyRootMotion = true;
     public AnimatorUpdateMode updateMode;
     public AnimatorCullingMode cullingMode = AnimatorCullingMode.CullUpdateTransforms;

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using immortal.utils;
-
 /// <summary>
 /// Stores a SkinnedMeshRenderer as its mesh, materials, shader names and bone names, so it can be
 /// rebuilt against any hierarchy whose transform names match.

@@ -10,7 +10,21 @@ public enum BodyPart
     Eyes,
     EyeL,
     EyeR,
-    Hair
+    Hair,
+    Head,
+    Brow,
+    Lash,
+    Beard,
+    Tooth,
+    Sockes,
+    Clothes,
+    Glasses,
+    Shoes,
+    Earrings,
+    Headwear,
+    Pants,
+    Necklace,
+    Hat
 }
 
 public class FaceupPanel : MonoBehaviour

@@ -10,11 +10,8 @@ using BraneRex.Date;
 using BraneRex.UI.UGUI;
 using BraneRex;
 using BraneRex.UnityRenderer;
-using BraneRex.UnityUtils;
 using BraneRex.IO;
 using BraneRex.AB;
-using BraneRex.Video;
-
 /// <summary>
 /// Demo control panel. It builds a top menu from the config asset, roles found on disk, animations,
 /// pets and outfits. Clicking a menu fills the sub-menu, and clicking an item dispatches on the
@@ -171,6 +168,13 @@ public class MainPanel : MonoBehaviour, IDragHandler,IPointerDownHandler,IPointe
             default:
                 break;
         }
+    }
+
+    /// <summary>
+    /// UI (the menus drive the role) is the only controller mode, so there is nothing to switch.
+    /// </summary>
+    void SwitchRoleControllerMode(RoleControllerMode mode)
+    {
     }
 
     private void OnClickRoleOPItem(GameObject obj,OneMenuItemData data)

@@ -1,4 +1,3 @@
-using uTools;
 using UnityEngine;
 
 

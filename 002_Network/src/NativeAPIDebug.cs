@@ -32,8 +32,8 @@ public class APIDebug : MonoBehaviour
     {
         GUILayout.BeginHorizontal();
         GUILayout.Label("SwitchMode: ");
-        // End is a count sentinel, so every mode before it gets a button.
-        for (int i = 0; i < (int)BSGeneratorMode.End; i++)
+        // END is a count sentinel, so every mode before it gets a button.
+        for (int i = 0; i < (int)BSGeneratorMode.END; i++)
         {
             BSGeneratorMode mode = (BSGeneratorMode)i;
             if (GUILayout.Button(mode.convertToString()))

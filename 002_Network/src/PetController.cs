@@ -1,12 +1,7 @@
 using System;
 using System.Collections.Generic;
 using DG.Tweening;
-using DragonU3DSDK.Asset;
-using DragonU3DSDK.Network.API.ILProtocol;
 using UnityEngine;
-using CybKyBase.AstarPathfinding;
-using CybKyBase;
-using CybKyBase.Utils.UMiscUtils;
 using BraneRex;
 
 /// <summary>

@@ -5,7 +5,6 @@ using System.Diagnostics;
 using UnityEngine;
 using UnityEngine.UI;
 using BraneRex;
-using AutoBSGenerator;
 using Object = UnityEngine.Object;
 
 public class Role

@@ -150,7 +150,7 @@ public class InitRoleData
     /// <param name="mode"></param>
     /// <param name="trackerType"></param>
     /// <param name="isPreload">功能统未使用</param>
-    public InitRoleData(string roleID, BSGeneratorMode mode, FaceTrackerType trackerType, bool isPreload)
+    public InitRoleData(string roleID, BSGeneratorMode mode, FaceTrackerType trackerType, bool isPreload = false)
     {
         initDone = false;
         this.roleID = roleID;

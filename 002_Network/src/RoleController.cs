@@ -536,7 +536,7 @@ public class RoleController : MonoBehaviour
             float[] bsExcludeFirst = new float[countExcludeFirst];
             Array.Copy(runtimeRoleData.base_face_bs, 1, bsExcludeFirst, 0, countExcludeFirst);
 
-            if (GameConfig.Ins.baseConfig.faceupDataSaveMode == FilterSaveMode.Export)//本地
+            if (GameConfig.Ins.baseConfig.faceupDataSaveMode == FaceupDataSaveMode.WithProcess)//本地
             {
                 P2AWorker.P2AProcessHeadFacePup(originBytes, bsExcludeFirst, (outputbytes, outputstr) =>
                 {

@@ -197,9 +197,10 @@ public class RoleGenerator : MonoBehaviour
             case BSGeneratorMode.ElnoriaFacepup:
                 animMode = RoleAnimationMode.Faceup;
                 break;
+            case BSGeneratorMode.ElnoriaFacedrive:
             case BSGeneratorMode.Normal:
-            // Gif and Normal share the same animation mode. Any other generator mode is rejected
-            // through the callback.
+            // Facedrive, Normal and Gif share the same animation mode. Any other generator mode is
+            // rejected through the callback.
             case BSGeneratorMode.Gif:
                 animMode = RoleAnimationMode.Normal;
                 break;

@@ -2,7 +2,6 @@ using UnityEngine;
 using System.Collections.Generic;
 using BraneRex;
 using BraneRex.CustomThread;
-using BraneRex.Singleton;
 using System.Collections;
 using System;
 using System.Text;
@@ -275,8 +274,8 @@ public class RoleManager {
     {
         switch (faceMode)
         {
-            case FaceMode.Elnoria_MiniServerBundle:
-            case FaceMode.Elnoria_FullServerBundle:
+            case FaceMode.Elnoria_FromServerMini:
+            case FaceMode.Elnoria_FromServerFull:
                 GenerateRolePC_Elnoria_MiniOrFull(initRoleData, picData, faceMode);
                 break;
             case FaceMode.Elnoria_FromLocalServerBundle:

@@ -435,10 +435,9 @@ public class RolePresenter : RoleEntity, IComponent
         this.mode = mode;
 
         isVisible = true;
-        // The coroutine is called without StartCoroutine, so its body does not run from this call.
-        headMesher.GeneratorHeadMeshAsync(mode, (bool suc) =>
+        StartCoroutine(headMesher.GeneratorHeadMeshAsync(mode, (bool suc) =>
         {
-        }, false);
+        }, false));
     }
 
     /// <summary>

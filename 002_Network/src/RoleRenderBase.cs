@@ -1,8 +1,6 @@
 using System;
 using System.Text;
 using UnityEngine;
-using EasyAR;
-using CustomDataStructure;
 using DG.Tweening;
 
 /// <summary>

@@ -1,7 +1,7 @@
 using System.Collections;
 using Newtonsoft.Json;
 using UnityEngine;
-using NS.Net;
+using BraneRex;
 using System;
 
 /// <summary>

@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections.Generic;
-using BraneRex.Singleton;
 //
 //RoomManager
 //管理房间的生命周期，添加，删除

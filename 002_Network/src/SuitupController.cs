@@ -2,6 +2,7 @@ using UnityEngine;
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using BraneRex;
 
 public class SuitupController
 {
@@ -172,7 +173,7 @@ public class SuitupController
         if (type < -1) { return; }
         if (type == -1)
         {
-            type = accPart.GetDefaultType(role.sex);
+            type = RoleConfiger.GetDefaultType(accPart, role.sex);
         }
         string error = "";
         switch (accPart)
@@ -220,7 +221,7 @@ public class SuitupController
         if (type < -1) { return; }
         if (type == -1)
         {
-            type = accPart.GetDefaultType(role.sex);
+            type = RoleConfiger.GetDefaultType(accPart, role.sex);
         }
         string error = "";
         switch (accPart)
@@ -274,7 +275,7 @@ public class SuitupController
         if (type < -1) { return; }
         if (type == -1)
         {
-            type = accPart.GetDefaultType(role.sex);
+            type = RoleConfiger.GetDefaultType(accPart, role.sex);
         }
 
         // The colour is looked up by index within this ACCPart's palette. A missing entry reports
@@ -302,7 +303,7 @@ public class SuitupController
         // not hit the same entry again. The colour currently shown is left unchanged.
         if (colFloats == null || colFloats.Length != 4)
         {
-            ACCPartE.SetACCPartType(configData, accPart, accPart.GetDefaultType(role.sex));
+            ACCPartE.SetACCPartType(configData, accPart, RoleConfiger.GetDefaultType(accPart, role.sex));
             error = "颜色错误，ACCPart：" + accPart.convertToString() + " color:" + (colFloats == null ? "NULL" : colFloats.ConvertToString());
             DebugE.LogError(error);
             callback?.Invoke(false, error);
@@ -471,7 +472,7 @@ public class SuitupController
         }
         if (type == -1)
         {
-            type = ACCPart.Hair.GetDefaultType(this.role.sex);
+            type = RoleConfiger.GetDefaultType(ACCPart.Hair, this.role.sex);
         }
         // The load is skipped when the requested type is already worn, unless forceSet asks for a
         // reload.
@@ -545,7 +546,7 @@ public class SuitupController
         }
         if (type == -1)
         {
-            type = ACCPart.Clothes.GetDefaultType(this.role.sex);
+            type = RoleConfiger.GetDefaultType(ACCPart.Clothes, this.role.sex);
         }
         if (type != configData.clothes_type || forceSet)
         {
@@ -661,7 +662,7 @@ public class SuitupController
         }
         if (type == -1)
         {
-            type = ACCPart.Pants.GetDefaultType(this.role.sex);
+            type = RoleConfiger.GetDefaultType(ACCPart.Pants, this.role.sex);
         }
         // Pants are stored in configData under trousers_type.
         if (type != configData.trousers_type || forceSet)
@@ -802,7 +803,7 @@ public class SuitupController
         // below reachable only if the default itself is -1.
         if (type <= -1)
         {
-            type = ACCPart.Brow.GetDefaultType(role.sex);
+            type = RoleConfiger.GetDefaultType(ACCPart.Brow, role.sex);
         }
         if (type == configData.brow_type && !forceSet)
         {
@@ -884,7 +885,7 @@ public class SuitupController
         // Lashes cannot be removed, so any negative type becomes the sex default.
         if (type < 0)
         {
-            type = ACCPart.Lash.GetDefaultType(role.sex);
+            type = RoleConfiger.GetDefaultType(ACCPart.Lash, role.sex);
         }
         if (type == configData.lash_type && !forceSet)
         {
@@ -1384,7 +1385,7 @@ public class SuitupController
             {
                 if (!suc)
                 {
-                    int tmpDefaultID = tmpType.GetDefaultType(role.sex);
+                    int tmpDefaultID = RoleConfiger.GetDefaultType(tmpType, role.sex);
                     roleController.StartCoroutine(AsyncApplyOneACCPartWithoutReject(tmpType, tmpDefaultID, (suc2, err2) =>
                     {
                         // This flag is set after any Clothes retry, whether the default loaded or
@@ -1410,7 +1411,7 @@ public class SuitupController
         if (fixCloth) // 修复Clothes情况下重打一次裤子
         {
             ACCPart tmpType = ACCPart.Pants;
-            int tmpDefaultID = tmpType.GetDefaultType(role.sex);
+            int tmpDefaultID = RoleConfiger.GetDefaultType(tmpType, role.sex);
             roleController.StartCoroutine(AsyncApplyOneACCPartWithoutReject(tmpType, tmpDefaultID, (suc, err) =>
             {
                 if (suc)
@@ -1430,7 +1431,7 @@ public class SuitupController
             {
                 if (!suc)
                 {
-                    int tmpDefaultID = tmpType.GetDefaultType(role.sex);
+                    int tmpDefaultID = RoleConfiger.GetDefaultType(tmpType, role.sex);
                     roleController.StartCoroutine(AsyncApplyOneACCPartWithoutReject(tmpType, tmpDefaultID, (suc2, err2) =>
                     {
                         // 优化一处理
@@ -1553,7 +1554,7 @@ public class SuitupController
         for (int t = 0; t < refreshBodyParts.Length; t++)
         {
             if (refreshBodyParts[t] == rolePartCS.partType) { continue; }
-            int tmpDefaultID = refreshBodyParts[t].ToACCPart().GetDefaultType(role.sex);
+            int tmpDefaultID = RoleConfiger.GetDefaultType(refreshBodyParts[t].ToACCPart(), role.sex);
             if (tmpDefaultID < 0) { continue; }
             bool isContain = false;
             // 使用 Default 的衣服检测是否和保留的配饰排斥

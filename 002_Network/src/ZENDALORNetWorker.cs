@@ -6,7 +6,6 @@ using System.Text;
 using BraneRex.Date;
 using BraneRex.CustomThread;
 using DG.Tweening;
-using DG.Tweening.Plugins.Core.PathCore;
 using System.Collections.Generic;
 using BraneRex.IO;
 using System.Security.Cryptography;
@@ -98,7 +97,7 @@ public class ZENDALORNetWorker
 
         string resultmsg = "";
         byte[] headbundle = null;
-        Gender gender = bMale ? Gender.male : Gender.female;
+        Gender gender = bMale ? Gender.Male : Gender.Female;
         yield return GetServerBundle(aryJpg, ((int)gender).ToString(), ClientType.HeadBundle_Mini, (outputbytes, outputstr) =>
         {
             headbundle = outputbytes;
@@ -127,7 +126,7 @@ public class ZENDALORNetWorker
     /// <returns></returns>
     IEnumerator BuildBundle_Elnoria_FromServerFull(bool bMale, byte[] jpgbytes, Action<bool, object> callback)
     {
-        Gender gender = bMale ? Gender.male : Gender.female;
+        Gender gender = bMale ? Gender.Male : Gender.Female;
         byte[] headbytes = null;
 
 

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Karen;
-using Karen.IO;
 using BraneRex.IO;
 using BraneRex.UnityRenderer;
 using UnityEngine;
@@ -396,13 +394,13 @@ namespace NativeConnect
             // plain value.
             switch (data.faceupOption)
             {
-                case FaceupOption.BODY_HiddenLowerM:
-                case FaceupOption.BODY_HiddenLowerL:
-                case FaceupOption.BODY_FullLower:
-                case FaceupOption.Head_EyebrowColorM:
-                case FaceupOption.Head_HairFF7_Top:
-                case FaceupOption.Head_HairFF7_Bottom:
-                case FaceupOption.Head_HairFH:
+                case FaceupOption.pupil_color:
+                case FaceupOption.lips_color:
+                case FaceupOption.skin_color:
+                case FaceupOption.hair_color:
+                case FaceupOption.brow_color:
+                case FaceupOption.beard_color:
+                case FaceupOption.lash_color:
                     OneColorConfigData colorData = role.suituper.GetFaceupColorData(data.faceupOption);
                     if (colorData == null)
                     {
@@ -448,13 +446,13 @@ namespace NativeConnect
                 };
                 switch (option)
                 {
-                    case FaceupOption.BODY_HiddenLowerM:
-                    case FaceupOption.BODY_HiddenLowerL:
-                    case FaceupOption.BODY_FullLower:
-                    case FaceupOption.Head_EyebrowColorM:
-                    case FaceupOption.Head_HairFF7_Top:
-                    case FaceupOption.Head_HairFF7_Bottom:
-                    case FaceupOption.Head_HairFH:
+                    case FaceupOption.pupil_color:
+                    case FaceupOption.lips_color:
+                    case FaceupOption.skin_color:
+                    case FaceupOption.hair_color:
+                    case FaceupOption.brow_color:
+                    case FaceupOption.beard_color:
+                    case FaceupOption.lash_color:
                         // This list of color-backed options must match the one in GetFaceupData,
                         // or the two calls would report different values for the same option.
                         OneColorConfigData colorData = role.suituper.GetFaceupColorData(backData.faceupOption);

@@ -15,7 +15,10 @@ namespace BraneRex.IO
         LocalABAsync,
         StreamAssetFile,
         StreamAssetAB,
-        Http
+        Http,
+        Resource,
+        BuildInResource,
+        PersistentData
     }
 
     public class OpenFileDialog

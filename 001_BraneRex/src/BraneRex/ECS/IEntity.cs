@@ -1,0 +1,9 @@
+namespace BraneRex.ECS
+{
+    /// <summary>
+    /// Marks an entity (RoleEntity).
+    /// </summary>
+    public interface IEntity
+    {
+    }
+}

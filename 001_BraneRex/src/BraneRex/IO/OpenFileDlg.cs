@@ -1,0 +1,36 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace BraneRex.IO
+{
+    /// <summary>
+    /// Win32 OPENFILENAME, field for field, for Comdlg32 GetOpenFileName.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
+    public class OpenFileDlg
+    {
+        public int structSize;
+        public IntPtr dlgOwner;
+        public IntPtr instance;
+        public string filter;
+        public string customFilter;
+        public int maxCustFilter;
+        public int filterIndex;
+        public string file;
+        public int maxFile;
+        public string fileTitle;
+        public int maxFileTitle;
+        public string initialDir;
+        public string title;
+        public int flags;
+        public short fileOffset;
+        public short fileExtension;
+        public string defExt;
+        public IntPtr custData;
+        public IntPtr hook;
+        public string templateName;
+        public IntPtr reservedPtr;
+        public int reservedInt;
+        public int flagsEx;
+    }
+}

@@ -1,0 +1,9 @@
+namespace BraneRex.UI
+{
+    /// <summary>
+    /// Marks a UI presenter.
+    /// </summary>
+    public interface IPresenter
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace BraneRex.UI
+{
+    /// <summary>
+    /// Marks a UI view.
+    /// </summary>
+    public interface IView
+    {
+    }
+}

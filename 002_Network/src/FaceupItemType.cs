@@ -1,0 +1,8 @@
+/// <summary>
+/// Control a face-up menu item shows.
+/// </summary>
+public enum FaceupItemType
+{
+    Slider,
+    Color
+}

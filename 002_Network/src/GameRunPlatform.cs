@@ -1,0 +1,7 @@
+/// <summary>
+/// Platform the app is built for.
+/// </summary>
+public enum GameRunPlatform
+{
+    Android
+}

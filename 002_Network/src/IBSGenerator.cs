@@ -1,0 +1,6 @@
+/// <summary>
+/// Marks a blend-shape data generator (BlendShapeGeneratorBase).
+/// </summary>
+public interface IBSGenerator
+{
+}

@@ -1,0 +1,9 @@
+namespace NativeConnect
+{
+    /// <summary>
+    /// The platform bridge NativeAPI calls: host calls plus face tracking data.
+    /// </summary>
+    public interface INativeBridge : IUnity2NativeBridge, IFaceTracker
+    {
+    }
+}

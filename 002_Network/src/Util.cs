@@ -1,0 +1,19 @@
+using System.IO;
+using UnityEngine;
+
+/// <summary>
+/// Shared helpers of the P2A and mesh code.
+/// </summary>
+public static class Util
+{
+    public static readonly WaitForEndOfFrame _endOfFrame = new WaitForEndOfFrame();
+
+    /// <summary>
+    /// Writes the bytes to dir/name, creating dir when missing.
+    /// </summary>
+    public static void SaveBytesFile(byte[] bytes, string dir, string name)
+    {
+        Directory.CreateDirectory(dir);
+        File.WriteAllBytes(Path.Combine(dir, name), bytes);
+    }
+}

@@ -1,0 +1,32 @@
+// Stand-in for UnityEngine.Time (Unity engine): simulated frame time advanced by the frame loop;
+// realtimeSinceStartup is the real clock.
+using System.Diagnostics;
+
+namespace UnityEngine
+{
+    public static class Time
+    {
+        static readonly Stopwatch clock = Stopwatch.StartNew();
+        static float scale = 1f;
+
+        public static float time { get; private set; }
+        public static float unscaledTime { get; private set; }
+        public static float deltaTime { get; private set; }
+        public static float unscaledDeltaTime { get; private set; }
+        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float timeSinceLevelLoad { get { return time; } }
+        public static int frameCount { get; private set; }
+        public static float realtimeSinceStartup { get { return (float)clock.Elapsed.TotalSeconds; } }
+        public static float timeScale { get { return scale; } set { scale = value < 0 ? 0 : value; } }
+
+        internal static void NextFrame()
+        {
+            int fps = Application.targetFrameRate > 0 ? Application.targetFrameRate : 60;
+            unscaledDeltaTime = 1f / fps;
+            deltaTime = unscaledDeltaTime * scale;
+            unscaledTime += unscaledDeltaTime;
+            time += deltaTime;
+            frameCount++;
+        }
+    }
+}

@@ -1,0 +1,123 @@
+// Stand-in for UnityEngine.Matrix4x4 (Unity engine): the matrix math the project and Transform call.
+using System;
+
+namespace UnityEngine
+{
+    /// <summary>mRC is row R, column C; points are column vectors (translation in m03, m13, m23).</summary>
+    public struct Matrix4x4
+    {
+        public float m00, m10, m20, m30;
+        public float m01, m11, m21, m31;
+        public float m02, m12, m22, m32;
+        public float m03, m13, m23, m33;
+
+        internal float this[int row, int col]
+        {
+            get
+            {
+                switch (row + col * 4)
+                {
+                    case 0: return m00; case 1: return m10; case 2: return m20; case 3: return m30;
+                    case 4: return m01; case 5: return m11; case 6: return m21; case 7: return m31;
+                    case 8: return m02; case 9: return m12; case 10: return m22; case 11: return m32;
+                    case 12: return m03; case 13: return m13; case 14: return m23; case 15: return m33;
+                    default: throw new IndexOutOfRangeException("Invalid matrix index!");
+                }
+            }
+            set
+            {
+                switch (row + col * 4)
+                {
+                    case 0: m00 = value; break; case 1: m10 = value; break; case 2: m20 = value; break; case 3: m30 = value; break;
+                    case 4: m01 = value; break; case 5: m11 = value; break; case 6: m21 = value; break; case 7: m31 = value; break;
+                    case 8: m02 = value; break; case 9: m12 = value; break; case 10: m22 = value; break; case 11: m32 = value; break;
+                    case 12: m03 = value; break; case 13: m13 = value; break; case 14: m23 = value; break; case 15: m33 = value; break;
+                    default: throw new IndexOutOfRangeException("Invalid matrix index!");
+                }
+            }
+        }
+
+        public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
+
+        public void SetColumn(int index, Vector4 column)
+        {
+            this[0, index] = column.x;
+            this[1, index] = column.y;
+            this[2, index] = column.z;
+            this[3, index] = column.w;
+        }
+
+        /// <summary>Translation × rotation × scale.</summary>
+        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
+        {
+            Vector3 c0 = q * new Vector3(s.x, 0f, 0f), c1 = q * new Vector3(0f, s.y, 0f), c2 = q * new Vector3(0f, 0f, s.z);
+            return new Matrix4x4
+            {
+                m00 = c0.x, m10 = c0.y, m20 = c0.z,
+                m01 = c1.x, m11 = c1.y, m21 = c1.z,
+                m02 = c2.x, m12 = c2.y, m22 = c2.z,
+                m03 = pos.x, m13 = pos.y, m23 = pos.z, m33 = 1f
+            };
+        }
+
+        /// <summary>Rotation of the upper 3x3 with the column scales divided out.</summary>
+        public Quaternion rotation =>
+            Quaternion.FromColumns(new Vector3(m00, m10, m20).normalized, new Vector3(m01, m11, m21).normalized,
+                new Vector3(m02, m12, m22).normalized);
+
+        /// <summary>The inverse; a singular matrix gives the zero matrix.</summary>
+        public Matrix4x4 inverse
+        {
+            get
+            {
+                // Gauss-Jordan elimination with partial pivoting on [this | I].
+                double[,] a = new double[4, 8];
+                for (int r = 0; r < 4; r++)
+                {
+                    for (int c = 0; c < 4; c++) a[r, c] = this[r, c];
+                    a[r, 4 + r] = 1.0;
+                }
+                for (int c = 0; c < 4; c++)
+                {
+                    int p = c;
+                    for (int r = c + 1; r < 4; r++) if (Math.Abs(a[r, c]) > Math.Abs(a[p, c])) p = r;
+                    if (Math.Abs(a[p, c]) < 1e-30) return new Matrix4x4();
+                    for (int k = 0; k < 8; k++) (a[c, k], a[p, k]) = (a[p, k], a[c, k]);
+                    double d = a[c, c];
+                    for (int k = 0; k < 8; k++) a[c, k] /= d;
+                    for (int r = 0; r < 4; r++)
+                    {
+                        if (r == c || a[r, c] == 0.0) continue;
+                        double f = a[r, c];
+                        for (int k = 0; k < 8; k++) a[r, k] -= f * a[c, k];
+                    }
+                }
+                Matrix4x4 m = new Matrix4x4();
+                for (int r = 0; r < 4; r++)
+                    for (int c = 0; c < 4; c++) m[r, c] = (float)a[r, 4 + c];
+                return m;
+            }
+        }
+
+        /// <summary>Transforms a point by the affine part (the bottom row is ignored).</summary>
+        public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
+            m00 * p.x + m01 * p.y + m02 * p.z + m03,
+            m10 * p.x + m11 * p.y + m12 * p.z + m13,
+            m20 * p.x + m21 * p.y + m22 * p.z + m23);
+
+        /// <summary>Transforms a direction by the upper 3x3 (no translation).</summary>
+        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
+            m00 * v.x + m01 * v.y + m02 * v.z,
+            m10 * v.x + m11 * v.y + m12 * v.z,
+            m20 * v.x + m21 * v.y + m22 * v.z);
+
+        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
+        {
+            Matrix4x4 m = new Matrix4x4();
+            for (int r = 0; r < 4; r++)
+                for (int c = 0; c < 4; c++)
+                    m[r, c] = a[r, 0] * b[0, c] + a[r, 1] * b[1, c] + a[r, 2] * b[2, c] + a[r, 3] * b[3, c];
+            return m;
+        }
+    }
+}

@@ -1,0 +1,15 @@
+// Stand-in for UnityEngine.Rect (Unity engine): a 2D rectangle (screen areas, UI rects, ReadPixels).
+namespace UnityEngine
+{
+    public struct Rect
+    {
+        public float x;
+        public float y;
+        public float width;
+        public float height;
+
+        public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+
+        public Vector2 center => new Vector2(x + width / 2f, y + height / 2f);
+    }
+}
