@@ -497,7 +497,7 @@ public class MeshBuilder
                     map[i - g] = j; break;
                 }
 
-                if (j == g)
+                if (j == g - 1)
                 {
                     //没有找到最近点
                     DebugE.LogError(string.Format("没有找到点origin[{0}]({1},{2},{3})的最近点", i, origin[i].x, origin[i].y, origin[i].z));

@@ -1,22 +1,32 @@
 // Stand-in for NatCorder (maker-modified build): MP4 recorder, clocks, camera/audio inputs and the
-// render dispatcher the project calls. Inputs grab a frame at the end of every frame.
+// render dispatcher the project calls. Inputs commit at the end of every frame; the recorder streams
+// the frames (and silent samples, when audio is given) to Debian's ffmpeg through FFMpegCore pipes.
 using System;
 using System.Collections;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using FFMpegCore;
+using FFMpegCore.Pipes;
 using NatCorder.Clocks;
 using UnityEngine;
 
 namespace NatCorder
 {
-    /// <summary>Records committed frames into an MP4 file; the callback gets the file path on Dispose.</summary>
+    /// <summary>Encodes committed frames (and samples, when audio is given) into an MP4 as they come, through
+    /// FFMpegCore and ffmpeg; frames go to slots of the frame rate by timestamp. Dispose finishes the file, then calls back.</summary>
     public sealed class MP4Recorder : IDisposable
     {
-        readonly int width, height;
+        readonly int width, height, framerate;
+        internal readonly int sampleRate, channelCount;
         readonly string path;
         readonly Action<string> callback;
-        readonly List<long> timestamps = new List<long>();
+        readonly BlockingCollection<Chunk> video = new BlockingCollection<Chunk>(), audio = new BlockingCollection<Chunk>();
+        readonly Texture2D readback;
+        readonly Task encoding;
+        long nextSlot;
 
         public MP4Recorder(int width, int height, int framerate, int sampleRate, int channelCount,
             Action<string> recordingCallback, int bitrate, int keyframeInterval)
@@ -28,33 +38,74 @@ namespace NatCorder
         {
             this.width = width;
             this.height = height;
+            this.framerate = framerate;
+            this.sampleRate = sampleRate;
+            this.channelCount = channelCount;
             path = Path.Combine(recordingDirectory ?? "", recordingFilename);
             callback = recordingCallback;
+            readback = new Texture2D(width, height, TextureFormat.RGBA32, false);
+            bool withAudio = sampleRate > 0 && channelCount > 0;
+            // Frames arrive bottom row first (vflip); the keyframe interval is in seconds.
+            string output = $"-vf vflip -c:v libx264 -preset veryfast -pix_fmt yuv420p -b:v {bitrate} -g {Math.Max(1, keyframeInterval * framerate)}"
+                + (withAudio ? " -c:a aac" : "");
+            encoding = Task.Run(() =>
+            {
+                var input = FFMpegArguments.FromPipeInput(new RawVideoPipeSource(video.GetConsumingEnumerable()) { FrameRate = framerate });
+                if (withAudio) input = input.AddPipeInput(new RawAudioPipeSource(audio.GetConsumingEnumerable(), sampleRate, channelCount) { Format = "f32le" });
+                input.OutputToFile(path, true, o => o.WithCustomArgument(output)).ProcessSynchronously();
+            });
         }
 
         internal RenderTexture AcquireFrame() { return RenderTexture.GetTemporary(width, height, 24); }
 
+        /// <summary>Copies the frame's pixels into every slot up to its timestamp's (none when its slot is filled already).</summary>
         internal void CommitFrame(RenderTexture frame, long timestamp)
         {
-            // TODO(recording issue): hand the frame's pixels to the FFMpegCore encoder; for now only
-            // the timestamps are kept and no file is written.
-            timestamps.Add(timestamp);
+            long slot = (long)(timestamp * (double)framerate / 1e9);
+            if (slot >= nextSlot)
+            {
+                var chunk = new Chunk(Frames.ToTexture(frame, readback).GetRawTextureData(), width, height);
+                for (; nextSlot <= slot; nextSlot++) video.Add(chunk);
+            }
             RenderTexture.ReleaseTemporary(frame);
+        }
+
+        /// <summary>Interleaved samples (channelCount per sample frame).</summary>
+        internal void CommitSamples(float[] samples, long timestamp)
+        {
+            var bytes = new byte[samples.Length * sizeof(float)];
+            Buffer.BlockCopy(samples, 0, bytes, 0, bytes.Length);
+            audio.Add(new Chunk(bytes));
         }
 
         public void Dispose()
         {
-            // TODO(recording issue): finish the MP4 (FFMpegCore with Debian's ffmpeg) before the callback.
+            video.CompleteAdding();
+            audio.CompleteAdding();
+            try { encoding.Wait(); }
+            catch (AggregateException e) { UnityEngine.Debug.LogError("MP4Recorder: " + e.InnerException.Message); }
             callback?.Invoke(path);
         }
     }
 
-    /// <summary>Copies a render texture into a new readable Texture2D.</summary>
+    /// <summary>Raw bytes piped to ffmpeg: one RGBA frame (bottom row first) or a run of f32le samples.</summary>
+    sealed class Chunk : IVideoFrame, IAudioSample
+    {
+        readonly byte[] bytes;
+        internal Chunk(byte[] bytes, int width = 0, int height = 0) { this.bytes = bytes; Width = width; Height = height; }
+        public int Width { get; }
+        public int Height { get; }
+        public string PixelFormat { get { return "rgba"; } }
+        public void Serialize(Stream stream) { stream.Write(bytes, 0, bytes.Length); }
+        public Task SerializeAsync(Stream stream, CancellationToken token) { return stream.WriteAsync(bytes, 0, bytes.Length, token); }
+    }
+
+    /// <summary>Copies a render texture into a readable Texture2D (a new one unless given).</summary>
     static class Frames
     {
-        internal static Texture2D ToTexture(RenderTexture rt)
+        internal static Texture2D ToTexture(RenderTexture rt, Texture2D tex = null)
         {
-            var tex = new Texture2D(rt.width, rt.height, TextureFormat.RGBA32, false);
+            tex = tex ?? new Texture2D(rt.width, rt.height, TextureFormat.RGBA32, false);
             var prev = RenderTexture.active;
             RenderTexture.active = rt;
             tex.ReadPixels(new Rect(0, 0, rt.width, rt.height), 0, 0);
@@ -149,11 +200,39 @@ namespace NatCorder.Inputs
         }
     }
 
-    /// <summary>Microphone input. Plain: the stand-in's audio is silent, so no samples are committed.</summary>
+    /// <summary>Audio of a source (the microphone's): while it plays, commits the samples due by the clock at the
+    /// recorder's rate at the end of every frame. The stand-in's audio is silent, so they are zeros; mute changes nothing.</summary>
     public sealed class AudioInput : IDisposable
     {
-        public AudioInput(MP4Recorder recorder, IClock clock, AudioSource audioSource, bool mute) { }
-        public void Dispose() { }
+        readonly MP4Recorder recorder;
+        readonly IClock clock;
+        readonly AudioSource source;
+        readonly InputAttachment attachment;
+        long committed;
+
+        public AudioInput(MP4Recorder recorder, IClock clock, AudioSource audioSource, bool mute)
+        {
+            this.recorder = recorder;
+            this.clock = clock;
+            source = audioSource;
+            attachment = audioSource.gameObject.AddComponent<InputAttachment>();
+            attachment.onFrame = OnFrame;
+        }
+
+        void OnFrame()
+        {
+            if (!source || !source.isPlaying) return;
+            long timestamp = clock.Timestamp, due = (long)(timestamp * (double)recorder.sampleRate / 1e9);
+            if (due <= committed) return;
+            recorder.CommitSamples(new float[(due - committed) * recorder.channelCount], timestamp);
+            committed = due;
+        }
+
+        public void Dispose()
+        {
+            attachment.onFrame = null;
+            UnityEngine.Object.Destroy(attachment);
+        }
     }
 }
 
