@@ -25,7 +25,7 @@ public class LibraryTests : IDisposable
 
     public LibraryTests()
     {
-        Session.Engine();
+        Session.Start();
         saved = config.Select(f => f.GetValue(ab)).ToArray();
         savedCache = new List<AssetBundleData>(ab.cache_bundles);
         ab.cache_bundles.Clear();

@@ -12,7 +12,7 @@ public class RulesTests
 {
     public RulesTests()
     {
-        Session.Engine();
+        Session.Start();
         if (ColorConfig.Ins.colorConfig == null)
         {
             CustomMono.Ins.StartCoroutine(ColorConfig.Ins.Init());

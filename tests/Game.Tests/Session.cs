@@ -10,23 +10,15 @@ using Xunit;
 public static class Session
 {
     public static string persistent;
-    static bool started, waited;
+    static bool started;
 
     public static void Start()
-    {
-        Engine();
-        if (waited) return;
-        waited = true;
-        Assert.True(EngineLoop.RunUntil(() => Printed("SceneReady main") >= 0, 30), "SceneReady main");
-    }
-
-    /// <summary>Starts the player once (Application paths, scene Main) without waiting for the host.</summary>
-    public static void Engine()
     {
         if (started) return;
         started = true;
         persistent = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
         Player.Start("--persistent", persistent);
+        Assert.True(EngineLoop.RunUntil(() => Printed("SceneReady main") >= 0, 30), "SceneReady main");
     }
 
     /// <summary>Index of the first host line starting with the text, from an index on; -1 if none.</summary>

@@ -11,6 +11,11 @@ namespace UnityEngine
         bool on = true;
         public bool enabled { get { return on; } set { on = value; } }
 
+        /// <summary>Colliders of live scene objects, for the raycasts.</summary>
+        internal static readonly System.Collections.Generic.List<Collider> live = new System.Collections.Generic.List<Collider>();
+        void OnEnable() { live.Add(this); }
+        void OnDisable() { live.Remove(this); }
+
         /// <summary>Distance along the unit ray to where it enters the shape; false when it misses or starts inside.</summary>
         internal virtual bool Intersect(Vector3 o, Vector3 d, out float t) { t = 0f; return false; }
     }

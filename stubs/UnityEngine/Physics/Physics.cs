@@ -26,19 +26,13 @@ namespace UnityEngine
             Vector3 o = ray.origin, d = ray.direction;
             if (d.sqrMagnitude < 0.5f) return false;
             float best = float.PositiveInfinity;
-            foreach (var root in SceneManagement.SceneManager.roots.ToArray())
+            foreach (var col in Collider.live.ToArray())
             {
-                foreach (var go in root.SelfAndDescendants())
-                {
-                    if (!go.live || (DefaultRaycastLayers & (1 << go.layer)) == 0) continue;
-                    foreach (var c in go.components)
-                    {
-                        if (!(c is Collider col) || col == ignore || col.destroyed || !col.enabled) continue;
-                        if (!col.Intersect(o, d, out float t) || t >= best) continue;
-                        best = t;
-                        hitInfo = new RaycastHit { m_Collider = col, m_Point = o + d * t, m_Distance = t };
-                    }
-                }
+                if (!col.gameObject.live || (DefaultRaycastLayers & (1 << col.gameObject.layer)) == 0) continue;
+                if (col == ignore || col.destroyed || !col.enabled) continue;
+                if (!col.Intersect(o, d, out float t) || t >= best) continue;
+                best = t;
+                hitInfo = new RaycastHit { m_Collider = col, m_Point = o + d * t, m_Distance = t };
             }
             return hitInfo.m_Collider != null;
         }

@@ -273,10 +273,12 @@ namespace UnityEngine
             if (src == null) Array.Clear(dst, 0, verts.Length); else Array.Copy(src, dst, verts.Length);
         }
 
-        /// <summary>Placeholder: {"vertexCount": n, "vertices": [[x,y,z],..] (optional), "blendShapes": ["name",..] (zero deltas), "bones": n (identity bindposes, every vertex on bone 0)}.</summary>
+        /// <summary>Placeholder: {"vertexCount": n, "vertices": [[x,y,z],..] (optional), "center"/"radius": [x,y,z] (of the generated
+        /// ellipsoid, default 0 and 0.1), "blendShapes": ["name",..] (zero deltas), "bones": n (identity bindposes, every vertex on bone 0)}.</summary>
         void IJsonAsset.ReadJson(JObject json, AssetReader reader)
         {
             int n = (int?)json["vertexCount"] ?? 0;
+            var c = json["center"] != null ? (Vector3)reader.Convert(json["center"], typeof(Vector3)) : Vector3.zero;
             Vector3[] v;
             if (json["vertices"] is JArray given)
             {
@@ -285,19 +287,20 @@ namespace UnityEngine
             }
             else
             {
-                // Fibonacci points on a sphere of radius 0.1, deterministic for a given count.
+                // Fibonacci points on an ellipsoid, deterministic for a given count.
+                var rad = json["radius"] != null ? (Vector3)reader.Convert(json["radius"], typeof(Vector3)) : Vector3.one * 0.1f;
                 v = new Vector3[n];
                 for (int i = 0; i < n; i++)
                 {
                     float y = 1f - 2f * (i + 0.5f) / n, r = (float)Math.Sqrt(1f - y * y), th = i * 2.3999632f;
-                    v[i] = new Vector3((float)Math.Cos(th) * r, y, (float)Math.Sin(th) * r) * 0.1f;
+                    v[i] = c + Vector3.Scale(new Vector3((float)Math.Cos(th) * r, y, (float)Math.Sin(th) * r), rad);
                 }
             }
             verts = v;
             var u = new Vector2[v.Length];
             for (int i = 0; i < v.Length; i++)
             {
-                var d = v[i].normalized;
+                var d = (v[i] - c).normalized;
                 u[i] = new Vector2((float)(Math.Atan2(d.z, d.x) / (2 * Math.PI)) + 0.5f, d.y * 0.5f + 0.5f);
             }
             uvs[0] = u;

@@ -1,0 +1,51 @@
+using System.Collections.Generic;
+using UnityEngine;
+using Xunit;
+
+public class StartTests
+{
+    public StartTests() { Session.Start(); }
+
+    [Fact]
+    public void Start_ReportsLoadThenMain()
+    {
+        int load = Session.Printed("SceneReady load");
+        Assert.True(load >= 0 && Session.Printed("SceneReady main") > load);
+    }
+
+    [Fact]
+    public void GetColorConfig_RepliesWithThePalettes()
+    {
+        var reply = Session.Call("GetColorConfig", new { });
+        Assert.True((bool)reply["success"]);
+        Assert.Equal(13, ((Newtonsoft.Json.Linq.JObject)reply["colorConfigData"]).Count);
+        Assert.Equal(60f, (float)reply["colorConfigData"]["pupil_color"][0]["color"]["r"]);
+    }
+
+    [Fact]
+    public void SetZENDALORServerMode_SwitchesTheServerProfileWithoutAReply()
+    {
+        int from = Session.LineCount;
+        Player.Handle("SetZENDALORServerMode {\"serverMode\":\"Test\"}");
+        EngineLoop.RunFor(0.1f);
+        var net = NetWorkerManager.Ins.zendalor;
+        Assert.Equal(ZENDALORNetMode.Token, net.netMode);
+        Assert.EndsWith("/token", net.TokenMode_token_url);
+        Player.Handle("SetZENDALORServerMode {\"serverMode\":\"Release\"}");
+        EngineLoop.RunFor(0.1f);
+        Assert.Equal(ZENDALORNetMode.Simple, net.netMode);
+        Assert.Equal(-1, Session.Printed("FunctionReturn", from));
+    }
+
+    [Fact]
+    public void UnknownMessage_IsDroppedAndTheNextOneAnswered()
+    {
+        var errors = new List<string>();
+        Application.LogCallback log = (text, stack, type) => { if (type == LogType.Error) errors.Add(text); };
+        Application.logMessageReceived += log;
+        try { Player.Handle("NoSuchMethod {}"); }
+        finally { Application.logMessageReceived -= log; }
+        Assert.Contains(errors, e => e.Contains("NoSuchMethod"));
+        Assert.True((bool)Session.Call("GetColorConfig", new { })["success"]);
+    }
+}
