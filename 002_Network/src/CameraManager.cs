@@ -416,13 +416,13 @@ public class CameraManager
         // Removes the watermark even when nothing is recording.
         UIManager.Ins.RemovePanel("WaterMarkPanel");
         if (camRecorder == null) return;
+        // A recorder that is recording destroys its object once the stop has finished.
         if (camRecorder.inRecoding)
         {
             camRecorder.StopRecording(callback);
         }
-        // The recorder object is destroyed right after StopRecording is asked for, whether or not
-        // the stop has finished its callback.
-        GameObject.Destroy(camRecorder.gameObject);
+        else
+            GameObject.Destroy(camRecorder.gameObject);
         camRecorder = null;
     }
 

@@ -172,6 +172,7 @@ public class CameraRecorder : MonoBehaviour
         CameraManager.Ins.CameraDeformBack();
         cameraInput.Dispose();
         videoRecorder.Dispose();
+        Destroy(gameObject);
     }
 
 

@@ -44,7 +44,7 @@ public class UnityRoleRenderer : RoleRendererBase
 
     protected override void OnUpdateHeadRotation(Quaternion rotation)
     {
-        if (!rolePresenter.headMesher.loadFinished || !enableFaceTrack)
+        if (rolePresenter == null || !rolePresenter.headMesher.loadFinished || !enableFaceTrack)
         {
             return;
         }
@@ -66,7 +66,7 @@ public class UnityRoleRenderer : RoleRendererBase
 
     protected override void OnUpdateEyesRotation(Quaternion rot)
     {
-        if (!rolePresenter.headMesher.loadFinished || !enableFaceTrack)
+        if (rolePresenter == null || !rolePresenter.headMesher.loadFinished || !enableFaceTrack)
         {
             return;
         }

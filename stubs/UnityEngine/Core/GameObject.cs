@@ -225,7 +225,7 @@ namespace UnityEngine
             {
                 foreach (var c in go.components.ToArray()) c.Dispose();
             }
-            transform.SetParent(null, false);
+            transform.parent?.children.Remove(transform);
             SceneManagement.SceneManager.roots.Remove(this);
             foreach (var go in all) go.destroyed = true;
         }
