@@ -1,6 +1,6 @@
 // Stand-in for Unity's immediate-mode GUI (Unity engine): GUI, GUILayout, GUILayoutOption, GUIStyle,
 // GUIStyleState and GUISkin. Nothing is drawn; buttons and text fields answer the player's input
-// (GUIInput) during the frame's OnGUI pass.
+// (GUIInput) during the frame's OnGUI pass; labels are kept for the pass (GUIInput.labels).
 namespace UnityEngine
 {
     public static class GUI
@@ -11,8 +11,8 @@ namespace UnityEngine
     public static class GUILayout
     {
         public static bool Button(string text, params GUILayoutOption[] options) { return GUIInput.Pressed(text); }
-        public static void Label(string text, params GUILayoutOption[] options) { }
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
+        public static void Label(string text, params GUILayoutOption[] options) { GUIInput.Shown(text); }
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { GUIInput.Shown(text); }
         public static string TextField(string text, params GUILayoutOption[] options) { return GUIInput.Typed(text); }
         public static string TextArea(string text, params GUILayoutOption[] options) { return GUIInput.Typed(text); }
         public static void Space(float pixels) { }

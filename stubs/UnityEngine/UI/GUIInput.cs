@@ -1,5 +1,5 @@
 // Stand-in-only player input for Unity's immediate-mode GUI (no Unity counterpart): presses and
-// typed texts wait for the next frame's OnGUI pass, apply during it, then clear.
+// typed texts wait for the next frame's OnGUI pass, apply during it, then clear; labels drawn are kept.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -9,6 +9,10 @@ namespace UnityEngine
         static readonly object sync = new object();
         static List<string> pressing = new List<string>(), pressed = new List<string>();
         static Queue<string> typing = new Queue<string>(), typed = new Queue<string>();
+        static List<string> drawing = new List<string>();
+
+        /// <summary>The label texts drawn in the last OnGUI pass, in order.</summary>
+        public static IReadOnlyList<string> labels { get; private set; } = new List<string>();
 
         static GUIInput()
         {
@@ -36,9 +40,12 @@ namespace UnityEngine
             foreach (var label in pressed) Debug.LogWarning("GUI press: no button '" + label + "' was drawn");
             pressed.Clear();
             typed.Clear();
+            labels = drawing;
+            drawing = new List<string>();
         }
 
         internal static bool Pressed(string label) { return pressed.Remove(label); }
         internal static string Typed(string text) { return typed.Count > 0 ? typed.Dequeue() : text; }
+        internal static void Shown(string text) { drawing.Add(text); }
     }
 }
