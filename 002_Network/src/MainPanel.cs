@@ -12,6 +12,7 @@ using BraneRex;
 using BraneRex.UnityRenderer;
 using BraneRex.IO;
 using BraneRex.AB;
+
 /// <summary>
 /// Demo control panel. It builds a top menu from the config asset, roles found on disk, animations,
 /// pets and outfits. Clicking a menu fills the sub-menu, and clicking an item dispatches on the

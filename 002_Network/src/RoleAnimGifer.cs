@@ -76,6 +76,7 @@ public class RoleAnimGifer : MonoBehaviour
             if(newObj == null)
             {
                 errorCallback?.Invoke("loadClip 为空: " + msg.type + "_" + msg.ID);
+                OnGiferDone();
                 return;
             }
             else
@@ -94,6 +95,7 @@ public class RoleAnimGifer : MonoBehaviour
                 {
                     DebugE.LogError("SetAnimAsync ReplaceClip 失败");
                     errorCallback?.Invoke("SetAnimAsync ReplaceClip 失败");
+                    OnGiferDone();
                     return;
                 }
                 gifRoomer.role_camera.ResetCameraPosAndRot();

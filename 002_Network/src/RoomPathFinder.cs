@@ -61,6 +61,11 @@ public class RoomPathFinder : MonoBehaviour
         }
     }
 
+    void OnDestroy()
+    {
+        if (gridGraph != null) PathFindManager.Ins.RemoveGraph(gridGraph);
+    }
+
     /// <summary>
     /// walkRange must have four corners: 0 and 1 on the near edge, 2 and 3 on the far edge.
     /// </summary>

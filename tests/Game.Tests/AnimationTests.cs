@@ -257,8 +257,11 @@ public class AnimationTests : IDisposable
     public void CreateAnimationGIF_MissingPackWrongTypeAndUnknownRoleFail()
     {
         var p = Make("gif2");
+        int rooms = UnityEngine.Object.FindObjectsOfType<RoomController>().Length;
         Assert.Equal("CreateAnimationGIFForNative: Type 类型错误", (string)Gif("gif2", "Emotion", 1, "x", 32, 32)["errorMsg"]);
         Assert.Equal("loadClip 为空: Action_99", (string)Gif("gif2", "Action", 99, "x", 32, 32)["errorMsg"]);
+        EngineLoop.RunFor(0.1f);
+        Assert.Equal(rooms, UnityEngine.Object.FindObjectsOfType<RoomController>().Length);
         Assert.Equal("找不到此角色", (string)Gif("nobody", "Action", 1, "x", 32, 32)["errorMsg"]);
         Assert.True(p.isVisible);
     }

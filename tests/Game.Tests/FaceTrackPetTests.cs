@@ -158,10 +158,13 @@ public class FaceTrackPetTests : IDisposable
         return pets.Length == 0 ? null : pets[0];
     }
 
+    /// <summary>Applies the pet; its boredom (a real-time timer) is put off so that only the test moves it.</summary>
     static JObject ApplyPet(string roleID, string relativePath)
     {
         var reply = Session.Call("ApplyPet", new { roleID, relativePath });
         EngineLoop.Frame();
+        var pet = RoleManager.Ins.FindRole(roleID) == null ? null : Pet(roleID);
+        if (pet != null) pet.boringTime = 1000;
         return reply;
     }
 
@@ -220,11 +223,31 @@ public class FaceTrackPetTests : IDisposable
     public void TapOnTheFloor_ThePetWalksRoundTheRoleToThePointAndStops()
     {
         Generate("pet3");
-        var room = RoleManager.Ins.FindRole("pet3").roomer;
-        ApplyPet("pet3", "dog_1.u3d");
-        var pet = Pet("pet3");
+        WalkRoundTheRole("pet3");
+    }
+
+    /// <summary>A destroyed room takes its grid graph along: a role built without showing (its grid scanned without
+    /// it) and destroyed leaves no graph that the pet of the next room in that slot walks by.</summary>
+    [Fact]
+    public void TapOnTheFloor_InTheSlotOfADestroyedRoom_ThePetStillWalksRoundTheRole()
+    {
+        made.Add("pet8");
+        Assert.True((bool)Session.Call("GenerateRole", new { roleID = "pet8", mode = "ElnoriaFacedrive", isMale = true, trackerType = "ElnoriaOfAndroid", rebuildRoleBundle = true, isPreload = true }, 60)["success"]);
+        var slot = RoleManager.Ins.FindRole("pet8").roomer.transform.position;
+        Player.Handle("DestoryRole {\"roleID\":\"pet8\"}");
+        EngineLoop.RunFor(0.1f);
+        Generate("pet9");
+        Assert.Equal(slot, RoleManager.Ins.FindRole("pet9").roomer.transform.position);
+        WalkRoundTheRole("pet9");
+    }
+
+    static void WalkRoundTheRole(string roleID)
+    {
+        var room = RoleManager.Ins.FindRole(roleID).roomer;
+        ApplyPet(roleID, "dog_1.u3d");
+        var pet = Pet(roleID);
         Vector3 target = room.pet_pinker.position - room.petStartPoint, role = room.role_pinker.position;
-        Tap("pet3", target);
+        Tap(roleID, target);
         Assert.True(EngineLoop.RunUntil(() => pet.animState == PetAnimState.Walk, 2));
         float nearest = float.MaxValue;
         Assert.True(EngineLoop.RunUntil(() => { nearest = Math.Min(nearest, Flat(pet.transform.position, role)); return !pet.ai.isInWalking; }, 30));

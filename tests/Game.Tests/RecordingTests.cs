@@ -81,16 +81,19 @@ public class RecordingTests : IDisposable
     public void RecordCam_StopRecordCam_WritesTheMp4AndItsPreview()
     {
         var roleCamera = Role("rec1");
+        var watch = Stopwatch.StartNew();
         Assert.True((bool)RecordCam("clip1")["success"]);
         Assert.NotNull(UIManager.Ins.FindPanel("WaterMarkPanel"));
         Assert.Equal((320, 240), (roleCamera.cam.targetTexture.width, roleCamera.cam.targetTexture.height));
         RunReal(1.5f);
         var reply = Session.Call("StopRecordCam", new { });
+        double seconds = watch.Elapsed.TotalSeconds;
         Assert.True((bool)reply["success"], (string)reply["errorMsg"]);
         Assert.Equal(Path.Combine(dir, "clip1.mp4"), (string)reply["mp4Path"]);
         var video = Probe((string)reply["mp4Path"]);
         Assert.Equal(new[] { 320, 240 }, video[..2]);
-        Assert.InRange(video[2], 30, 60);
+        // Frames follow the wall clock at 30 a second: no more than the time from RecordCam to the reply holds.
+        Assert.InRange(video[2], 30, (int)(seconds * 30) + 1);
         Assert.Equal((320, 240), JpgSize((string)reply["previewPath"]));
         Assert.Null(UIManager.Ins.FindPanel("WaterMarkPanel"));
         Assert.Null(roleCamera.cam.targetTexture);

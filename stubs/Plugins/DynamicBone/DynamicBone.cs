@@ -16,8 +16,8 @@ public class DynamicBone : MonoBehaviour
 
 public class DynamicBoneColliderBase : MonoBehaviour
 {
-    public enum Direction { X, Y, Z }
-    public enum Bound { Outside, Inside }
+    public enum Direction { Y = 1 }
+    public enum Bound { Outside }
 
     public Direction m_Direction = Direction.Y;
     public Vector3 m_Center = Vector3.zero;

@@ -6,8 +6,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum AnimatorUpdateMode { Normal = 0, AnimatePhysics = 1, UnscaledTime = 2 }
-    public enum AnimatorCullingMode { AlwaysAnimate = 0, CullUpdateTransforms = 1, CullCompletely = 2 }
+    public enum AnimatorUpdateMode { UnscaledTime = 2 }
+    public enum AnimatorCullingMode { CullUpdateTransforms = 1 }
 
     public class Avatar : Object
     {

@@ -1,11 +1,11 @@
 // Stand-in for the namespaces UnityEngine.Animations and UnityEngine.Playables (Unity engine): the
-// project imports them and uses nothing from them, so each holds one small enum of Unity's.
+// project imports them and uses nothing from them, so each holds one empty enum named after Unity's.
 namespace UnityEngine.Animations
 {
-    public enum Axis { None = 0, X = 1, Y = 2, Z = 4 }
+    public enum Axis { }
 }
 
 namespace UnityEngine.Playables
 {
-    public enum PlayState { Paused, Playing }
+    public enum PlayState { }
 }

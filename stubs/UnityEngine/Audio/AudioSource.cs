@@ -4,7 +4,7 @@ using System;
 
 namespace UnityEngine
 {
-    public enum AudioSpeakerMode { Mono = 1, Stereo = 2 }
+    public enum AudioSpeakerMode { Stereo = 2 }
 
     public static class AudioSettings
     {

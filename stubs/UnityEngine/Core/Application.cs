@@ -7,11 +7,10 @@ namespace UnityEngine
 {
     public enum RuntimePlatform
     {
-        OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11,
-        LinuxPlayer = 13, LinuxEditor = 16
+        OSXEditor = 0, WindowsEditor = 7, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13
     }
-    public enum UserAuthorization { WebCam = 1, Microphone = 2 }
-    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
+    public enum UserAuthorization { WebCam = 1 }
+    public enum LogType { Error = 0, Warning = 2, Log = 3, Exception = 4 }
 
     public static class Application
     {
@@ -21,7 +20,6 @@ namespace UnityEngine
         public static string dataPath { get; set; }
         public static string identifier { get; set; } = "com.example.avatar";
         public static int targetFrameRate { get; set; } = -1;
-        public static bool isPlaying { get { return true; } }
 
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;

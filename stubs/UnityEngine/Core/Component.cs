@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.Component, Behaviour and MonoBehaviour (Unity engine): the script
-// life cycle (Awake, OnEnable, Start, OnDisable, OnDestroy), coroutines and Invoke.
+// life cycle (Awake, OnEnable, Start, OnDisable, OnDestroy) and coroutines.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,22 +14,12 @@ namespace UnityEngine
         public GameObject gameObject { get { return go; } internal set { go = value; } }
         public Transform transform { get { return go.transform; } }
         public override string name { get { return go != null ? go.name : base.name; } set { if (go != null) go.name = value; else base.name = value; } }
-        public string tag { get { return go.tag; } set { go.tag = value; } }
         public bool CompareTag(string t) { return go.tag == t; }
 
-        public Component GetComponent(Type type) { return go.GetComponent(type); }
         public T GetComponent<T>() { return go.GetComponent<T>(); }
-        public bool TryGetComponent<T>(out T component) { return go.TryGetComponent(out component); }
-        public T[] GetComponents<T>() { return go.GetComponents<T>(); }
         public T GetComponentInChildren<T>() { return go.GetComponentInChildren<T>(false); }
-        public T GetComponentInChildren<T>(bool includeInactive) { return go.GetComponentInChildren<T>(includeInactive); }
         public T[] GetComponentsInChildren<T>() { return go.GetComponentsInChildren<T>(false); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return go.GetComponentsInChildren<T>(includeInactive); }
-        public T GetComponentInParent<T>() { return go.GetComponentInParent<T>(); }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) { return go.GetComponentsInParent<T>(includeInactive); }
-        public void SendMessage(string methodName) { go.SendMessage(methodName); }
-        public void SendMessage(string methodName, object value) { go.SendMessage(methodName, value); }
-        public void SendMessage(string methodName, object value, SendMessageOptions options) { go.SendMessage(methodName, value, options); }
 
         internal virtual bool isEnabledSelf { get { return true; } }
 
@@ -99,10 +89,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         [NonSerialized] internal readonly List<Coroutine> coroutines = new List<Coroutine>();
-        [NonSerialized] readonly List<EngineLoop.Timer> invokes = new List<EngineLoop.Timer>();
-
-        public bool useGUILayout { get; set; } = true;
-        public static void print(object message) { Debug.Log(message); }
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -117,18 +103,8 @@ namespace UnityEngine
             c.Step();
             return c;
         }
-        public Coroutine StartCoroutine(string methodName)
-        {
-            var m = GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
-            var c = StartCoroutine((IEnumerator)m.Invoke(this, null));
-            if (c != null) c.methodName = methodName;
-            return c;
-        }
-        public void StopCoroutine(string methodName)
-        {
-            foreach (var c in coroutines.ToArray()) if (c.methodName == methodName) c.Stop();
-        }
-        public void StopCoroutine(Coroutine routine) { routine?.Stop(); }
+        /// <summary>Stops the coroutines started by name; the project starts none by name, so nothing stops.</summary>
+        public void StopCoroutine(string methodName) { }
         public void StopCoroutine(IEnumerator routine)
         {
             foreach (var c in coroutines.ToArray()) if (c.Runs(routine)) c.Stop();
@@ -136,40 +112,6 @@ namespace UnityEngine
         public void StopAllCoroutines()
         {
             foreach (var c in coroutines.ToArray()) c.Stop();
-        }
-
-        public void Invoke(string methodName, float time) { InvokeRepeating(methodName, time, -1f); }
-        public void InvokeRepeating(string methodName, float time, float repeatRate)
-        {
-            var m = GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-            if (m == null) { Debug.LogError("Trying to Invoke method: " + GetType().Name + "." + methodName + " couldn't be called."); return; }
-            EngineLoop.Timer timer = null;
-            timer = EngineLoop.AddTimer(time, repeatRate, () =>
-            {
-                if (destroyed) { timer.cancelled = true; return; }
-                if (repeatRate < 0) invokes.Remove(timer);
-                if (isActiveAndEnabled || repeatRate < 0) Messages.Invoke(this, m);
-            }, methodName);
-            invokes.Add(timer);
-        }
-        public void CancelInvoke()
-        {
-            foreach (var t in invokes) t.cancelled = true;
-            invokes.Clear();
-        }
-        public void CancelInvoke(string methodName)
-        {
-            foreach (var t in invokes.ToArray()) if (t.tag == methodName) { t.cancelled = true; invokes.Remove(t); }
-        }
-        public bool IsInvoking(string methodName)
-        {
-            foreach (var t in invokes) if (t.tag == methodName && !t.cancelled) return true;
-            return false;
-        }
-        public bool IsInvoking()
-        {
-            foreach (var t in invokes) if (!t.cancelled) return true;
-            return false;
         }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for Unity's coroutines and yield instructions (Unity engine): Coroutine,
-// WaitForSeconds(Realtime), WaitUntil, WaitWhile, WaitForEndOfFrame, WaitForFixedUpdate,
+// WaitForSeconds(Realtime), WaitUntil, WaitForEndOfFrame, WaitForFixedUpdate,
 // nested IEnumerators and AsyncOperation.
 using System;
 using System.Collections;
@@ -47,20 +47,11 @@ namespace UnityEngine
         public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
         public override bool keepWaiting { get { return !predicate(); } }
     }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting { get { return predicate(); } }
-    }
 
     public class AsyncOperation : YieldInstruction
     {
         internal Func<bool> doneCheck;
         public virtual bool isDone { get { return doneCheck == null || doneCheck(); } }
-        public float progress { get { return isDone ? 1f : 0f; } }
-        public event Action<AsyncOperation> completed;
-        internal void RaiseCompleted() { completed?.Invoke(this); }
     }
 
     public sealed class Coroutine : YieldInstruction
@@ -69,7 +60,6 @@ namespace UnityEngine
         readonly MonoBehaviour owner;
         readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal bool done;
-        internal string methodName;
         internal Phase phase;
         Func<bool> waiting;
 
@@ -181,8 +171,6 @@ namespace UnityEngine
                 return m;
             }
         }
-
-        internal static bool Has(Component c, string name) { return Find(c.GetType(), name) != null; }
 
         internal static void Send(Component c, string name, params object[] args)
         {

@@ -1,5 +1,5 @@
 // Stand-in for the Unity player loop (Unity engine): runs the frames that call the scripts'
-// messages, coroutines, Invoke timers and deferred Destroy. The player (stubs/Player) and the tests
+// messages, coroutines and deferred Destroy. The player (stubs/Player) and the tests
 // drive it.
 using System;
 using System.Collections.Generic;
@@ -10,18 +10,9 @@ namespace UnityEngine
 {
     public static class EngineLoop
     {
-        internal sealed class Timer
-        {
-            internal float due, repeat;
-            internal Action action;
-            internal bool cancelled;
-            internal string tag;
-        }
-
         static readonly List<Component> scripts = new List<Component>();
         static readonly HashSet<Component> registered = new HashSet<Component>();
         internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
-        static readonly List<Timer> timers = new List<Timer>();
         static readonly List<(Object obj, float due)> pendingDestroy = new List<(Object, float)>();
         static readonly Stopwatch pace = new Stopwatch();
 
@@ -39,13 +30,6 @@ namespace UnityEngine
         internal static void Unregister(Component c)
         {
             if (registered.Remove(c)) scripts.Remove(c);
-        }
-
-        internal static Timer AddTimer(float delay, float repeat, Action action, string tag)
-        {
-            var t = new Timer { due = Time.time + delay, repeat = repeat, action = action, tag = tag };
-            timers.Add(t);
-            return t;
         }
 
         internal static void ScheduleDestroy(Object obj, float delay)
@@ -75,7 +59,6 @@ namespace UnityEngine
             Call(list, "FixedUpdate");
             RunCoroutines(Coroutine.Phase.Fixed);
             Call(list, "Update");
-            RunTimers();
             RunCoroutines(Coroutine.Phase.Update);
             Call(list, "LateUpdate");
             render?.Invoke();
@@ -112,17 +95,6 @@ namespace UnityEngine
             foreach (var c in coroutines.ToArray())
             {
                 if (c.Ready(phase)) c.Step();
-            }
-        }
-
-        static void RunTimers()
-        {
-            foreach (var t in timers.ToArray())
-            {
-                if (t.cancelled) { timers.Remove(t); continue; }
-                if (t.due > Time.time) continue;
-                if (t.repeat > 0) t.due += t.repeat; else timers.Remove(t);
-                t.action();
             }
         }
 

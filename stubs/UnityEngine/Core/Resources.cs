@@ -10,10 +10,7 @@ using Newtonsoft.Json.Serialization;
 
 namespace UnityEngine
 {
-    public class ScriptableObject : Object
-    {
-        public static T CreateInstance<T>() where T : ScriptableObject { return (T)Activator.CreateInstance(typeof(T), true); }
-    }
+    public class ScriptableObject : Object { }
 
     public static class Resources
     {
@@ -22,7 +19,6 @@ namespace UnityEngine
         static readonly Dictionary<string, AssetFile> files = new Dictionary<string, AssetFile>();
 
         public static T Load<T>(string path) where T : Object { return (T)Load(path, typeof(T)); }
-        public static Object Load(string path) { return Load(path, typeof(Object)); }
         public static Object Load(string path, Type type)
         {
             if (!files.TryGetValue(path, out var file))
@@ -66,14 +62,11 @@ namespace UnityEngine
             return new AssetBundleCreateRequest { assetBundle = LoadFromFile(path) };
         }
 
-        public Object LoadAsset(string name) { return LoadAsset(name, typeof(Object)); }
-        public Object LoadAsset(string name, Type type) { return file.Load(name, type); }
         public T LoadAsset<T>(string name) where T : Object { return (T)file.Load(name, typeof(T)); }
         public AssetBundleRequest LoadAssetAsync<T>(string name) where T : Object
         {
             return new AssetBundleRequest { asset = LoadAsset<T>(name) };
         }
-        public string[] GetAllAssetNames() { return new List<string>(file.names).ToArray(); }
 
         public void Unload(bool unloadAllLoadedObjects)
         {

@@ -7,23 +7,19 @@ namespace UnityEngine
     public static class Time
     {
         static readonly Stopwatch clock = Stopwatch.StartNew();
-        static float scale = 1f;
 
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float timeSinceLevelLoad { get { return time; } }
         public static int frameCount { get; private set; }
         public static float realtimeSinceStartup { get { return (float)clock.Elapsed.TotalSeconds; } }
-        public static float timeScale { get { return scale; } set { scale = value < 0 ? 0 : value; } }
 
         internal static void NextFrame()
         {
             int fps = Application.targetFrameRate > 0 ? Application.targetFrameRate : 60;
             unscaledDeltaTime = 1f / fps;
-            deltaTime = unscaledDeltaTime * scale;
+            deltaTime = unscaledDeltaTime;
             unscaledTime += unscaledDeltaTime;
             time += deltaTime;
             frameCount++;

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum TouchPhase { Began = 0, Moved = 1, Stationary = 2, Ended = 3, Canceled = 4 }
-    public enum KeyCode { None = 0, Escape = 27 }
+    public enum KeyCode { Escape = 27 }
 
     public struct Touch
     {
@@ -32,18 +32,16 @@ namespace UnityEngine
         static readonly Gyroscope gyroscope = new Gyroscope();
         internal static Touch[] current = new Touch[0];
         internal static Vector3 mouse;
-        internal static readonly bool[] held = new bool[3], down = new bool[3], up = new bool[3];
+        internal static readonly bool[] held = new bool[3], up = new bool[3];
         internal static readonly HashSet<KeyCode> keysDown = new HashSet<KeyCode>();
 
         /// <summary>A phone: true (the player may set it).</summary>
         public static bool touchSupported { get; set; } = true;
         public static int touchCount { get { return current.Length; } }
         public static Touch GetTouch(int index) { return current[index]; }
-        public static Touch[] touches { get { return (Touch[])current.Clone(); } }
         public static Vector3 mousePosition { get { return mouse; } }
         public static Vector2 mouseScrollDelta { get { return Vector2.zero; } }
         public static bool GetMouseButton(int button) { return held[button]; }
-        public static bool GetMouseButtonDown(int button) { return down[button]; }
         public static bool GetMouseButtonUp(int button) { return up[button]; }
         public static bool GetKeyDown(KeyCode key) { return keysDown.Contains(key); }
         public static Gyroscope gyro { get { return gyroscope; } }
@@ -64,7 +62,7 @@ namespace UnityEngine
         {
             lock (steps)
             {
-                steps.Enqueue(() => { Set(from, Vector2.zero, TouchPhase.Began); Input.down[0] = Input.held[0] = true; });
+                steps.Enqueue(() => { Set(from, Vector2.zero, TouchPhase.Began); Input.held[0] = true; });
                 Vector2 last = from;
                 for (int i = 1; i <= frames; i++)
                 {
@@ -92,7 +90,6 @@ namespace UnityEngine
 
         static void Step()
         {
-            System.Array.Clear(Input.down, 0, 3);
             System.Array.Clear(Input.up, 0, 3);
             Input.keysDown.Clear();
             if (Input.current.Length > 0 && Input.current[0].phase == TouchPhase.Ended) Input.current = new Touch[0];

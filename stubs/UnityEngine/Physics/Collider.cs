@@ -1,11 +1,9 @@
 // Stand-in for UnityEngine.Collider, BoxCollider and CharacterController (Unity engine): shapes
-// that Physics.Raycast hits (box, capsule); the controller walks and rests on other colliders.
+// that Physics.Raycast hits (box, capsule).
 using System;
 
 namespace UnityEngine
 {
-    [Flags] public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
-
     public class Collider : Component
     {
         bool on = true;
@@ -52,38 +50,12 @@ namespace UnityEngine
         static float Axis(Vector3 v, int i) { return i == 0 ? v.x : i == 1 ? v.y : v.z; }
     }
 
-    /// <summary>An upright capsule (center, radius, height) that the project's pets move with.</summary>
+    /// <summary>An upright capsule (center, radius, height) on the project's pets; rays hit it.</summary>
     public class CharacterController : Collider
     {
         public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
-        [NonSerialized] bool grounded;
-        [NonSerialized] float fallSpeed;
-        public bool isGrounded { get { return grounded; } }
-
-        /// <summary>Moves by the motion and rests on the collider below when it reaches it.</summary>
-        public CollisionFlags Move(Vector3 motion)
-        {
-            transform.position += motion;
-            grounded = false;
-            GetCapsule(out var a, out var b, out float r);
-            var c = (a + b) * 0.5f;
-            float bottom = (b - a).magnitude * 0.5f + r, lift = Math.Max(0f, -motion.y);
-            if (motion.y > 0f || !Physics.Cast(new Ray(c + Vector3.up * lift, Vector3.down), this, out var hit) || hit.distance > bottom + lift + 0.01f)
-                return CollisionFlags.None;
-            transform.position += Vector3.up * (bottom + lift - hit.distance);
-            grounded = true;
-            return CollisionFlags.Below;
-        }
-
-        /// <summary>Moves at the speed (y ignored) for this frame, with gravity; true when grounded.</summary>
-        public bool SimpleMove(Vector3 speed)
-        {
-            fallSpeed = grounded ? 0f : fallSpeed - 9.81f * Time.deltaTime;
-            Move(new Vector3(speed.x, fallSpeed, speed.z) * Time.deltaTime);
-            return grounded;
-        }
 
         void GetCapsule(out Vector3 a, out Vector3 b, out float r)
         {

@@ -18,9 +18,7 @@ namespace UnityEngine
     {
         const int DefaultRaycastLayers = ~(1 << 2);
 
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo) { return Cast(ray, null, out hitInfo); }
-
-        internal static bool Cast(Ray ray, Collider ignore, out RaycastHit hitInfo)
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo)
         {
             hitInfo = default(RaycastHit);
             Vector3 o = ray.origin, d = ray.direction;
@@ -29,7 +27,7 @@ namespace UnityEngine
             foreach (var col in Collider.live.ToArray())
             {
                 if (!col.gameObject.live || (DefaultRaycastLayers & (1 << col.gameObject.layer)) == 0) continue;
-                if (col == ignore || col.destroyed || !col.enabled) continue;
+                if (col.destroyed || !col.enabled) continue;
                 if (!col.Intersect(o, d, out float t) || t >= best) continue;
                 best = t;
                 hitInfo = new RaycastHit { m_Collider = col, m_Point = o + d * t, m_Distance = t };

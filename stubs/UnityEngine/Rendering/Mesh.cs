@@ -6,7 +6,7 @@ using Newtonsoft.Json.Linq;
 
 namespace UnityEngine.Rendering
 {
-    public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
+    public enum IndexFormat { }
 }
 
 namespace UnityEngine

@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine.Canvas and RenderMode (Unity engine): the UI root; nothing is drawn.
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceCamera = 1, WorldSpace = 2 }
 
     [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour

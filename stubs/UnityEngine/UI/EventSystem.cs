@@ -7,7 +7,7 @@ namespace UnityEngine.EventSystems
     public interface IPointerDownHandler { void OnPointerDown(PointerEventData eventData); }
     public interface IPointerUpHandler { void OnPointerUp(PointerEventData eventData); }
     public interface IPointerClickHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface IDragHandler { void OnDrag(PointerEventData eventData); }
+    public interface IDragHandler { }
 
     public class PointerEventData
     {

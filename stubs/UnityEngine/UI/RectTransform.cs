@@ -9,9 +9,6 @@ namespace UnityEngine
         Vector2 aMin = new Vector2(0.5f, 0.5f), aMax = new Vector2(0.5f, 0.5f), piv = new Vector2(0.5f, 0.5f);
         Vector2 aPos, size = new Vector2(100f, 100f);
 
-        public Vector2 anchorMin { get { return aMin; } set { aMin = value; } }
-        public Vector2 anchorMax { get { return aMax; } set { aMax = value; } }
-        public Vector2 pivot { get { return piv; } set { piv = value; } }
         public Vector2 anchoredPosition { get { return aPos; } set { aPos = value; } }
         public Vector2 sizeDelta { get { Driven(); return size; } set { if (!Driven()) size = value; } }
 

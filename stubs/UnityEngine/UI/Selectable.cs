@@ -31,7 +31,5 @@ namespace UnityEngine.UI
     }
 
     public abstract class LayoutGroup : UIBehaviour { }
-    public class HorizontalLayoutGroup : LayoutGroup { }
     public class VerticalLayoutGroup : LayoutGroup { }
-    public class GridLayoutGroup : LayoutGroup { }
 }
