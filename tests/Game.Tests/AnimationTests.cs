@@ -9,25 +9,14 @@ using Xunit;
 
 /// <summary>Animations, idle clips, the group shot and GIFs through the host's messages and taps. Each test
 /// destroys the roles it made.</summary>
-public class AnimationTests : IDisposable
+public class AnimationTests : RoleSessionTests
 {
-    readonly List<string> made = new List<string>();
 
-    public AnimationTests() { Session.Start(); }
-
-    public void Dispose()
-    {
-        foreach (var id in made) Player.Handle("DestoryRole {\"roleID\":\"" + id + "\"}");
-        EngineLoop.RunFor(0.1f);
-    }
 
     /// <summary>A generated role, shown and in its normal animation.</summary>
     RolePresenter Make(string roleID, bool isMale = true)
     {
-        made.Add(roleID);
-        var reply = Session.Call("GenerateRole", new { roleID, mode = "ElnoriaFacedrive", isMale, trackerType = "ElnoriaOfAndroid", rebuildRoleBundle = true }, 60);
-        Assert.True((bool)reply["success"], (string)reply["errorMsg"]);
-        var p = RoleManager.Ins.FindRole(roleID).FindSelfRolePresenter();
+        var p = Generated(roleID, isMale);
         Assert.True(EngineLoop.RunUntil(() => p.isVisible && p.transform.parent == p.roomer.role_pinker && p.animMode == RoleAnimationMode.Normal, 10));
         return p;
     }

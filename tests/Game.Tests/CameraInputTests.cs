@@ -8,25 +8,14 @@ using Xunit;
 
 /// <summary>Camera stands, mirror, touch input on the role and screenshots through the host's messages and the
 /// player's tap/drag input. Each test destroys the roles it made.</summary>
-public class CameraInputTests : IDisposable
+public class CameraInputTests : RoleSessionTests
 {
-    readonly List<string> made = new List<string>();
 
-    public CameraInputTests() { Session.Start(); }
-
-    public void Dispose()
-    {
-        foreach (var id in made) Player.Handle("DestoryRole {\"roleID\":\"" + id + "\"}");
-        EngineLoop.RunFor(0.1f);
-    }
 
     Role Make(string roleID)
     {
-        made.Add(roleID);
-        var reply = Session.Call("GenerateRole", new { roleID, mode = "ElnoriaFacedrive", isMale = true, trackerType = "ElnoriaOfAndroid", rebuildRoleBundle = true }, 60);
-        Assert.True((bool)reply["success"], (string)reply["errorMsg"]);
+        var p = Generated(roleID);
         var role = RoleManager.Ins.FindRole(roleID);
-        var p = role.FindSelfRolePresenter();
         Assert.True(EngineLoop.RunUntil(() => p.isVisible && p.transform.parent == p.roomer.role_pinker && p.animMode == RoleAnimationMode.Normal, 10));
         return role;
     }

@@ -10,26 +10,19 @@ using Xunit;
 
 /// <summary>The debug screens: IMGUI components attached to GameMain (or to the room / role object they look
 /// for), pressed with `gui LABEL` and typed into with `text VALUE`. Each test removes its components and roles.</summary>
-public class DebugScreenTests : IDisposable
+public class DebugScreenTests : RoleSessionTests
 {
-    readonly List<string> made = new List<string>();
     readonly List<Component> attached = new List<Component>();
 
-    public DebugScreenTests() { Session.Start(); }
-
-    public void Dispose()
+    public override void Dispose()
     {
         foreach (var c in attached) if (c != null) UnityEngine.Object.Destroy(c);
-        foreach (var id in made) Player.Handle("DestoryRole {\"roleID\":\"" + id + "\"}");
-        EngineLoop.RunFor(0.1f);
+        base.Dispose();
     }
 
     RolePresenter Generate(string roleID)
     {
-        made.Add(roleID);
-        var reply = Session.Call("GenerateRole", new { roleID, mode = "ElnoriaFacedrive", isMale = true, trackerType = "ElnoriaOfAndroid", rebuildRoleBundle = true }, 60);
-        Assert.True((bool)reply["success"], (string)reply["errorMsg"]);
-        var p = Presenter(roleID);
+        var p = Generated(roleID);
         Assert.True(EngineLoop.RunUntil(() => p.isVisible, 10));
         return p;
     }

@@ -6,25 +6,18 @@ using Xunit;
 
 /// <summary>Face tracking from the host's face data (ToogleFaceTrack) and pets in the role's room (ApplyPet, walking,
 /// taps). Each test uses its own roles and destroys them; the host's face frames are cleared after each test.</summary>
-public class FaceTrackPetTests : IDisposable
+public class FaceTrackPetTests : RoleSessionTests
 {
-    readonly List<string> made = new List<string>();
 
-    public FaceTrackPetTests() { Session.Start(); }
-
-    public void Dispose()
+    public override void Dispose()
     {
         UnityBridge.faceFrames = null;
-        foreach (var id in made) Player.Handle("DestoryRole {\"roleID\":\"" + id + "\"}");
-        EngineLoop.RunFor(0.1f);
+        base.Dispose();
     }
 
     RolePresenter Generate(string roleID)
     {
-        made.Add(roleID);
-        var reply = Session.Call("GenerateRole", new { roleID, mode = "ElnoriaFacedrive", isMale = true, trackerType = "ElnoriaOfAndroid", rebuildRoleBundle = true }, 60);
-        Assert.True((bool)reply["success"], (string)reply["errorMsg"]);
-        var p = RoleManager.Ins.FindRole(roleID).FindSelfRolePresenter();
+        var p = Generated(roleID);
         Assert.True(EngineLoop.RunUntil(() => p.isVisible && p.headMesher.loadFinished, 10));
         return p;
     }
@@ -231,8 +224,7 @@ public class FaceTrackPetTests : IDisposable
     [Fact]
     public void TapOnTheFloor_InTheSlotOfADestroyedRoom_ThePetStillWalksRoundTheRole()
     {
-        made.Add("pet8");
-        Assert.True((bool)Session.Call("GenerateRole", new { roleID = "pet8", mode = "ElnoriaFacedrive", isMale = true, trackerType = "ElnoriaOfAndroid", rebuildRoleBundle = true, isPreload = true }, 60)["success"]);
+        Assert.True((bool)GenerateReply("pet8", new { isPreload = true })["success"]);
         var slot = RoleManager.Ins.FindRole("pet8").roomer.transform.position;
         Player.Handle("DestoryRole {\"roleID\":\"pet8\"}");
         EngineLoop.RunFor(0.1f);

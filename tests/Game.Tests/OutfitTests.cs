@@ -11,24 +11,13 @@ using Xunit;
 
 /// <summary>Outfit (ApplyACC, ApplyACCs, GetAllACC, GetDefaultACC) and face shaping (ApplyFaceupData, GetFaceupData,
 /// GetAllFaceupData, SaveFaceup) on generated roles. Each test destroys the roles it made.</summary>
-public class OutfitTests : IDisposable
+public class OutfitTests : RoleSessionTests
 {
-    readonly List<string> made = new List<string>();
 
-    public OutfitTests() { Session.Start(); }
-
-    public void Dispose()
-    {
-        foreach (var id in made) Player.Handle("DestoryRole {\"roleID\":\"" + id + "\"}");
-        EngineLoop.RunFor(0.1f);
-    }
 
     RolePresenter Generate(string roleID, bool isMale = true)
     {
-        made.Add(roleID);
-        var reply = Session.Call("GenerateRole", new { roleID, mode = "ElnoriaFacedrive", isMale, trackerType = "ElnoriaOfAndroid", rebuildRoleBundle = true }, 60);
-        Assert.True((bool)reply["success"], (string)reply["errorMsg"]);
-        return RoleManager.Ins.FindRole(roleID).FindSelfRolePresenter();
+        return Generated(roleID, isMale);
     }
 
     static JObject Acc(string roleID, string partType, int ID)

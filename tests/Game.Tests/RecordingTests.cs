@@ -8,33 +8,28 @@ using Xunit;
 
 /// <summary>Recording (MP4 + preview), live output to the host, video playback and the scalable view, through the
 /// host's messages. Each test makes its own role and leaves no recording, live or scalable view behind.</summary>
-public class RecordingTests : IDisposable
+public class RecordingTests : RoleSessionTests
 {
-    readonly List<string> made = new List<string>();
     readonly string dir;
 
     public RecordingTests()
     {
-        Session.Start();
         dir = Path.Combine(Session.persistent, "rec-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
         EngineLoop.realTimePacing = false;
         if (UIManager.Ins.mainCanvas.isInScalableMode) Player.Handle("ExitScalableMode {}");
         if (Live.LiveManager.Ins.IsInLive()) Player.Handle("StopLive {}");
-        foreach (var id in made) Player.Handle("DestoryRole {\"roleID\":\"" + id + "\"}");
-        EngineLoop.RunFor(0.1f);
+        base.Dispose();
     }
 
     /// <summary>Generates a role and runs frames until it shows (it becomes the current role).</summary>
     RoleCamera Role(string roleID)
     {
-        made.Add(roleID);
-        var reply = Session.Call("GenerateRole", new { roleID, mode = "ElnoriaFacedrive", isMale = true, trackerType = "ElnoriaOfAndroid", rebuildRoleBundle = true }, 60);
-        Assert.True((bool)reply["success"], (string)reply["errorMsg"]);
+        Generated(roleID);
         var role = RoleManager.Ins.FindRole(roleID);
         Assert.True(EngineLoop.RunUntil(() => role.isVisible, 10));
         return role.roleCamera;

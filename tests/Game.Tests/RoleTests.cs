@@ -8,27 +8,11 @@ using Xunit;
 
 /// <summary>Role generation and the role's lifecycle through the host's messages. Each test destroys the roles
 /// it made, so the scene stays small.</summary>
-public class RoleTests : IDisposable
+public class RoleTests : RoleSessionTests
 {
     static string elnoria { get { return Path.Combine(Player.root, "002_Network", "StreamingAssets", "U3D", "Elnoria"); } }
 
-    readonly List<string> made = new List<string>();
 
-    public RoleTests() { Session.Start(); }
-
-    public void Dispose()
-    {
-        foreach (var id in made) Player.Handle("DestoryRole {\"roleID\":\"" + id + "\"}");
-        EngineLoop.RunFor(0.1f);
-    }
-
-    JObject Generate(string roleID, object extra = null)
-    {
-        made.Add(roleID);
-        var args = JObject.FromObject(new { roleID, mode = "ElnoriaFacedrive", isMale = true, trackerType = "ElnoriaOfAndroid", rebuildRoleBundle = true });
-        if (extra != null) args.Merge(JObject.FromObject(extra));
-        return Session.Call("GenerateRole", args, 60);
-    }
 
     static RolePresenter Presenter(string roleID) { return RoleManager.Ins.FindRole(roleID).FindSelfRolePresenter(); }
 
@@ -49,7 +33,7 @@ public class RoleTests : IDisposable
     [Fact]
     public void GenerateRole_BuildsSavesAndShowsTheRoleWithItsPortrait()
     {
-        var reply = Generate("gen1", new { needPortrait = true, portraitWidth = 256, portraitHeight = 256 });
+        var reply = GenerateReply("gen1", new { needPortrait = true, portraitWidth = 256, portraitHeight = 256 });
         Assert.True((bool)reply["success"], (string)reply["errorMsg"]);
         Assert.Equal((256, 256), JpgSize((string)reply["portraitPath"]));
         Assert.Equal(0, (int)reply["proxyID"]);
@@ -60,11 +44,11 @@ public class RoleTests : IDisposable
     [Fact]
     public void GenerateRole_SameRoleReusesItsPresenter_ResetAllBuildsANewOne()
     {
-        Generate("reuse1");
+        GenerateReply("reuse1");
         var first = Presenter("reuse1");
         Assert.True((bool)Session.Call("GenerateRole", new { roleID = "reuse1", mode = "ElnoriaFacedrive", trackerType = "ElnoriaOfAndroid" })["success"]);
         Assert.Same(first, Presenter("reuse1"));
-        Assert.True((bool)Generate("reuse1", new { resetAll = true })["success"]);
+        Assert.True((bool)GenerateReply("reuse1", new { resetAll = true })["success"]);
         Assert.NotSame(first, Presenter("reuse1"));
         Assert.True(first == null);
         Assert.True(Shown("reuse1"));
@@ -73,8 +57,8 @@ public class RoleTests : IDisposable
     [Fact]
     public void GenerateRole_AnotherRoleHidesTheShownOne()
     {
-        Generate("swap1");
-        Generate("swap2", new { isMale = false });
+        GenerateReply("swap1");
+        GenerateReply("swap2", new { isMale = false });
         Assert.False(Presenter("swap1").isVisible);
         Assert.Equal(Presenter("swap1").roomer.role_pinker_invisible, Presenter("swap1").transform.parent);
         Assert.True(Shown("swap2"));
@@ -84,8 +68,8 @@ public class RoleTests : IDisposable
     [Fact]
     public void GenerateRole_PreloadBuildsWithoutShowing()
     {
-        Generate("pre1");
-        Assert.True((bool)Generate("pre2", new { isPreload = true })["success"]);
+        GenerateReply("pre1");
+        Assert.True((bool)GenerateReply("pre2", new { isPreload = true })["success"]);
         var p = Presenter("pre2");
         Assert.True(p.initDone);
         Assert.False(p.isVisible);
@@ -97,7 +81,7 @@ public class RoleTests : IDisposable
     public void GenerateRole_FromBundlePath_BuildsThatHead()
     {
         string female = Path.Combine(elnoria, "female.bundle");
-        var reply = Generate("path1", new { bundlePath = female, needPortrait = true, portraitWidth = 64, portraitHeight = 64 });
+        var reply = GenerateReply("path1", new { bundlePath = female, needPortrait = true, portraitWidth = 64, portraitHeight = 64 });
         Assert.True((bool)reply["success"], (string)reply["errorMsg"]);
         Assert.Equal(1, (int)reply["proxyID"]);
         Assert.Equal(File.ReadAllBytes(female), RoleManager.Ins.FindRole("path1").roleData.headBundleBytes);
@@ -169,7 +153,7 @@ public class RoleTests : IDisposable
     [Fact]
     public void ShowHideAndHideAll_MoveTheRoleBetweenItsPinkers()
     {
-        Generate("vis1");
+        GenerateReply("vis1");
         Assert.True((bool)Session.Call("HideRole", new { roleID = "vis1" })["success"]);
         Assert.True(EngineLoop.RunUntil(() => Presenter("vis1").transform.parent == Presenter("vis1").roomer.role_pinker_invisible, 5));
         Assert.False(Presenter("vis1").isVisible);
@@ -190,7 +174,7 @@ public class RoleTests : IDisposable
     [Fact]
     public void DestoryRole_RemovesTheRoleAndItsRoom()
     {
-        Generate("gone1");
+        GenerateReply("gone1");
         var room = RoleManager.Ins.FindRole("gone1").roomer;
         Player.Handle("DestoryRole {\"roleID\":\"gone1\"}");
         EngineLoop.RunFor(0.1f);
@@ -218,7 +202,7 @@ public class RoleTests : IDisposable
     [Fact]
     public void GenerateHeadPortrait_WritesAJpgOfTheRequestedSize()
     {
-        Generate("face1");
+        GenerateReply("face1");
         var reply = Session.Call("GenerateHeadPortrait", new { roleID = "face1", mode = "ElnoriaFacedrive", portraitWidth = 128, portraitHeight = 64 });
         Assert.True((bool)reply["success"]);
         Assert.Equal((128, 64), JpgSize((string)reply["portraitPath"]));
@@ -228,7 +212,7 @@ public class RoleTests : IDisposable
     [Fact]
     public void RoleSaveAndExports_WriteTheRoleFiles()
     {
-        Generate("save1");
+        GenerateReply("save1");
         string data = Path.Combine(Session.persistent, "ConfigData", "save1", "role.data");
         Assert.True(EngineLoop.RunUntil(() => File.Exists(data), 10));
         File.Delete(data);

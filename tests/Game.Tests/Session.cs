@@ -50,3 +50,34 @@ public static class Session
         return JObject.Parse(line.Substring(("FunctionReturn " + id + " ").Length));
     }
 }
+
+/// <summary>Tests on generated roles: each role made through Generate is destroyed after the test.</summary>
+public abstract class RoleSessionTests : IDisposable
+{
+    protected readonly System.Collections.Generic.List<string> made = new System.Collections.Generic.List<string>();
+
+    protected RoleSessionTests() { Session.Start(); }
+
+    public virtual void Dispose()
+    {
+        foreach (var id in made) Player.Handle("DestoryRole {\"roleID\":\"" + id + "\"}");
+        EngineLoop.RunFor(0.1f);
+    }
+
+    /// <summary>GenerateRole (male, Facedrive, Android tracker, rebuilt; extra overrides) and its reply.</summary>
+    protected JObject GenerateReply(string roleID, object extra = null)
+    {
+        made.Add(roleID);
+        var args = JObject.FromObject(new { roleID, mode = "ElnoriaFacedrive", isMale = true, trackerType = "ElnoriaOfAndroid", rebuildRoleBundle = true });
+        if (extra != null) args.Merge(JObject.FromObject(extra));
+        return Session.Call("GenerateRole", args, 60);
+    }
+
+    /// <summary>A generated role's presenter; the generation must succeed.</summary>
+    protected RolePresenter Generated(string roleID, bool isMale = true)
+    {
+        var reply = GenerateReply(roleID, new { isMale });
+        Assert.True((bool)reply["success"], (string)reply["errorMsg"]);
+        return RoleManager.Ins.FindRole(roleID).FindSelfRolePresenter();
+    }
+}
