@@ -328,45 +328,19 @@ public class OutfitTests : RoleSessionTests
     public void SaveFaceup_NextStartShowsTheSavedValues()
     {
         string dir = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
-        var first = RunPlayer(dir, "s",
+        var first = Session.RunPlayer(dir, "s",
             "GenerateRole {\"funcID\":\"g\",\"roleID\":\"next1\",\"mode\":\"ElnoriaFacedrive\",\"isMale\":true,\"trackerType\":\"ElnoriaOfAndroid\",\"rebuildRoleBundle\":true}",
             "wait 2", "ShowRole {\"funcID\":\"v\",\"roleID\":\"next1\",\"mode\":\"ElnoriaFacepup\"}", "wait 2",
             "ApplyFaceupData {\"roleID\":\"next1\",\"faceupOption\":\"faceup_5\",\"valueData\":-0.5}",
             "ApplyACC {\"funcID\":\"a\",\"roleID\":\"next1\",\"partType\":\"Glasses\",\"ID\":9}", "wait 1",
             "SaveFaceup {\"funcID\":\"s\",\"roleID\":\"next1\"}");
         Assert.True((bool)first["s"]["success"]);
-        var next = RunPlayer(dir, "f",
+        var next = Session.RunPlayer(dir, "f",
             "ShowRole {\"funcID\":\"v\",\"roleID\":\"next1\",\"mode\":\"ElnoriaFacepup\"}", "wait 2",
             "GetAllACC {\"funcID\":\"a\",\"roleID\":\"next1\"}",
             "GetFaceupData {\"funcID\":\"f\",\"roleID\":\"next1\",\"faceupOption\":\"faceup_5\"}");
         Assert.Equal(-0.5f, (float)next["f"]["valueData"]);
         Assert.Equal(9, (int)next["a"]["accs"].First(a => (string)a["partType"] == "Glasses")["ID"]);
-    }
-
-    /// <summary>Runs the player program with host lines and returns the replies by funcID, up to the last one's.</summary>
-    static Dictionary<string, JObject> RunPlayer(string persistent, string lastID, params string[] lines)
-    {
-        var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
-        psi.ArgumentList.Add("--persistent");
-        psi.ArgumentList.Add(persistent);
-        using var p = Process.Start(psi);
-        p.ErrorDataReceived += (s, e) => { };
-        p.BeginErrorReadLine();
-        var replies = new Dictionary<string, JObject>();
-        string line;
-        var watch = Stopwatch.StartNew();
-        while (!replies.ContainsKey(lastID) && (line = p.StandardOutput.ReadLine()) != null && watch.Elapsed.TotalSeconds < 120)
-        {
-            if (line == "SceneReady main") foreach (var l in lines) p.StandardInput.WriteLine(l);
-            if (!line.StartsWith("FunctionReturn ")) continue;
-            var parts = line.Split(' ', 3);
-            replies[parts[1]] = JObject.Parse(parts[2]);
-        }
-        p.StandardInput.WriteLine("quit");
-        Assert.True(p.WaitForExit(30000));
-        Assert.True(replies.ContainsKey(lastID), "no reply " + lastID);
-        return replies;
     }
 
     /// <summary>The sample server bundle's face reshapes the head, so the hair is fitted to it; it also names

@@ -99,32 +99,9 @@ public class RoleTests : RoleSessionTests
     public void NextStart_PreloadsTheLastGeneratedRole()
     {
         string dir = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
-        RunPlayer(dir, "GenerateRole {\"funcID\":\"a\",\"roleID\":\"last1\",\"mode\":\"ElnoriaFacedrive\",\"isMale\":true,\"trackerType\":\"ElnoriaOfAndroid\",\"rebuildRoleBundle\":true}");
-        string reply = RunPlayer(dir, "ShowRole {\"funcID\":\"b\",\"roleID\":\"last1\",\"mode\":\"ElnoriaFacedrive\"}");
-        Assert.Contains("\"success\":true", reply);
-    }
-
-    /// <summary>Runs the player program with one host message and returns its FunctionReturn line.</summary>
-    static string RunPlayer(string persistent, string message)
-    {
-        var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
-        psi.ArgumentList.Add("--persistent");
-        psi.ArgumentList.Add(persistent);
-        using var p = Process.Start(psi);
-        p.ErrorDataReceived += (s, e) => { };
-        p.BeginErrorReadLine();
-        string line, reply = null;
-        var watch = Stopwatch.StartNew();
-        while ((line = p.StandardOutput.ReadLine()) != null && watch.Elapsed.TotalSeconds < 120)
-        {
-            if (line == "SceneReady main") p.StandardInput.WriteLine(message);
-            if (line.StartsWith("FunctionReturn")) { reply = line; break; }
-        }
-        p.StandardInput.WriteLine("quit");
-        Assert.True(p.WaitForExit(30000));
-        Assert.NotNull(reply);
-        return reply;
+        Session.RunPlayer(dir, "a", "GenerateRole {\"funcID\":\"a\",\"roleID\":\"last1\",\"mode\":\"ElnoriaFacedrive\",\"isMale\":true,\"trackerType\":\"ElnoriaOfAndroid\",\"rebuildRoleBundle\":true}");
+        var reply = Session.RunPlayer(dir, "b", "ShowRole {\"funcID\":\"b\",\"roleID\":\"last1\",\"mode\":\"ElnoriaFacedrive\"}");
+        Assert.True((bool)reply["b"]["success"]);
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
@@ -33,6 +34,32 @@ public static class Session
     }
 
     public static int LineCount { get { lock (UnityBridge.lines) return UnityBridge.lines.Count; } }
+
+    /// <summary>Runs the player program with host lines and returns the replies by funcID, up to the last one's.</summary>
+    public static System.Collections.Generic.Dictionary<string, JObject> RunPlayer(string persistent, string lastID, params string[] lines)
+    {
+        var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
+        psi.ArgumentList.Add("--persistent");
+        psi.ArgumentList.Add(persistent);
+        using var p = Process.Start(psi);
+        p.ErrorDataReceived += (s, e) => { };
+        p.BeginErrorReadLine();
+        var replies = new System.Collections.Generic.Dictionary<string, JObject>();
+        string line;
+        var watch = Stopwatch.StartNew();
+        while (!replies.ContainsKey(lastID) && (line = p.StandardOutput.ReadLine()) != null && watch.Elapsed.TotalSeconds < 120)
+        {
+            if (line == "SceneReady main") foreach (var l in lines) p.StandardInput.WriteLine(l);
+            if (!line.StartsWith("FunctionReturn ")) continue;
+            var parts = line.Split(' ', 3);
+            replies[parts[1]] = JObject.Parse(parts[2]);
+        }
+        p.StandardInput.WriteLine("quit");
+        Assert.True(p.WaitForExit(30000));
+        Assert.True(replies.ContainsKey(lastID), "no reply " + lastID);
+        return replies;
+    }
 
     /// <summary>Sends a host message with a fresh funcID and runs frames until its FunctionReturn.</summary>
     public static JObject Call(string method, object args, float timeout = 30)
