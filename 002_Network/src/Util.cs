@@ -1,4 +1,5 @@
 using System.IO;
+using BraneRex.IO;
 using UnityEngine;
 
 /// <summary>
@@ -13,7 +14,6 @@ public static class Util
     /// </summary>
     public static void SaveBytesFile(byte[] bytes, string dir, string name)
     {
-        Directory.CreateDirectory(dir);
-        File.WriteAllBytes(Path.Combine(dir, name), bytes);
+        bytes.Write(Path.Combine(dir, name));
     }
 }

@@ -352,24 +352,26 @@ EXPORT int fuP2AGetInfo(void **out, int *outSize, const uint8_t *hb, int n, cons
     return give(out, outSize, o, 4);
 }
 
-EXPORT int fuP2AGetInfoJson(void **out, int *outSize, const uint8_t *hb, int n)
+/* A copy of a head bundle's INFO or TEXR section. */
+static int section(void **out, int *outSize, const uint8_t *hb, int n, int tex)
 {
     CHECK_OUT;
     bundle b;
     int r = parse(hb, n, "P2AH", &b);
     if (r) return r;
-    if (!b.info.n) return E_MISSING;
-    return give(out, outSize, copy(b.info.p, b.info.n), b.info.n);
+    span sp = tex ? b.tex : b.info;
+    if (!sp.n) return E_MISSING;
+    return give(out, outSize, copy(sp.p, sp.n), sp.n);
+}
+
+EXPORT int fuP2AGetInfoJson(void **out, int *outSize, const uint8_t *hb, int n)
+{
+    return section(out, outSize, hb, n, 0);
 }
 
 EXPORT int fuP2AGetFaceTexture(void **out, int *outSize, const uint8_t *hb, int n)
 {
-    CHECK_OUT;
-    bundle b;
-    int r = parse(hb, n, "P2AH", &b);
-    if (r) return r;
-    if (!b.tex.n) return E_MISSING;
-    return give(out, outSize, copy(b.tex.p, b.tex.n), b.tex.n);
+    return section(out, outSize, hb, n, 1);
 }
 
 /* Frames [first, first+count) of a part; *outSize counts floats. */

@@ -37,7 +37,6 @@ namespace UnityEngine
 
         RuntimeAnimatorController controller;
         [NonSerialized] Playing[] layers;
-        [NonSerialized] readonly Dictionary<string, int> ints = new Dictionary<string, int>();
 
         public float speed { get; set; } = 1f;
         public bool applyRootMotion { get; set; }
@@ -72,7 +71,8 @@ namespace UnityEngine
         /// <summary>Switches at once (no blend), starting the state from its beginning.</summary>
         public void CrossFade(string stateName, float transitionDuration) { Switch(stateName, -1, 0f); }
 
-        public void SetInteger(string name, int value) { ints[name] = value; }
+        /// <summary>Parameters drive no transitions here (a state's "next" does), so the value isn't kept.</summary>
+        public void SetInteger(string name, int value) { }
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
         {

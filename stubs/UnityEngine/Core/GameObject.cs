@@ -12,7 +12,6 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
         internal bool isAsset;
-        internal bool dontDestroyOnLoad;
         internal bool building;
         bool selfActive = true;
 

@@ -46,11 +46,8 @@ namespace UnityEngine
         }
         internal virtual void DestroyNow() { destroyed = true; }
 
-        public static void DontDestroyOnLoad(Object target)
-        {
-            GameObject go = target as GameObject ?? (target as Component)?.gameObject;
-            if (go != null) go.transform.root.gameObject.dontDestroyOnLoad = true;
-        }
+        /// <summary>The player's one scene is never unloaded, so every object already survives.</summary>
+        public static void DontDestroyOnLoad(Object target) { }
 
         public static T Instantiate<T>(T original) where T : Object { return (T)Cloner.Clone(original, null, false); }
         public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)Cloner.Clone(original, parent, false); }

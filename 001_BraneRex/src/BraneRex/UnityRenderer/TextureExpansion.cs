@@ -1,4 +1,5 @@
 using System.IO;
+using BraneRex.IO;
 using UnityEngine;
 
 namespace BraneRex.UnityRenderer
@@ -43,8 +44,7 @@ namespace BraneRex.UnityRenderer
 
         static string SaveBytes(byte[] bytes, string path)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllBytes(path, bytes);
+            bytes.Write(path);
             return path;
         }
 
