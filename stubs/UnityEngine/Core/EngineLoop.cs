@@ -17,7 +17,7 @@ namespace UnityEngine
         static readonly Stopwatch pace = new Stopwatch();
 
         /// <summary>Hooks of other engine parts, in frame order.</summary>
-        internal static event Action beforeUpdate, render, beginGUI, endGUI, endOfFrame;
+        internal static event Action beforeUpdate, render, beginGUI, endGUI;
 
         /// <summary>Sleep so that frames follow real time at Application.targetFrameRate (the player sets it; tests don't).</summary>
         public static bool realTimePacing;
@@ -65,7 +65,6 @@ namespace UnityEngine
             beginGUI?.Invoke();
             Call(scripts.ToArray(), "OnGUI");
             endGUI?.Invoke();
-            endOfFrame?.Invoke();
             RunCoroutines(Coroutine.Phase.EndOfFrame);
             foreach (var d in pendingDestroy.ToArray())
             {
