@@ -86,6 +86,7 @@ public class RoleAnimGifer : MonoBehaviour
                 lastCustomAnimPart = onAnimPart;
 
                 this.gifClip = onAnimPart.clip;
+                this.shotcutKeyFramePos = Mathf.Clamp01(onAnimPart.keyFramePosition);
                 string key = msg.type.convertToString().ToLower();
                 if(AniamtorE.ReplaceClip(gifAnimator, onAnimPart.clip, msg.type.convertToString().ToLower()))
                 {

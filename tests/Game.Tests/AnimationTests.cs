@@ -217,6 +217,9 @@ public class AnimationTests : RoleSessionTests
         var reply = Gif("gif1", "Action", 1, "act", 120, 160);
         string preview = (string)reply["previewPath"];
         Assert.Equal("", (string)reply["gifPath"]);
+        // The preview is taken at the clip part's key frame (action_1: 0.5).
+        var gifer = UnityEngine.Object.FindObjectOfType<RoleAnimGifer>();
+        Assert.Equal(0.5f, typeof(RoleAnimGifer).GetField("shotcutKeyFramePos", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(gifer));
         int at = -1;
         Assert.True(EngineLoop.RunUntil(() => (at = Session.Printed("FunctionReturn " + (string)reply["funcID"] + " ", Session.Printed("FunctionReturn " + (string)reply["funcID"] + " ", from) + 1)) >= 0, 30));
         string line;

@@ -42,9 +42,12 @@ public class DebugScreenTests : RoleSessionTests
         return role == null || role.roleData == null ? null : role.FindSelfRolePresenter();
     }
 
-    T Attach<T>(GameObject go = null) where T : Component
+    /// <summary>Puts the component on the object at the path through the player's `attach` line, with the
+    /// inspector fields ("field=value ...") the scene would hold.</summary>
+    T Attach<T>(string path = "GameMain", string fields = "") where T : Component
     {
-        var c = (go ?? Player.gameMain).AddComponent<T>();
+        Player.Handle("attach " + typeof(T).Name + " " + path + " " + fields);
+        var c = GameObject.Find(path).GetComponents<T>().Last();
         attached.Add(c);
         EngineLoop.RunFor(0.05f);
         return c;
@@ -131,9 +134,7 @@ public class DebugScreenTests : RoleSessionTests
     {
         Saved("tptdbg1");
         var b = Generate("tptdbg2");
-        var tpt = Attach<TPT_Debug>();
-        tpt.roleIDs = new[] { "tptdbg1", "tptdbg2" };
-        tpt.tptID = 1;
+        Attach<TPT_Debug>(fields: "roleIDs=tptdbg1,tptdbg2 tptID=1");
         Press("预生成");
         Assert.True(EngineLoop.RunUntil(() => Presenter("tptdbg1") != null && Presenter("tptdbg1").initDone, 30));
         var a = Presenter("tptdbg1");
@@ -153,7 +154,7 @@ public class DebugScreenTests : RoleSessionTests
     {
         Generate("petdbg1");
         var room = RoleManager.Ins.FindRole("petdbg1").roomer;
-        Attach<AddPet_Debug>(room.gameObject);
+        Attach<AddPet_Debug>("petdbg1_room");
         Player.Handle("text CAT");
         Player.Handle("text 1");
         Press("生成宠物");
@@ -175,7 +176,7 @@ public class DebugScreenTests : RoleSessionTests
         Saved("shotdbg1");
         string dir = Path.Combine(Session.persistent, "Debug", "PreloadAndShotCam");
         if (Directory.Exists(dir)) Directory.Delete(dir, true);
-        Attach<PreloadAndShotCam_Debug>().preloadRoleID = "shotdbg1";
+        Attach<PreloadAndShotCam_Debug>(fields: "preloadRoleID=shotdbg1");
         Press("Preload And Shot");
         Assert.True(EngineLoop.RunUntil(() => Directory.Exists(dir) && Directory.GetFiles(dir, "*.jpg").Length == 1, 30));
         Assert.True(EngineLoop.RunUntil(() => !Presenter("shotdbg1").isVisible, 5));
@@ -188,7 +189,7 @@ public class DebugScreenTests : RoleSessionTests
         var p = Generate("browdbg1");
         string dir = Path.Combine(Session.persistent, "Debug", "Brow");
         if (Directory.Exists(dir)) Directory.Delete(dir, true);
-        Attach<SaveBrowTex_Debug>(p.gameObject);
+        Attach<SaveBrowTex_Debug>("browdbg1_room/role_pinker/browdbg1");
         Press("保存眉毛贴图");
         var files = Directory.GetFiles(dir, "*.png");
         Assert.Single(files);
@@ -264,23 +265,26 @@ public class DebugScreenTests : RoleSessionTests
         Assert.Null(view.scalablePanel);
     }
 
-    /// <summary>Each button plays the clip for its length, the second and third after a 1 and 2 second delay.</summary>
+    /// <summary>Each button plays the scene's clip (the placeholder sound) for its length, the second and third
+    /// after a 1 and 2 second delay.</summary>
     [Fact]
     public void PlaySound_debug_PlaysTheClipAfterItsDelay()
     {
-        var bundle = AssetBundle.LoadFromFile(Path.Combine(Player.root, "002_Network", "StreamingAssets", "U3D", "Resources", "pose", "pose_1.u3d"));
-        var clip = bundle.LoadAsset<GameObject>("pose_1").GetComponent<OneAnimPart>().soundEffectData.sounds[0].audioClip;
-        bundle.Unload(false);
-        Attach<PlaySound_debug>().audioClip = clip;
+        var clip = Attach<PlaySound_debug>(fields: "audioClip=Sound/debug_sound").audioClip;
+        Press("Play Sound(0)");
         Press("Play Sound(1)");
-        var sounder = MusicManager.Ins.GetComponentsInChildren<OneSounder>().Single(s => s.clip == clip);
-        Assert.Equal(1f, sounder.startDelyTime);
+        Press("Play Sound(2)");
+        var sounders = MusicManager.Ins.GetComponentsInChildren<OneSounder>().Where(s => s.clip == clip).OrderBy(s => s.startDelyTime).ToArray();
+        Assert.Equal(new[] { 0f, 1f, 2f }, sounders.Select(s => s.startDelyTime));
         EngineLoop.RunFor(0.5f);
-        Assert.False(sounder.audioSource.isPlaying);
+        Assert.Equal(new[] { true, false, false }, sounders.Select(s => s.audioSource.isPlaying));
         EngineLoop.RunFor(1f);
-        Assert.True(sounder.audioSource.isPlaying);
+        Assert.True(sounders[0] == null);
+        Assert.Equal(new[] { true, false }, sounders.Skip(1).Select(s => s.audioSource.isPlaying));
+        EngineLoop.RunFor(1f);
+        Assert.True(sounders[1] == null && sounders[2].audioSource.isPlaying);
         EngineLoop.RunFor(1.1f);
-        Assert.True(sounder == null);
+        Assert.True(sounders[2] == null);
     }
 
     /// <summary>The readouts: gyro (a still phone), screen size and frame time / rate / counter.</summary>

@@ -112,7 +112,8 @@ public class EditorTests : IClassFixture<EditorTests.Seed>
     }
 
     /// <summary>Face Up opens FaceupPanel with the role in face-shaping mode: a slider sets its option, a
-    /// swatch the colour, Reset clears the shapes, Save bakes and saves the face and returns to MainPanel.</summary>
+    /// swatch the colour of skin, lips and hair (kept by Save and a restart), Reset clears the shapes, Save
+    /// bakes and saves the face and returns to MainPanel.</summary>
     [Fact]
     public void FaceUp_FaceupPanelSlidersColoursResetAndSave()
     {
@@ -129,9 +130,11 @@ public class EditorTests : IClassFixture<EditorTests.Seed>
         Assert.True(ed.Look(Shapes).Split(',').All(v => v == "0"));
 
         ed.Send("click " + Faceup + "Menu/Grid/face", "wait 0.1", "click " + Faceup + "SubMenu/Grid/face_width", "slider " + Faceup + "Slider/Bar 0.8");
-        ed.Send("click " + Faceup + "Menu/Grid/color", "wait 0.1", "click " + Faceup + "SubMenu/Grid/skin", "click " + Faceup + "Color/Grid/swatch_0");
-        var skin = ed.Look(Role + " RolePresenter.runtimeRoleData.skin_mix_color").Split(',').Select(float.Parse).ToArray();
-        Assert.Equal(new[] { 190f, 140f, 110f, 255f }, skin.Select(v => (float)Math.Round(v)));
+        ed.Send("click " + Faceup + "Menu/Grid/color", "wait 0.1");
+        string[] parts = { "skin", "lips", "hair" }, colours = { "190,140,110,255", "170,60,70,255", "110,70,40,255" };
+        for (int i = 0; i < 3; i++) ed.Send("click " + Faceup + "SubMenu/Grid/" + parts[i], "click " + Faceup + "Color/Grid/swatch_" + i);
+        Func<EditorPlayer, string[]> mixColours = p => parts.Select(c => p.Look(Role + " RolePresenter.runtimeRoleData." + c + "_mix_color")).ToArray();
+        Assert.Equal(colours, mixColours(ed));
 
         ed.Send("click " + Faceup + "Menu/Grid/保存");
         Assert.True(ed.Until(() => ed.Look("MainCanvas/MainPanel") != "none", 30));
@@ -139,17 +142,25 @@ public class EditorTests : IClassFixture<EditorTests.Seed>
         Assert.True(ed.Until(() => ed.Look(Role + " RolePresenter.mode") == "ElnoriaFacedrive" && ed.Look(Role + " RolePresenter.isVisible") == "True", 30));
         Assert.Equal(0.6f, float.Parse(ed.Look(Shapes).Split(',')[1]), 3);
         Assert.True(ed.Logged("SaveFaceupData:[0, 0.6,"));
+        Assert.Equal(colours, mixColours(ed));
+        ed.Dispose();
+        using var again = new EditorPlayer(ed.dir, seed.server.port);
+        Assert.Equal(colours, mixColours(again));
     }
 
-    /// <summary>Camera items: the three stands move the camera, the face-track switch toggles tracking, a
-    /// drag turns the role and Reset_Rot turns it back, SwitchCam closes and opens the preview, Mirror flips.
-    /// Lists: a saved role (ConfigData folder) is generated again, an animation plays, a pet comes, an
-    /// outfit item is worn and saved.</summary>
+    /// <summary>Camera items: the three stands move the camera, the face-track switch makes the role follow
+    /// the face frames and stop, a drag turns the role and Reset_Rot turns it back, SwitchCam closes and opens
+    /// the preview, Mirror flips. Lists (menus pressed by label): a saved role (ConfigData folder) is generated
+    /// again, each animation menu plays its clip (Expression is refused), a pet comes, each outfit menu's item
+    /// is worn and saved.</summary>
     [Fact]
     public void CameraAndListItems_ActOnTheRole()
     {
-        const string Cam = "main_room/camera_pinker/camera", Mode = Role + " RolePresenter.animMode";
-        using var ed = Start(seed.server.port);
+        const string Cam = "main_room/camera_pinker/camera", Mode = Role + " RolePresenter.animMode", Weights = Role + " RolePresenter.head_smr.weights";
+        string face = Path.Combine(NewDir(), "face.txt");
+        Directory.CreateDirectory(Path.GetDirectoryName(face));
+        File.WriteAllText(face, "1 " + string.Join(" ", Enumerable.Range(0, 56).Select(i => i == 17 ? "0.8" : "0")) + " 0 0.17 0 0.985 0 0 -50 0.3 0");
+        using var ed = Start(seed.server.port, "--face", face);
         string full = ed.Look(Cam);
         ed.Send("click " + Panel + "Menu/CameraOPMenuData", "click " + Panel + "SubMenu/Grid/Half", "wait 1");
         string half = ed.Look(Cam);
@@ -162,8 +173,9 @@ public class EditorTests : IClassFixture<EditorTests.Seed>
         ed.Send("click " + Panel + "SubMenu/Grid/Face Track Swith");
         Assert.True(ed.Until(() => ed.Look(Mode) == "Facetrack", 10));
         Assert.True(ed.Logged("ToogleTrack:True"));
+        Assert.True(ed.Until(() => ed.Look(Weights).Split(',')[17] == "80", 10));
         ed.Send("click " + Panel + "SubMenu/Grid/Face Track Swith");
-        Assert.True(ed.Until(() => ed.Look(Mode) == "Normal", 10));
+        Assert.True(ed.Until(() => ed.Look(Mode) == "Normal" && ed.Look(Weights).Split(',')[17] == "0", 10));
 
         ed.Send("drag 330 640 390 640", "wait 0.5");
         Assert.NotEqual("(0.0, 0.0, 0.0)", ed.Look(Role + " Transform.localEulerAngles"));
@@ -179,14 +191,24 @@ public class EditorTests : IClassFixture<EditorTests.Seed>
 
         ed.Send("click " + Panel + "Menu/create_role", "click " + Panel + "SubMenu/Grid/main");
         Assert.True(ed.Until(() => ed.Logged("角色MainPanel加载完成"), 30));
-        ed.Send("click " + Panel + "Menu/anim_menu", "click " + Panel + "SubMenu/Grid/emotion_1");
-        Assert.True(ed.Until(() => ed.Look(Mode) == "CustomAnimtion", 10));
+        foreach (var anim in new[] { "Emotion", "Action", "Pose" })
+        {
+            ed.Send("click " + Panel + "Menu/" + anim, "click " + Panel + "SubMenu/Grid/" + anim.ToLower() + "_1");
+            Assert.True(ed.Until(() => ed.Look(Role + " RoleAnimator.lastCustomAnimPart").StartsWith(anim.ToLower() + "_1") && ed.Look(Mode) == "CustomAnimtion", 10), anim);
+        }
+        ed.Send("click " + Panel + "Menu/Expression", "click " + Panel + "SubMenu/Grid/expression_1");
+        Assert.True(ed.Until(() => ed.Logged("仅支持Emotion、Pose、Action"), 10));
         ed.Send("click " + Panel + "Menu/create_pet", "click " + Panel + "SubMenu/Grid/dog_1");
         Assert.True(ed.Until(() => ed.Look("main_room/pet_pinker/Dog") != "none", 10));
         string roleData = Path.Combine(ed.dir, "U3D", "ConfigData", "main", "role.data");
-        File.Delete(roleData);
-        ed.Send("click " + Panel + "Menu/acc_menu", "click " + Panel + "SubMenu/Grid/8");
-        Assert.True(ed.Until(() => ed.Look(Role + "/meshs/Hair_8") != "none" && File.Exists(roleData), 10));
+        foreach (var acc in new[] { "Hair/8", "Clothes/2", "Glasses/9", "Shoes/1", "Pants/1", "Brow/1", "Lash/1", "Beard/5", "Wall/1",
+            "Floor/1", "Cheek/1", "Eyelid/1", "Spots/1", "Mole/1", "EyeShadow/1", "Eyeliner/1" })
+        {
+            File.Delete(roleData);
+            ed.Send("click " + Panel + "Menu/" + acc.Split('/')[0], "click " + Panel + "SubMenu/Grid/" + acc.Split('/')[1]);
+            Assert.True(ed.Until(() => File.Exists(roleData), 10), acc);
+        }
+        Assert.NotEqual("none", ed.Look(Role + "/meshs/Hair_8"));
     }
 
     /// <summary>SetZENDALORServerMode switches the server profile (Test: token mode, Release: simple mode);

@@ -1,5 +1,5 @@
-// Stand-in-only player input for Unity UI (no Unity counterpart): clicks a UI object found by its
-// scene path, raising pointer down, up and click like a tap on it.
+// Stand-in-only player input for Unity UI (no Unity counterpart): clicks a UI object, raising pointer
+// down, up and click like a tap on it.
 using System;
 using UnityEngine.EventSystems;
 
@@ -7,15 +7,9 @@ namespace UnityEngine.UI
 {
     public static class UIInput
     {
-        /// <summary>Clicks the active object at the path (as GameObject.Find); false when there is none or nothing takes the click.</summary>
-        public static bool Click(string path)
+        /// <summary>Clicks the object; false when nothing takes the click.</summary>
+        public static bool Click(GameObject go)
         {
-            var go = GameObject.Find(path);
-            if (go == null)
-            {
-                Debug.LogWarning("UI click: no active object at " + path);
-                return false;
-            }
             var data = new PointerEventData(EventSystem.current) { pointerPress = go };
             Raise<IPointerDownHandler>(go, h => h.OnPointerDown(data));
             Raise<IPointerUpHandler>(go, h => h.OnPointerUp(data));
