@@ -3,7 +3,7 @@
  *
  * Bundle format (all integers u32 little-endian, floats IEEE-754 f32 little-endian, no padding):
  *   magic[4]   "P2AS" server bundle (written by the avatar server stand-in)
- *              "P2AH" head bundle (ProcessHead output; male.bundle, female.bundle; the server's mini mode)
+ *              "P2AH" head bundle (ProcessHeadVertexOnly output; male.bundle, female.bundle; the server's mini mode)
  *              "P2AD" data file (p2a_client_core.bundle, p2a_client_q.bundle)
  *   u32 version = 1
  *   u32 section count, then that many sections: tag[4], u32 payload size, payload bytes
@@ -192,8 +192,6 @@ EXPORT const char *fuP2AGetErrorString(int code)
     return code >= 0 && code <= E_DATA ? ERRORS[code] : "unknown error";
 }
 
-EXPORT const char *fuP2AGetVersion(void) { return "p2a_client stand-in 1.0"; }
-
 EXPORT int fuP2ASetData(const uint8_t *data, int size)
 {
     bundle b;
@@ -201,7 +199,7 @@ EXPORT int fuP2ASetData(const uint8_t *data, int size)
 }
 
 /* Server bundle -> head bundle: the same sections under the head magic, once the content is complete. */
-static int process_head(void **out, int *outSize, const uint8_t *sb, int n)
+EXPORT int fuP2AProcessHeadVertexOnly(void **out, int *outSize, const uint8_t *sb, int n, int compress)
 {
     CHECK_OUT;
     bundle b;
@@ -217,16 +215,6 @@ static int process_head(void **out, int *outSize, const uint8_t *sb, int n)
     uint8_t *o = copy(sb, n);
     if (o) memcpy(o, "P2AH", 4);
     return give(out, outSize, o, n);
-}
-
-EXPORT int fuP2AProcessHead(void **out, int *outSize, const uint8_t *sb, int n, int compress)
-{
-    return process_head(out, outSize, sb, n);
-}
-
-EXPORT int fuP2AProcessHeadVertexOnly(void **out, int *outSize, const uint8_t *sb, int n, int compress)
-{
-    return process_head(out, outSize, sb, n);
 }
 
 /* Head bundle with face_pup[1..] = coeffs (face_pup[0] kept); the base shape follows through B. */
@@ -258,30 +246,6 @@ EXPORT int fuP2AProcessHeadFacePup(void **out, int *outSize, const uint8_t *hb, 
     memcpy(o + ji + s + al, hb + ji + e, n - ji - e);
     wr32(o + ji - 4, b.info.n - (e - s) + al);
     return give(out, outSize, o, (int)nl);
-}
-
-/* Item bundles (outfit parts) pass through unchanged once the head/server bundle checks out. */
-static int pass_item(void **out, int *outSize, const uint8_t *hb, int hn, const char *magic, const uint8_t *item,
-    int in)
-{
-    CHECK_OUT;
-    bundle b;
-    int r = parse(hb, hn, magic, &b);
-    if (r) return r;
-    if (!item || in <= 0) return E_ARG;
-    return give(out, outSize, copy(item, in), in);
-}
-
-EXPORT int fuP2AProcessDeform(void **out, int *outSize, const uint8_t *hb, int hn, const uint8_t *item, int in,
-    int compress)
-{
-    return pass_item(out, outSize, hb, hn, "P2AH", item, in);
-}
-
-EXPORT int fuP2AProcessDeformWithServerBundle(void **out, int *outSize, const uint8_t *sb, int sn,
-    const uint8_t *item, int in, int compress)
-{
-    return pass_item(out, outSize, sb, sn, "P2AS", item, in);
 }
 
 /* Moves vertices (hair) with the head: per-axis scale and shift mapping the neutral face's box onto the
@@ -323,18 +287,6 @@ EXPORT int fuP2AProcessDeformVertices(float **out, const uint8_t *hb, int n, con
     return OK;
 }
 
-EXPORT int fuP2ARefineBundleExtract(void **out, int *outSize, const uint8_t *in, int n)
-{
-    CHECK_OUT;
-    if (!in || n <= 0) return E_ARG;
-    return give(out, outSize, copy(in, n), n);
-}
-
-EXPORT int fuP2ARefineBundleProcess(void **out, int *outSize, const uint8_t *in, int n, int compress)
-{
-    return fuP2ARefineBundleExtract(out, outSize, in, n);
-}
-
 /* A numeric INFO key: 4 bytes, int32 when written without '.', 'e' or 'E', else float32. */
 EXPORT int fuP2AGetInfo(void **out, int *outSize, const uint8_t *hb, int n, const char *name)
 {
@@ -374,8 +326,8 @@ EXPORT int fuP2AGetFaceTexture(void **out, int *outSize, const uint8_t *hb, int 
     return section(out, outSize, hb, n, 1);
 }
 
-/* Frames [first, first+count) of a part; *outSize counts floats. */
-static int frames(void **out, int *outSize, const uint8_t *hb, int n, const char *name, int first, int count)
+/* The N_FRAMES frames of a part; *outSize counts floats. */
+EXPORT int fuP2AGetBlendshapes(void **out, int *outSize, const uint8_t *hb, int n, const char *name)
 {
     CHECK_OUT;
     bundle b;
@@ -385,25 +337,14 @@ static int frames(void **out, int *outSize, const uint8_t *hb, int n, const char
     if (r) return r;
     const part *pt = name ? find_part(&b, name) : NULL;
     if (!pt) return E_NAME;
-    if ((size_t)pt->vc * 3 * count > 0x7fffffff) return E_FORMAT;
+    if ((size_t)pt->vc * 3 * N_FRAMES > 0x7fffffff) return E_FORMAT;
     if ((r = read_pup(b.info, pup, &s, &e))) return r;
     uint32_t vc = pt->vc;
-    float *nv = malloc((size_t)vc * 24 + 1), *o = malloc((size_t)vc * 12 * count + 1);
+    float *nv = malloc((size_t)vc * 24 + 1), *o = malloc((size_t)vc * 12 * N_FRAMES + 1);
     if (!nv || !o) { free(nv); free(o); return give(out, outSize, NULL, 0); }
     neutral(pt, nv);
     base(nv, vc, pup, nv + vc * 3);
-    for (int f = 0; f < count; f++) frame(nv, nv + vc * 3, vc, first + f, o + (size_t)f * vc * 3);
+    for (int f = 0; f < N_FRAMES; f++) frame(nv, nv + vc * 3, vc, f, o + (size_t)f * vc * 3);
     free(nv);
-    return give(out, outSize, o, (int)(vc * 3 * count));
-}
-
-EXPORT int fuP2AGetBlendshapes(void **out, int *outSize, const uint8_t *hb, int n, const char *name)
-{
-    return frames(out, outSize, hb, n, name, 0, N_FRAMES);
-}
-
-EXPORT int fuP2AGetBlendshape(void **out, int *outSize, int idx, const uint8_t *hb, int n, const char *name)
-{
-    if (idx < 0 || idx >= N_FRAMES) { if (outSize) *outSize = 0; return E_ARG; }
-    return frames(out, outSize, hb, n, name, idx, 1);
+    return give(out, outSize, o, (int)(vc * 3 * N_FRAMES));
 }

@@ -25,11 +25,10 @@ namespace UnityEngine
             foreach (var c in children) c.parentT = this;
         }
 
-        public Vector3 localPosition { get { return lPos; } set { lPos = value; hasChanged = true; } }
-        public Quaternion localRotation { get { return lRot; } set { lRot = value; hasChanged = true; } }
-        public Vector3 localScale { get { return lScale; } set { lScale = value; hasChanged = true; } }
+        public Vector3 localPosition { get { return lPos; } set { lPos = value; } }
+        public Quaternion localRotation { get { return lRot; } set { lRot = value; } }
+        public Vector3 localScale { get { return lScale; } set { lScale = value; } }
         public Vector3 localEulerAngles { get { return lRot.eulerAngles; } set { localRotation = Quaternion.Euler(value); } }
-        public bool hasChanged { get; set; }
 
         public Transform parent { get { return parentT; } set { SetParent(value, true); } }
         public Transform root { get { var t = this; while (t.parentT != null) t = t.parentT; return t; } }
@@ -56,7 +55,6 @@ namespace UnityEngine
                 var ps = p != null ? p.lossyScale : Vector3.one;
                 lScale = new Vector3(Div(ws.x, ps.x), Div(ws.y, ps.y), Div(ws.z, ps.z));
             }
-            hasChanged = true;
             foreach (var g in go.SelfAndDescendants())
             {
                 if (g.live && !wasLive.Contains(g)) g.OnHierarchyActivated();
