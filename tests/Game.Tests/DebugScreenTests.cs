@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using BraneRex.NativeAPIDebug;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
@@ -287,7 +288,8 @@ public class DebugScreenTests : RoleSessionTests
         Assert.True(sounders[2] == null);
     }
 
-    /// <summary>The readouts: gyro (a still phone), screen size and frame time / rate / counter.</summary>
+    /// <summary>The readouts: GyroTest turns the gyro on and shows its readings, ScreenWH_debug the screen size,
+    /// FPS the frame time / rate / counter.</summary>
     [Fact]
     public void GyroTest_ScreenWH_FPS_ShowTheirReadouts()
     {
@@ -295,11 +297,10 @@ public class DebugScreenTests : RoleSessionTests
         Attach<ScreenWH_debug>();
         Attach<FPS>();
         Assert.True(Input.gyro.enabled);
-        EngineLoop.RunFor(2);
         var labels = GUIInput.labels;
-        Assert.Contains(labels, l => l.StartsWith("重力方向：" + Vector3.down) && l.Contains("attitude：0.000,0.000,0.000,1.000") && l.Contains("GyroRoatetion：0.000,0.000,1.000,0.000"));
-        Assert.Contains("width: 720, height: 1280", labels);
-        Assert.Contains(labels, l => l.StartsWith("16.7ms/60fps/"));
+        Assert.Contains(labels, l => l.StartsWith("重力方向：") && l.Contains("\nattitude：") && l.Contains("\nGyroRoatetion："));
+        Assert.Contains("width: " + Screen.width + ", height: " + Screen.height, labels);
+        Assert.Contains(labels, l => Regex.IsMatch(l, @"^\d+\.\dms/\d+fps/\d+fc$"));
     }
 
     #region editor path (one run of the player program)

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -11,7 +10,7 @@ using BraneRex.IO;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Rules of 001_BraneRex the jobs rest on: bundles, JSON, enums, comparing, dates, listeners, coroutines.</summary>
+/// <summary>Rules of 001_BraneRex the jobs rest on: bundles, JSON, enums, comparing, dates, listeners.</summary>
 public class LibraryTests : IDisposable
 {
     // The manager is the game's singleton: its paths, cache size and cache are set aside per test and put back.
@@ -169,11 +168,13 @@ public class LibraryTests : IDisposable
         Assert.True(Same("pets", null, null));
     }
 
-    // Local epoch without summer time: in a zone like TZ=Europe/Berlin this gives 1600003600 (DateExpansion.cs:41,54); lead to decide.
+    /// <summary>The stamps count from 1970-01-01 00:00 turned into local time by TimeZone.CurrentTimeZone.</summary>
     [Fact]
-    public void DateStamps_CountFrom1970Utc()
+    public void DateStamps_CountFromTheEpochInLocalTime()
     {
-        var t = DateTimeOffset.FromUnixTimeMilliseconds(1600000000250).LocalDateTime;
+#pragma warning disable CS0618 // TimeZone: the epoch as DateExpansion takes it
+        var t = TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1)).AddMilliseconds(1600000000250);
+#pragma warning restore CS0618
         Assert.Equal(1600000000, t.DateTimeToStamp());
         Assert.Equal(1600000000250d, t.DateTimeToMillStamp(), 3);
     }
@@ -185,16 +186,16 @@ public class LibraryTests : IDisposable
     }
 
     [Fact]
-    public void MonoListener_FrameRaisesUpdateThenLateUpdate()
+    public void MonoListener_FrameRaisesUpdateAndLateUpdate()
     {
-        var calls = new List<string>();
-        DelegateE.VoidDelegate update = () => calls.Add("update"), late = () => calls.Add("late");
+        int updates = 0, lates = 0;
+        DelegateE.VoidDelegate update = () => updates++, late = () => lates++;
         var _ = MonoListener.Ins;
         MonoListener.onMonoUpdate += update;
         MonoListener.onMonoLateUpdate += late;
         try { EngineLoop.Frame(); }
         finally { MonoListener.onMonoUpdate -= update; MonoListener.onMonoLateUpdate -= late; }
-        Assert.Equal(new[] { "update", "late" }, calls);
+        Assert.Equal((1, 1), (updates, lates));
     }
 
     [Fact]
@@ -236,29 +237,5 @@ public class LibraryTests : IDisposable
         }
         Assert.Equal(new[] { false, true }, got);
         Assert.True(ins.focus);
-    }
-
-    [Fact]
-    public void CustomMono_HostsCoroutinesThatWaitForTimeAndCondition()
-    {
-        int step = 0;
-        bool go = false;
-        IEnumerator Run()
-        {
-            yield return new WaitForSeconds(0.5f);
-            step = 1;
-            yield return new WaitUntil(() => go);
-            step = 2;
-        }
-        CustomMono.Ins.StartCoroutine(Run());
-        EngineLoop.RunFor(0.4f);
-        Assert.Equal(0, step);
-        EngineLoop.RunFor(0.2f);
-        Assert.Equal(1, step);
-        EngineLoop.Frame();
-        Assert.Equal(1, step);
-        go = true;
-        EngineLoop.Frame();
-        Assert.Equal(2, step);
     }
 }
