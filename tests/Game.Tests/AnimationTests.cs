@@ -11,8 +11,6 @@ using Xunit;
 /// destroys the roles it made.</summary>
 public class AnimationTests : RoleSessionTests
 {
-
-
     /// <summary>A generated role, shown and in its normal animation.</summary>
     RolePresenter Make(string roleID, bool isMale = true)
     {
@@ -32,7 +30,7 @@ public class AnimationTests : RoleSessionTests
 
     /// <summary>Runs frames until the condition holds, for at most the given real seconds (the idle timer runs on
     /// the real clock).</summary>
-    static bool RunUntilReal(Func<bool> cond, double seconds)
+    internal static bool RunUntilReal(Func<bool> cond, double seconds)
     {
         var watch = Stopwatch.StartNew();
         while (!cond())
@@ -111,23 +109,6 @@ public class AnimationTests : RoleSessionTests
         Assert.True(EngineLoop.RunUntil(() => !p.isVisible, 5));
         Assert.False((bool)Session.Call("DoAction", new { roleID = "mode1", action = "EnterFaceup" })["success"]);
         Assert.Equal("找不到此角色", (string)Session.Call("DoAction", new { roleID = "nobody", action = "EnterFaceup" })["errorMsg"]);
-    }
-
-    /// <summary>A tap on the shown role plays a random action clip; after the idle time a boring clip plays, and not
-    /// while the action clip runs.</summary>
-    [Fact]
-    public void TapPlaysAnActionClip_IdleTimePlaysABoringClip()
-    {
-        var p = Make("tap1");
-        Player.Handle("tap 360 640");
-        Assert.True(EngineLoop.RunUntil(() => In(p, "action"), 2));
-        Assert.Equal("action_1", Clip(p, "action"));
-        p.boringTime = 0.3f;
-        System.Threading.Thread.Sleep(400);
-        EngineLoop.RunFor(2.5f);
-        Assert.True(In(p, "action"));
-        Assert.True(RunUntilReal(() => In(p, "boring"), 10));
-        Assert.Equal("boring_1", Clip(p, "boring"));
     }
 
     /// <summary>In a custom animation a tap replays that animation instead of a random action; in face-up mode

@@ -10,8 +10,6 @@ using Xunit;
 /// player's tap/drag input. Each test destroys the roles it made.</summary>
 public class CameraInputTests : RoleSessionTests
 {
-
-
     Role Make(string roleID)
     {
         var p = Generated(roleID);
@@ -64,8 +62,9 @@ public class CameraInputTests : RoleSessionTests
         Assert.True((bool)active.GetValue(role.roomer.roomInputHandle));
     }
 
-    /// <summary>EnableClick: a tap on the role plays an action clip (role taps tell the host nothing; only pet taps
-    /// send OnClickUnity). EnableDrag: a drag across the role turns it. Both off: nothing.</summary>
+    /// <summary>EnableClick: a tap on the role plays a random action clip (role taps tell the host nothing; only pet
+    /// taps send OnClickUnity); after the idle time a boring clip plays, and not while the action clip runs.
+    /// EnableDrag: a drag across the role turns it. Both off: nothing.</summary>
     [Fact]
     public void EnableClickAndDrag_TapPlaysAnActionAndDragTurnsTheRole()
     {
@@ -84,6 +83,12 @@ public class CameraInputTests : RoleSessionTests
         Player.Handle("tap 360 640");
         Assert.True(EngineLoop.RunUntil(() => AnimationTests.In(p, "action"), 2));
         Assert.Equal("action_1", AnimationTests.Clip(p, "action"));
+        p.boringTime = 0.3f;
+        System.Threading.Thread.Sleep(400);
+        EngineLoop.RunFor(2.5f);
+        Assert.True(AnimationTests.In(p, "action"));
+        Assert.True(AnimationTests.RunUntilReal(() => AnimationTests.In(p, "boring"), 10));
+        Assert.Equal("boring_1", AnimationTests.Clip(p, "boring"));
         Player.Handle("drag 330 640 390 640");
         EngineLoop.RunFor(0.5f);
         Assert.NotEqual(0f, TurnOf(role));

@@ -85,24 +85,6 @@ public class DebugScreenTests : RoleSessionTests
         lock (UnityBridge.lines) Assert.Contains("\"success\":true", UnityBridge.lines[second]);
     }
 
-    /// <summary>A log line names the first bridge method it contains (longer names listed first), carries the
-    /// JSON from the first '{' to the last '}', and needs a date; lines without one of them are not converted.</summary>
-    [Fact]
-    public void AndroidStudioNativeLog_NameJsonAndTime()
-    {
-        var acc = new AndroidStudioNativeLog("09-02 21:51:55.250 1 1 I Unity : -->Unity: ApplyACCs: {\"accs\":[{\"partType\":\"Hair\",\"ID\":1}]} end");
-        Assert.True(acc.ConvertedSuccess());
-        Assert.Equal("ApplyACCs", acc.GetAPIName());
-        Assert.Equal("{\"accs\":[{\"partType\":\"Hair\",\"ID\":1}]}", acc.GetAPIParamData());
-        Assert.Equal("LocalGenerateRole", new AndroidStudioNativeLog("09-02 21:51:55.100 x LocalGenerateRole: {}").GetAPIName());
-        Assert.Equal("StopRecordCam", new AndroidStudioNativeLog("09-02 21:51:55.100 x StopRecordCam: {}").GetAPIName());
-        Assert.Equal(150, acc.GetMillTimeStamp() - new AndroidStudioNativeLog("09-02 21:51:55.100 x GenerateRole: {}").GetMillTimeStamp());
-
-        Assert.False(new AndroidStudioNativeLog("GenerateRole: {\"roleID\":\"a\"}").ConvertedSuccess());
-        Assert.False(new AndroidStudioNativeLog("09-02 21:51:55.100 x GenerateRole: no json").ConvertedSuccess());
-        Assert.False(new AndroidStudioNativeLog("09-02 21:51:55.100 x Unknown: {}").ConvertedSuccess());
-    }
-
     #endregion
 
     /// <summary>Refresh lists the ConfigData folders and a role ID's button builds that role; the mode and action

@@ -211,8 +211,8 @@ public class EditorTests : IClassFixture<EditorTests.Seed>
         Assert.NotEqual("none", ed.Look(Role + "/meshs/Hair_8"));
     }
 
-    /// <summary>SetZENDALORServerMode switches the server profile (Test: token mode, Release: simple mode);
-    /// with faceupDataSaveMode WithServer, SaveFaceup bakes the face through the chosen one.</summary>
+    /// <summary>SetZENDALORServerMode switches the server profile (Test: token mode, Release: simple mode) without a
+    /// reply; with faceupDataSaveMode WithServer, SaveFaceup bakes the face through the chosen one.</summary>
     [Fact]
     public void SetZENDALORServerMode_SwitchesTheProfileThatSaveFaceupUses()
     {
@@ -228,10 +228,12 @@ public class EditorTests : IClassFixture<EditorTests.Seed>
             var p = RoleManager.Ins.FindRole("zmode1").FindSelfRolePresenter();
             Assert.True(EngineLoop.RunUntil(() => p.isFaceupMode && p.headMesher.loadFinished, 10));
 
+            int from = Session.LineCount;
             Player.Handle("SetZENDALORServerMode {\"serverMode\":\"Test\"}");
             EngineLoop.Frame();
             var z = NetWorkerManager.Ins.zendalor;
             Assert.Equal(ZENDALORNetMode.Token, z.netMode);
+            Assert.Equal(-1, Session.Printed("FunctionReturn", from));
             Assert.Equal("http://127.0.0.1:" + server.port + "/upload", z.TokenMode_upload_url);
             Assert.Equal(0.5f, Bake("zmode1", 0.5f));
             Assert.Equal(new[] { "GET /token", "POST /upload", "POST /download", "POST /download" }, server.Routes());

@@ -8,7 +8,6 @@ using Xunit;
 /// taps). Each test uses its own roles and destroys them; the host's face frames are cleared after each test.</summary>
 public class FaceTrackPetTests : RoleSessionTests
 {
-
     public override void Dispose()
     {
         UnityBridge.faceFrames = null;
@@ -211,35 +210,23 @@ public class FaceTrackPetTests : RoleSessionTests
         Assert.Equal("找不到此角色", (string)ApplyPet("nobody", "dog_1.u3d")["errorMsg"]);
     }
 
-    /// <summary>The role stands between the pet and the tapped point: the pet goes round it on the grid.</summary>
+    /// <summary>The role stands between the pet and the tapped point: the pet goes round it on the grid. The room
+    /// is in the slot of a destroyed one: a role built without showing (its grid scanned without it) and destroyed
+    /// takes its grid graph along.</summary>
     [Fact]
     public void TapOnTheFloor_ThePetWalksRoundTheRoleToThePointAndStops()
-    {
-        Generate("pet3");
-        WalkRoundTheRole("pet3");
-    }
-
-    /// <summary>A destroyed room takes its grid graph along: a role built without showing (its grid scanned without
-    /// it) and destroyed leaves no graph that the pet of the next room in that slot walks by.</summary>
-    [Fact]
-    public void TapOnTheFloor_InTheSlotOfADestroyedRoom_ThePetStillWalksRoundTheRole()
     {
         Assert.True((bool)GenerateReply("pet8", new { isPreload = true })["success"]);
         var slot = RoleManager.Ins.FindRole("pet8").roomer.transform.position;
         Player.Handle("DestoryRole {\"roleID\":\"pet8\"}");
         EngineLoop.RunFor(0.1f);
         Generate("pet9");
-        Assert.Equal(slot, RoleManager.Ins.FindRole("pet9").roomer.transform.position);
-        WalkRoundTheRole("pet9");
-    }
-
-    static void WalkRoundTheRole(string roleID)
-    {
-        var room = RoleManager.Ins.FindRole(roleID).roomer;
-        ApplyPet(roleID, "dog_1.u3d");
-        var pet = Pet(roleID);
+        var room = RoleManager.Ins.FindRole("pet9").roomer;
+        Assert.Equal(slot, room.transform.position);
+        ApplyPet("pet9", "dog_1.u3d");
+        var pet = Pet("pet9");
         Vector3 target = room.pet_pinker.position - room.petStartPoint, role = room.role_pinker.position;
-        Tap(roleID, target);
+        Tap("pet9", target);
         Assert.True(EngineLoop.RunUntil(() => pet.animState == PetAnimState.Walk, 2));
         float nearest = float.MaxValue;
         Assert.True(EngineLoop.RunUntil(() => { nearest = Math.Min(nearest, Flat(pet.transform.position, role)); return !pet.ai.isInWalking; }, 30));

@@ -13,13 +13,6 @@ using Xunit;
 /// GetAllFaceupData, SaveFaceup) on generated roles. Each test destroys the roles it made.</summary>
 public class OutfitTests : RoleSessionTests
 {
-
-
-    RolePresenter Generate(string roleID, bool isMale = true)
-    {
-        return Generated(roleID, isMale);
-    }
-
     static JObject Acc(string roleID, string partType, int ID)
     {
         return Session.Call("ApplyACC", new { roleID, mode = "ElnoriaFacedrive", partType, ID });
@@ -56,7 +49,7 @@ public class OutfitTests : RoleSessionTests
     [Fact]
     public void ApplyACC_MeshPartIsBuiltUnderMeshsRootOnTheRolesBones()
     {
-        var p = Generate("acc_mesh1");
+        var p = Generated("acc_mesh1");
         Assert.True((bool)Acc("acc_mesh1", "Glasses", 9)["success"]);
         var glasses = p.meshs_root.Find("Glasses_9").GetComponent<OneRolePart>();
         Assert.Contains(glasses, p.roleParts);
@@ -79,7 +72,7 @@ public class OutfitTests : RoleSessionTests
     [Fact]
     public void ApplyACC_ExcludedPartsAreRemovedAndDefaultsPutBack()
     {
-        var p = Generate("acc_rej1");
+        var p = Generated("acc_rej1");
         var pants = Part(p, BodyPart.Pants);
         Assert.Equal(1, pants.partID);
         Assert.True((bool)Acc("acc_rej1", "Clothes", 2)["success"]);
@@ -102,7 +95,7 @@ public class OutfitTests : RoleSessionTests
     [Fact]
     public void ApplyACC_HairSwapKeepsTheHairColour()
     {
-        var p = Generate("acc_hair1");
+        var p = Generated("acc_hair1");
         Assert.True((bool)Acc("acc_hair1", "HairColor", 2)["success"]);
         Assert.True((bool)Acc("acc_hair1", "Hair", 8)["success"]);
         var hair = Part(p, BodyPart.Hair);
@@ -119,7 +112,7 @@ public class OutfitTests : RoleSessionTests
     [Fact]
     public void ApplyACC_TextureAndColourPartsSetTheHeadMaterial()
     {
-        var p = Generate("acc_tex1");
+        var p = Generated("acc_tex1");
         var head = p.head_smr.materials[0];
         Assert.Equal(0f, head.GetVector("_mole_color_scale").w);
         Assert.True((bool)Acc("acc_tex1", "Mole", 1)["success"]);
@@ -146,7 +139,7 @@ public class OutfitTests : RoleSessionTests
     [Fact]
     public void ApplyACC_WallAndFloorChangeTheRoom()
     {
-        var p = Generate("acc_room1");
+        var p = Generated("acc_room1");
         Assert.True((bool)Acc("acc_room1", "Wall", 1)["success"]);
         Assert.True((bool)Acc("acc_room1", "Floor", 1)["success"]);
         Near(new Vector4(0.7f, 0.8f, 0.9f, 1f), (Vector4)((Texture2D)Tex(p.roomer.wall.material, "_MainTex")).GetPixelBilinear(0.5f, 0.5f));
@@ -158,7 +151,7 @@ public class OutfitTests : RoleSessionTests
     [Fact]
     public void ApplyACC_MissingBundlesFailAndKeepWhatIsWorn()
     {
-        var p = Generate("acc_miss1");
+        var p = Generated("acc_miss1");
         var hair = Part(p, BodyPart.Hair);
         Assert.Equal("本地没有[Hair99]部件", (string)Acc("acc_miss1", "Hair", 99)["errorMsg"]);
         Assert.Equal("贴图丢失：Mole 99", (string)Acc("acc_miss1", "Mole", 99)["errorMsg"]);
@@ -175,7 +168,7 @@ public class OutfitTests : RoleSessionTests
     [Fact]
     public void ApplyACC_SecondMeshChangeWhileOneLoadsIsRefused()
     {
-        var p = Generate("acc_busy1");
+        var p = Generated("acc_busy1");
         int from = Session.LineCount;
         Player.Handle("ApplyACC {\"funcID\":\"busy-hair\",\"roleID\":\"acc_busy1\",\"partType\":\"Hair\",\"ID\":8}");
         Assert.Equal("点击太快！上个正在更换中", (string)Acc("acc_busy1", "Clothes", 2)["errorMsg"]);
@@ -187,7 +180,7 @@ public class OutfitTests : RoleSessionTests
     [Fact]
     public void ApplyACCs_AppliesTheListAndRepairsFailedEntriesWithDefaults()
     {
-        var p = Generate("accs1");
+        var p = Generated("accs1");
         var reply = Session.Call("ApplyACCs", new
         {
             roleID = "accs1", mode = "ElnoriaFacedrive",
@@ -212,8 +205,8 @@ public class OutfitTests : RoleSessionTests
     [Fact]
     public void GetDefaultACC_GivesBasicRoleAssetsIdForTheRolesGender()
     {
-        Generate("def_m");
-        var female = Generate("def_f", false);
+        Generated("def_m");
+        var female = Generated("def_f", false);
         Assert.Equal(7, (int)Session.Call("GetDefaultACC", new { roleID = "def_m", partType = "Hair" })["ID"]);
         Assert.Equal(8, (int)Session.Call("GetDefaultACC", new { roleID = "def_f", partType = "Hair" })["ID"]);
         Assert.Equal(-1, (int)Session.Call("GetDefaultACC", new { roleID = "def_m", partType = "Cheek" })["ID"]);
@@ -226,7 +219,7 @@ public class OutfitTests : RoleSessionTests
     /// <summary>Shows the role in face-shaping mode and waits until its head carries the face-up blend shapes.</summary>
     RolePresenter Faceup(string roleID)
     {
-        var p = Generate(roleID);
+        var p = Generated(roleID);
         Assert.True((bool)Session.Call("ShowRole", new { roleID, mode = "ElnoriaFacepup" })["success"]);
         Assert.True(EngineLoop.RunUntil(() => p.isFaceupMode && p.headMesher.lastMode == BSGeneratorMode.ElnoriaFacepup && p.headMesher.loadFinished, 10));
         EngineLoop.RunFor(0.1f);
@@ -274,7 +267,7 @@ public class OutfitTests : RoleSessionTests
     [Fact]
     public void ApplyFaceupData_ColourOptionSetsThePaletteColour()
     {
-        var p = Generate("pupc1");
+        var p = Generated("pupc1");
         SetFaceup("pupc1", "hair_color", 2);
         Near(Palette(220, 190, 120), Part(p, BodyPart.Hair).partRenderer.materials[0].GetVector("_color_scale"));
         var reply = Session.Call("GetFaceupData", new { roleID = "pupc1", mode = "ElnoriaFacedrive", faceupOption = "hair_color" });
@@ -341,27 +334,5 @@ public class OutfitTests : RoleSessionTests
             "GetFaceupData {\"funcID\":\"f\",\"roleID\":\"next1\",\"faceupOption\":\"faceup_5\"}");
         Assert.Equal(-0.5f, (float)next["f"]["valueData"]);
         Assert.Equal(9, (int)next["a"]["accs"].First(a => (string)a["partType"] == "Glasses")["ID"]);
-    }
-
-    /// <summary>The sample server bundle's face reshapes the head, so the hair is fitted to it; it also names
-    /// glasses_9 and beard_5.</summary>
-    [Fact]
-    public void LocalGenerateRole_HairIsDeformedToTheHead()
-    {
-        made.Add("fit1");
-        string bundle = Path.Combine(Player.root, "002_Network", "StreamingAssets", "U3D", "Elnoria", "sample_server.bundle");
-        var reply = Session.Call("LocalGenerateRole", new { roleID = "fit1", mode = "ElnoriaFacedrive", trackerType = "ElnoriaOfAndroid", serverBundlePath = bundle }, 60);
-        Assert.True((bool)reply["success"], (string)reply["errorMsg"]);
-        var p = RoleManager.Ins.FindRole("fit1").FindSelfRolePresenter();
-        var hair = Part(p, BodyPart.Hair);
-        Assert.Equal(8, hair.partID);
-        Assert.True(EngineLoop.RunUntil(() => ((SkinnedMeshRenderer)hair.partRenderer).sharedMesh != hair.mesh, 10));
-        Assert.True(hair.deformed);
-        var before = hair.mesh.vertices;
-        var after = ((SkinnedMeshRenderer)hair.partRenderer).sharedMesh.vertices;
-        Assert.Equal(before.Length, after.Length);
-        Assert.Contains(Enumerable.Range(0, before.Length), i => (before[i] - after[i]).magnitude > 1e-4f);
-        Assert.NotNull(p.meshs_root.Find("Glasses_9"));
-        Assert.Equal(5, p.runtimeRoleData.beard_type);
     }
 }

@@ -58,13 +58,6 @@ public class RecordingTests : RoleSessionTests
         return Array.ConvertAll(output.Split(','), int.Parse);
     }
 
-    static (int, int) JpgSize(string path)
-    {
-        var tex = new Texture2D(2, 2);
-        Assert.True(tex.LoadImage(File.ReadAllBytes(path)));
-        return (tex.width, tex.height);
-    }
-
     static int Count(string start, int from)
     {
         int n = 0;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
@@ -12,8 +13,6 @@ public class RoleTests : RoleSessionTests
 {
     static string elnoria { get { return Path.Combine(Player.root, "002_Network", "StreamingAssets", "U3D", "Elnoria"); } }
 
-
-
     static RolePresenter Presenter(string roleID) { return RoleManager.Ins.FindRole(roleID).FindSelfRolePresenter(); }
 
     /// <summary>Runs frames until the role is visible under its room's role pinker (showing may first reset edits).</summary>
@@ -21,13 +20,6 @@ public class RoleTests : RoleSessionTests
     {
         var p = Presenter(roleID);
         return EngineLoop.RunUntil(() => p.isVisible && p.transform.parent == p.roomer.role_pinker, 10);
-    }
-
-    static (int, int) JpgSize(string path)
-    {
-        var tex = new Texture2D(2, 2);
-        Assert.True(tex.LoadImage(File.ReadAllBytes(path)));
-        return (tex.width, tex.height);
     }
 
     [Fact]
@@ -104,6 +96,8 @@ public class RoleTests : RoleSessionTests
         Assert.True((bool)reply["b"]["success"]);
     }
 
+    /// <summary>The sample server bundle names proxy 7, hair 8, glasses_9 and beard_5, and its face reshapes the head,
+    /// so the hair is fitted to it.</summary>
     [Fact]
     public void LocalGenerateRole_BuildsTheRoleFromTheServerBundle()
     {
@@ -113,6 +107,17 @@ public class RoleTests : RoleSessionTests
         Assert.True((bool)reply["success"], (string)reply["errorMsg"]);
         Assert.Equal(7, RoleManager.Ins.FindRole("local1").roleData.proxyID);
         Assert.True(Shown("local1"));
+        var p = Presenter("local1");
+        var hair = p.roleParts.First(r => r.partType == BodyPart.Hair);
+        Assert.Equal(8, hair.partID);
+        Assert.True(EngineLoop.RunUntil(() => ((SkinnedMeshRenderer)hair.partRenderer).sharedMesh != hair.mesh, 10));
+        Assert.True(hair.deformed);
+        var before = hair.mesh.vertices;
+        var after = ((SkinnedMeshRenderer)hair.partRenderer).sharedMesh.vertices;
+        Assert.Equal(before.Length, after.Length);
+        Assert.Contains(Enumerable.Range(0, before.Length), i => (before[i] - after[i]).magnitude > 1e-4f);
+        Assert.NotNull(p.meshs_root.Find("Glasses_9"));
+        Assert.Equal(5, p.runtimeRoleData.beard_type);
     }
 
     [Fact]

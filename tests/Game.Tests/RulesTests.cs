@@ -172,67 +172,28 @@ public class RulesTests
 
     const string LogHead = "09-02 21:51:55.595  4941  4941 I Unity   : ";
 
-    [Theory]
-    [InlineData("GenerateRole")]
-    [InlineData("LocalGenerateRole")]
-    [InlineData("ClearGenerateRoleCache")]
-    [InlineData("ApplyACCs")]
-    [InlineData("StopRecordCam")]
-    public void NativeLog_TakesTheLongestContainedMethodName(string method)
-    {
-        var log = new AndroidStudioNativeLog(LogHead + method + " {\"funcID\":\"1\"}");
-        Assert.True(log.ConvertedSuccess());
-        Assert.Equal(method, log.GetAPIName());
-    }
-
+    /// <summary>A log line names the longest bridge method it contains, carries the JSON from the first '{' to the
+    /// last '}' and needs a date (the year is added); a line lacking one of them stays raw.</summary>
     [Fact]
-    public void NativeLog_ConvertsDateAndWholeJson()
+    public void NativeLog_NameJsonAndDate_OtherLinesStayRaw()
     {
+        foreach (var method in new[] { "GenerateRole", "LocalGenerateRole", "ClearGenerateRoleCache", "ApplyACCs", "StopRecordCam" })
+            Assert.Equal(method, new AndroidStudioNativeLog(LogHead + method + " {\"funcID\":\"1\"}").GetAPIName());
         const string json = "{\"funcID\":\"a\",\"data\":{\"path\":\"/storage/emulated/0/x.png\"}}";
-        var log = new AndroidStudioNativeLog(LogHead + "ApplyACC " + json);
+        var log = new AndroidStudioNativeLog(LogHead + "ApplyACC " + json + " end");
         Assert.True(log.ConvertedSuccess());
         Assert.Equal(json, log.GetAPIParamData());
         Assert.Equal(new DateTime(DateTime.Now.Year, 9, 2, 21, 51, 55, 595), log.GetDateTime());
+        Assert.Equal(495, log.GetMillTimeStamp() - new AndroidStudioNativeLog("09-02 21:51:55.100 x GenerateRole: {}").GetMillTimeStamp(), 2);
         Assert.Equal(DateTime.Now.Year + "-09-02 21:51:55.595 ApplyACC: " + json.Replace("/storage/emulated/0", Application.persistentDataPath + "/Debug"),
             log.GetConvertedLogString());
-    }
 
-    [Theory]
-    [InlineData(LogHead + "ApplyACC no payload")]
-    [InlineData(LogHead + "Unknown {\"funcID\":\"1\"}")]
-    [InlineData("ApplyACC {\"funcID\":\"1\"}")]
-    public void NativeLog_UnconvertedLineStaysRaw(string line)
-    {
-        var log = new AndroidStudioNativeLog(line);
-        Assert.False(log.ConvertedSuccess());
-        Assert.Equal(line, log.GetConvertedLogString());
-    }
-
-    /// <summary>A role holding only its data, as RolePresenter.InitRole reads it.</summary>
-    sealed class DataRole : Role
-    {
-        public DataRole(BaseRoleData data) { _roleData = data; }
-    }
-
-    [Theory]
-    [InlineData(FaceupOption.faceup_0, 0.4f, 0.4f)]
-    [InlineData(FaceupOption.faceup_0, -0.25f, -0.25f)]
-    [InlineData(FaceupOption.faceup_11, -0.6f, -0.6f)]
-    [InlineData(FaceupOption.faceup_3, 1.5f, 1f)]
-    public void Faceup_OptionAppliedToBlendShapesReadsBack(FaceupOption option, float weight, float expected)
-    {
-        var go = new GameObject("faceup-test");
-        try
+        foreach (var line in new[] { LogHead + "ApplyACC no payload", LogHead + "Unknown {\"funcID\":\"1\"}", "ApplyACC {\"funcID\":\"1\"}" })
         {
-            var presenter = go.AddComponent<RolePresenter>();
-            presenter.InitRole(new DataRole(new BaseRoleData { base_face_bs = new float[70] }));
-            presenter.roleRender = go.AddComponent<RoleRendererBase>();
-            var mesher = go.AddComponent<RoleHeadMesher>();
-            mesher.InitData(presenter);
-            mesher.ApplyFaceupOptionOfBS(option, weight);
-            Assert.Equal(expected, mesher.GetBSWeightByFaceupOption(option), 5);
+            var raw = new AndroidStudioNativeLog(line);
+            Assert.False(raw.ConvertedSuccess());
+            Assert.Equal(line, raw.GetConvertedLogString());
         }
-        finally { UnityEngine.Object.DestroyImmediate(go); }
     }
 
     static readonly Vector3 A = new Vector3(0, 0, 0), B = new Vector3(1, 0, 0), C = new Vector3(0, 1, 0);

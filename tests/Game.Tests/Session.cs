@@ -107,4 +107,12 @@ public abstract class RoleSessionTests : IDisposable
         Assert.True((bool)reply["success"], (string)reply["errorMsg"]);
         return RoleManager.Ins.FindRole(roleID).FindSelfRolePresenter();
     }
+
+    /// <summary>The width and height of a JPG file.</summary>
+    protected static (int, int) JpgSize(string path)
+    {
+        var tex = new Texture2D(2, 2);
+        Assert.True(tex.LoadImage(File.ReadAllBytes(path)));
+        return (tex.width, tex.height);
+    }
 }

@@ -23,21 +23,6 @@ public class StartTests
     }
 
     [Fact]
-    public void SetZENDALORServerMode_SwitchesTheServerProfileWithoutAReply()
-    {
-        int from = Session.LineCount;
-        Player.Handle("SetZENDALORServerMode {\"serverMode\":\"Test\"}");
-        EngineLoop.RunFor(0.1f);
-        var net = NetWorkerManager.Ins.zendalor;
-        Assert.Equal(ZENDALORNetMode.Token, net.netMode);
-        Assert.EndsWith("/token", net.TokenMode_token_url);
-        Player.Handle("SetZENDALORServerMode {\"serverMode\":\"Release\"}");
-        EngineLoop.RunFor(0.1f);
-        Assert.Equal(ZENDALORNetMode.Simple, net.netMode);
-        Assert.Equal(-1, Session.Printed("FunctionReturn", from));
-    }
-
-    [Fact]
     public void UnknownMessage_IsDroppedAndTheNextOneAnswered()
     {
         var errors = new List<string>();
