@@ -11,8 +11,8 @@ using UnityEngine.Networking;
 /// Loads assets from bundles through AssetBundleManager, keyed by their relative path, so that
 /// UnloadBundle(relPath) releases them. Resource reads the bundles shipped in StreamingAssets
 /// (streamAssetABPath); BuildInResource and PersistentData read the local resource folder
-/// (localSDABPath). A bundle's asset is named like its file without extension. The callback always
-/// fires, with null on failure.
+/// (localSDABPath). A bundle's asset is named like its file without extension. The callback gets
+/// null when the bundle or the asset is missing.
 /// </summary>
 public static class AssetLoad
 {
@@ -20,20 +20,13 @@ public static class AssetLoad
     {
         T asset = null;
         string assetName = Path.GetFileNameWithoutExtension(relPath);
-        try
+        if (loadType == AssetLoadType.Resource)
         {
-            if (loadType == AssetLoadType.Resource)
-            {
-                AssetBundleManager.Ins.LoadAsyncFromStreamAsset<T>(relPath, assetName, (t) => asset = t);
-            }
-            else
-            {
-                asset = AssetBundleManager.Ins.Load<T>(relPath, assetName);
-            }
+            AssetBundleManager.Ins.LoadAsyncFromStreamAsset<T>(relPath, assetName, (t) => asset = t);
         }
-        catch (Exception e)
+        else
         {
-            Debug.LogException(e);
+            asset = AssetBundleManager.Ins.Load<T>(relPath, assetName);
         }
         callback(asset);
     }

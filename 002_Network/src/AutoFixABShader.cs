@@ -1,4 +1,5 @@
 using UnityEngine;
+
 /// <summary>
 /// For each listed renderer, swaps every material's shader for the one ShaderManager returns under
 /// the same shader name.

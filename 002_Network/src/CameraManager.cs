@@ -422,7 +422,9 @@ public class CameraManager
             camRecorder.StopRecording(callback);
         }
         else
+        {
             GameObject.Destroy(camRecorder.gameObject);
+        }
         camRecorder = null;
     }
 

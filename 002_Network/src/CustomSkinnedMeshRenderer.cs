@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+
 /// <summary>
 /// Stores a SkinnedMeshRenderer as its mesh, materials, shader names and bone names, so it can be
 /// rebuilt against any hierarchy whose transform names match.

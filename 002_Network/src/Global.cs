@@ -17,7 +17,7 @@ public class Global
 	public bool clearConfig { get; set; } = false;
 
 	/// <summary>
-	/// Coroutines are hosted on the CustomMono object; GameMain's object holds P2AWorker.
+	/// Coroutines and components are hosted on the CustomMono object.
 	/// </summary>
 	public MonoBehaviour mono { get { return CustomMono.Ins.mono; } }
 	public FaceMode faceMode { get { return GameMain.Ins.faceMode; } }
@@ -50,7 +50,7 @@ public class Global
 		{
 			if (_p2aWorker == null)
 			{
-				_p2aWorker = GameMain.Ins.GetComponent<P2AWorker>();
+				_p2aWorker = mono.GetComponent<P2AWorker>();
 			}
 			return _p2aWorker;
 		}

@@ -58,8 +58,8 @@ namespace BraneRex.NativeAPIDebug
             for (int i = 0; i < this.interface_methodInfos.Length; i++)
             {
                 var name = this.interface_methodInfos[i].Name;
-                // The first interface method name found anywhere in the line wins; the interface
-                // lists longer names before the names they contain.
+                // The first interface method name found anywhere in the line wins. A name
+                // contained in a longer one can match first, depending on GetMethods order.
                 if (this.originLog.Contains(name))
                 {
                     this.apiName = name;
