@@ -153,10 +153,9 @@ namespace BraneRex.AB
         public void SetConfig(string localSDABPath, string streamAssetABPath, int cacheSize)
         {
             this.cacheSize = cacheSize;
-            // GetDirectoryName drops anything after the last separator, so a path given without a
-            // trailing slash loses its last folder.
-            this.localSDABPath = Path.GetDirectoryName(localSDABPath) + "/";
-            this.streamAssetABPath = Path.GetDirectoryName(streamAssetABPath) + "/";
+            // The setters add a trailing slash when it is missing.
+            this.localSDABPath = localSDABPath;
+            this.streamAssetABPath = streamAssetABPath;
         }
 
         /// <summary>
@@ -275,19 +274,30 @@ namespace BraneRex.AB
             yield return bundleLoadRequest;
 
             bundle = bundleLoadRequest.assetBundle;
-            if (bundle == null)
+            if (bundles.ContainsKey(bundleName) && bundles[bundleName].bundle != null)
             {
-                Debug.LogError("加载Bundle为空");
-                callback.Invoke(null);
-                yield break;
+                // Another caller registered this name while the file load was pending; its bundle is used.
+                if (bundle != null && bundle != bundles[bundleName].bundle)
+                {
+                    bundle.Unload(false);
+                }
+                bundle = bundles[bundleName].bundle;
             }
-            // Add throws if another caller registered this name while the file load was pending.
-            bundles.Add(bundleName, new AssetBundleData()
+            else
             {
-                name = bundleName,
-                refCount = 1,
-                bundle = bundle
-            });
+                if (bundle == null)
+                {
+                    Debug.LogError("加载Bundle为空");
+                    callback.Invoke(null);
+                    yield break;
+                }
+                bundles[bundleName] = new AssetBundleData()
+                {
+                    name = bundleName,
+                    refCount = 1,
+                    bundle = bundle
+                };
+            }
             AssetBundleRequest req = bundle.LoadAssetAsync<T>(objName);
             yield return req;
             callback.Invoke(req.asset as T);
@@ -367,7 +377,7 @@ namespace BraneRex.AB
             // The URL serves as the dictionary and cache key for web bundles.
             if (bundles.ContainsKey(url))
             {
-                if (bundles[url] != null)
+                if (bundles[url].bundle != null)
                 {
                     var asset = bundles[url].bundle.LoadAsset<T>(objName);
                     callback.Invoke(asset);
@@ -409,11 +419,15 @@ namespace BraneRex.AB
                     bundles.Remove(bundleName);
                     return;
                 }
-                // A normal release lowers the count and moves the bundle to the cache, removing it
-                // from bundles whatever the count is. A forced release also unloads loaded assets.
+                // A normal release lowers the count and moves the bundle to the cache once the
+                // count reaches zero. A forced release also unloads loaded assets.
                 if (!force)
                 {
                     bundles[bundleName].refCount--;
+                    if (bundles[bundleName].refCount > 0)
+                    {
+                        return;
+                    }
                     CacheBundle(bundles[bundleName]);
                 }
                 else
@@ -541,7 +555,7 @@ namespace BraneRex.AB
         {
             AssetBundleData a = null;
             // The scan runs from newest to oldest and drops entries whose bundle is null. If only
-            // such entries match, the last one seen is returned, with a null bundle.
+            // such entries match, null is returned.
             for (int i = cache_bundles.Count - 1; i >= 0; i--)
             {
                 if (cache_bundles[i].name == bundleName)
@@ -561,7 +575,7 @@ namespace BraneRex.AB
                     }
                 }
             }
-            return a;
+            return null;
         }
 
         private IEnumerator LoadAsyncFromStreamAssetCroutine<T>(string url, string objName, Action<T> callback) where T : UnityEngine.Object
