@@ -6,7 +6,7 @@ namespace BraneRex.UI.UGUI
     {
         public DelegateE.GameObjectDelegate onClick;
         /// <summary>
-        /// Each call adds another listener to the button's onClick, so calling it again makes
+        /// The listener is added to the button's onClick only once, so calling it again does not make
         /// onClick fire more than once per click.
         /// </summary>
         public static ButtonEventListener Get(GameObject go)
@@ -21,6 +21,7 @@ namespace BraneRex.UI.UGUI
             {
                 // Objects without a Button still get the component, but nothing calls OnClick for
                 // them here.
+                btn.onClick.RemoveListener(listener.OnClick);
                 btn.onClick.AddListener(listener.OnClick);
             }
             return listener;
@@ -33,6 +34,7 @@ namespace BraneRex.UI.UGUI
             {
                 listener = btn.gameObject.AddComponent<ButtonEventListener>();
             }
+            btn.onClick.RemoveListener(listener.OnClick);
             btn.onClick.AddListener(listener.OnClick);
             return listener;
         }
