@@ -80,6 +80,10 @@ public static class MeshE
 		};
 		// subMeshCount is set after the triangles are assigned.
 		mesh.subMeshCount = sharedMesh.subMeshCount;
+		for (int i = 0; i < sharedMesh.subMeshCount; i++)
+		{
+			mesh.SetIndices(sharedMesh.GetIndices(i), sharedMesh.GetTopology(i), i, false);
+		}
 		return mesh;
 	}
 }

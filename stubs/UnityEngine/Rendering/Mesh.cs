@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Mesh, BoneWeight, CombineInstance and Rendering.IndexFormat (Unity engine):
+// Stand-in for UnityEngine.Mesh, BoneWeight, CombineInstance, MeshTopology and Rendering.IndexFormat (Unity engine):
 // vertex arrays, sub-meshes, blend shapes and the normal/tangent recalculation the project computes with.
 using System;
 using System.Collections.Generic;
@@ -18,6 +18,8 @@ namespace UnityEngine
         public int boneIndex2 { get; set; }
         public int boneIndex3 { get; set; }
     }
+
+    public enum MeshTopology { Triangles = 0 }
 
     public struct CombineInstance
     {
@@ -139,6 +141,16 @@ namespace UnityEngine
                 while (subMeshes.Count < value) subMeshes.Add(new int[0]);
                 if (subMeshes.Count > value) subMeshes.RemoveRange(value, subMeshes.Count - value);
             }
+        }
+
+        public int[] GetIndices(int submesh) { return (int[])subMeshes[submesh].Clone(); }
+        public MeshTopology GetTopology(int submesh) { return MeshTopology.Triangles; }
+        public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds)
+        {
+            indices = indices ?? new int[0];
+            if (!ValidIndices(indices)) return;
+            subMeshes[submesh] = (int[])indices.Clone();
+            if (calculateBounds) RecalculateBounds();
         }
 
         void RecalculateBounds()
