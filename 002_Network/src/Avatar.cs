@@ -888,6 +888,7 @@ public class Avatar:AvatarGeneraterBase
             }
         }
 
+        m_aryEdgeInfo.Clear();
         foreach (var kv in tempAryEdgeInfo)
         {
             // Positions found in only one mesh are not seams and are dropped.
@@ -937,6 +938,7 @@ public class Avatar:AvatarGeneraterBase
         // Vertices are assigned before triangles because the indices must refer to existing
         // vertices.
         Mesh newMesh = new Mesh();
+        newMesh.indexFormat = curMesh.indexFormat;
         newMesh.vertices = aryVertex;
         newMesh.normals = aryNormal;
         newMesh.tangents = aryTangent;
@@ -944,7 +946,6 @@ public class Avatar:AvatarGeneraterBase
         newMesh.triangles = triangles;
         newMesh.uv = uv;
 
-        newMesh.indexFormat = curMesh.indexFormat;
         newMesh.bindposes = curMesh.bindposes;
         newMesh.bounds = curMesh.bounds;
 
@@ -959,9 +960,9 @@ public class Avatar:AvatarGeneraterBase
         if (name == HEAD_NAME || name == TOOTH_NAME
             || name == EYEL_NAME || name == EYER_NAME)
         {
-            // The four built parts are recorded only by name with null data. Dictionary.Add throws
-            // if the same name is added twice.
-            m_listMeshTriangles.Add(name, null);
+            // The four built parts are recorded only by name with null data. A repeated name
+            // overwrites the earlier entry.
+            m_listMeshTriangles[name] = null;
             return;
         }
         else
