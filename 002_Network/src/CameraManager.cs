@@ -343,8 +343,17 @@ public class CameraManager
             return;
         }
 
-        // FindRole's result is used without a null check.
-        RoleManager.Ins.FindRole(roleID).ShotCamera(filePath, filename, Screen.width, Screen.height, callback);
+        // FindRole's result is checked before use.
+        var role = RoleManager.Ins.FindRole(roleID);
+        if (role == null)
+        {
+            if (callback != null)
+            {
+                callback(false, "角色不存在");
+            }
+            return;
+        }
+        role.ShotCamera(filePath, filename, Screen.width, Screen.height, callback);
     }
 
     private CameraRecorder camRecorder;
