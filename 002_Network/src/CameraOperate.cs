@@ -82,7 +82,7 @@ class CameraOperate : MonoBehaviour
                 // A zero or negative dot product means the fingers move apart, toward each other,
                 // or one is still. Only then is the gesture read as a pinch; parallel drags leave
                 // the camera unchanged.
-                if (x1 * x2 + y1 * y2 <= 0)
+                if (m_vPreInputPos[1].x >= 0 && x1 * x2 + y1 * y2 <= 0)
                 {
                     Vector3 v1 = currPos2 - currPos1;
                     float len1 = v1.magnitude;
@@ -102,6 +102,7 @@ class CameraOperate : MonoBehaviour
         {
             if (EventSystem.current.IsPointerOverGameObject())
             {
+                m_vPreInputPos[0].Set(Input.mousePosition.x, Input.mousePosition.y);
                 return;
             }
             Vector3 currPos = Input.mousePosition;
