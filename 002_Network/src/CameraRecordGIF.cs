@@ -218,6 +218,8 @@ public class AnimationGIFInitData
 
         imageWidth = 150;
         imageHeight = 150;
+        secondsDuration = 0.2f;
+        recordEveryNthFrame = 5;
 
         float length = clip.length;
         float frameInterva = (1f / clip.frameRate);
@@ -337,6 +339,10 @@ public class AnimationCameraInput : IDisposable
 
     private MonoBehaviour mono;
 
+    private Coroutine renderLoop;
+    private RenderTexture prevTarget;
+    private int oldTargetFrameRate;
+
     public AnimationCameraInput(IMediaRecorderOnNative mediaRecorder, Camera cam,
         Animator animator, AnimationClip animClip, string playStateName,
         int recordEveryNthFrame, float shotcutKeyFramePos, MonoBehaviour mono,
@@ -364,7 +370,7 @@ public class AnimationCameraInput : IDisposable
         this.frameCount = (int)Mathf.Floor(animClipLength / frameInterva);
 
         // Starts immediately. mono must stay active for the loop to keep running.
-        mono.StartCoroutine(RenderLoop());
+        renderLoop = mono.StartCoroutine(RenderLoop());
     }
 
     IEnumerator RenderLoop()
@@ -372,10 +378,10 @@ public class AnimationCameraInput : IDisposable
         this.looping = true;
 
         // Saved so it can be restored after the loop sets it to -1.
-        int oldTargetFrameRate = Application.targetFrameRate;
+        oldTargetFrameRate = Application.targetFrameRate;
 
         this.cam.enabled = true;
-        RenderTexture prevTarget = cam.targetTexture;
+        prevTarget = cam.targetTexture;
 
         this.animator.enabled = true;//动画可用
 
@@ -475,6 +481,7 @@ public class AnimationCameraInput : IDisposable
         // earlier values.
         cam.targetTexture = prevTarget;
         Application.targetFrameRate = oldTargetFrameRate;
+        renderLoop = null;
         
         // In CameraRecordGIF this leads to disposal of this input and the recorder one frame
         // later.
@@ -494,8 +501,14 @@ public class AnimationCameraInput : IDisposable
 
     public void Dispose()
     {
-        mono.StopCoroutine("RenderLoop");
-        // Clearing looping ends RenderLoop at its next condition check.
+        if (renderLoop != null)
+        {
+            mono.StopCoroutine(renderLoop);
+            renderLoop = null;
+            cam.targetTexture = prevTarget;
+            Application.targetFrameRate = oldTargetFrameRate;
+        }
+        // Clearing looping marks RenderLoop as ended.
         this.looping = false;
         this.animator = null;
         this.animClip = null;

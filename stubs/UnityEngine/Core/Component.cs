@@ -109,6 +109,10 @@ namespace UnityEngine
         {
             foreach (var c in coroutines.ToArray()) if (c.Runs(routine)) c.Stop();
         }
+        public void StopCoroutine(Coroutine routine)
+        {
+            if (routine != null) routine.Stop();
+        }
         public void StopAllCoroutines()
         {
             foreach (var c in coroutines.ToArray()) c.Stop();
