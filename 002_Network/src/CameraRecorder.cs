@@ -19,6 +19,7 @@ public class CameraRecorder : MonoBehaviour
 
 
     private AudioSource microphoneSource;
+    private Coroutine microphoneStartRoutine;
 
     private MP4Recorder videoRecorder;
     private IClock recordingClock;
@@ -136,11 +137,17 @@ public class CameraRecorder : MonoBehaviour
     private void StartMicrophone()
     {
         microphoneSource.clip = Microphone.Start(null, true, maxRecordLengthSec, audioSampleRate);
+        microphoneStartRoutine = StartCoroutine(PlayMicrophoneWhenReady());
+    }
+
+    private IEnumerator PlayMicrophoneWhenReady()
+    {
         while (Microphone.GetPosition(null) <= 0)
-            ;
+            yield return null;
         microphoneSource.timeSamples = Microphone.GetPosition(null);
         microphoneSource.loop = true;
         microphoneSource.Play();
+        microphoneStartRoutine = null;
     }
 
     public void StopRecording(System.Action<CameraRecordCallbackData> callback)
@@ -180,6 +187,11 @@ public class CameraRecorder : MonoBehaviour
 
     private void StopMicrophone()
     {
+        if (microphoneStartRoutine != null)
+        {
+            StopCoroutine(microphoneStartRoutine);
+            microphoneStartRoutine = null;
+        }
         Microphone.End(null);
         microphoneSource.Stop();
     }
