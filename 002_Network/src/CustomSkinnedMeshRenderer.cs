@@ -33,7 +33,7 @@ public class CustomSkinnedMeshRenderer : MonoBehaviour
             this.shaderNames = new string[this.materials.Length];
             for (int i = 0; i < this.shaderNames.Length; i++)
             {
-                this.shaderNames[i] = this.materials[i].shader.name;
+                this.shaderNames[i] = this.materials[i] != null ? this.materials[i].shader.name : string.Empty;
             }
         }
 
@@ -115,9 +115,9 @@ public class CustomSkinnedMeshRenderer : MonoBehaviour
             }
         }
 
-        // boneRootName must name boneRoot or one of its descendants, otherwise the indexer throws
+        // boneRootName, when set, must name boneRoot or one of its descendants, otherwise the indexer throws
         // KeyNotFoundException.
-        _smr.rootBone = transformDic[boneRootName];
+        _smr.rootBone = boneRootName != null ? transformDic[boneRootName] : null;
         _smr.materials = _materials.ToArray();
         _smr.sharedMesh = this.mesh;
 
@@ -134,8 +134,8 @@ public class CustomSkinnedMeshRenderer : MonoBehaviour
                 }
                 else
                 {
-                    // Missing names are skipped, so the array can be shorter than boneNames and
-                    // later bones move up one index.
+                    // Missing names are kept as null entries, so later bones keep their index.
+                    boneList.Add(null);
                     DebugE.LogErrorFormat("CustomSkinnedMeshRenderer组装有误:找不到骨骼：{0}", ss);
                 }
             }
