@@ -106,8 +106,8 @@ public class DeviceCameraController
                 {
                     camTexHandle.Free();
                 }
-                // The buffer is sized from the requested dimensions, so GetPixels32 into it
-                // assumes the device delivers exactly that size.
+                // The buffer starts at the requested dimensions and is resized to the delivered
+                // size before each read.
                 camTexDatas = new Color32[defaultWidth * defaultHeight];
                 // The array is pinned so camTexPtr stays valid for native readers until
                 // ReleaseResource frees the handle.
@@ -145,6 +145,23 @@ public class DeviceCameraController
         {
             camTexHandle.Free();
         }
+        camTexPtr = IntPtr.Zero;
+    }
+
+    private void EnsureCamTexBuffer()
+    {
+        int size = camTexture.width * camTexture.height;
+        if (camTexHandle.IsAllocated && camTexDatas != null && camTexDatas.Length == size)
+        {
+            return;
+        }
+        if (camTexHandle.IsAllocated)
+        {
+            camTexHandle.Free();
+        }
+        camTexDatas = new Color32[size];
+        camTexHandle = GCHandle.Alloc(camTexDatas, GCHandleType.Pinned);
+        camTexPtr = camTexHandle.AddrOfPinnedObject();
     }
 
     public IntPtr GetCurrentCamTexPtr()
@@ -154,6 +171,7 @@ public class DeviceCameraController
             // A zero pointer signals that no frame is available.
             return (IntPtr)0;
         }
+        EnsureCamTexBuffer();
         camTexture.GetPixels32(camTexDatas);
         return camTexPtr;
     }
@@ -169,13 +187,13 @@ public class DeviceCameraController
         }
         // The output swaps width and height to rotate the frame 90 degrees. Source (i, j) goes to
         // (height-1-j, i), so a 640x480 frame becomes 480x640.
-        Texture2D t2d = new Texture2D(defaultHeight, defaultWidth, TextureFormat.RGBA32, false);
-        for (int i = 0; i < defaultWidth; i++)
+        Texture2D t2d = new Texture2D(camTexture.height, camTexture.width, TextureFormat.RGBA32, false);
+        for (int i = 0; i < camTexture.width; i++)
         {
-            for (int j = 0; j < defaultHeight; j++)
+            for (int j = 0; j < camTexture.height; j++)
             {
                 Color color = camTexture.GetPixel(i, j);
-                t2d.SetPixel(defaultHeight - 1 - j, i, color);
+                t2d.SetPixel(camTexture.height - 1 - j, i, color);
             }
         }
         t2d.Apply();

@@ -42,7 +42,7 @@ public class UnityFaceTracker : NamaFaceTracker{
 
         // The plugin must run on this frame before the FaceunityWorker buffers read below hold its
         // results.
-        FaceunityWorker.fuTrackFaceWithTongue(4, camTexDatasPtr, deviceCameraController.defaultWidth, deviceCameraController.defaultHeight);
+        FaceunityWorker.fuTrackFaceWithTongue(4, camTexDatasPtr, deviceCameraController.camTexture.width, deviceCameraController.camTexture.height);
         FaceunityWorker.instance.CallPluginExpressionLoop();
 
         //1.update faceCount
