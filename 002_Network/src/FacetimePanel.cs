@@ -35,6 +35,7 @@ public class FacetimePanel : MonoBehaviour
 			DebugE.LogError("超过最大支持Live数量");
 			return;
 		}
+		liveRoles.Add(role.roleID, role);
 		miniView.texture = RT;
 	}
 
