@@ -121,7 +121,7 @@ public class FakeRoleCamera : MonoBehaviour
         if (this.cam.enabled == false || this.cam.targetTexture != null)
         {
             if (callback != null)
-                callback(true, "相机暂时不能截图");
+                callback(false, "相机暂时不能截图");
             return;
         }
         StartCoroutine(ShotCameraAsync(filePath, fileName, width, height, callback));
