@@ -78,7 +78,7 @@ public class FakeRoom : MonoBehaviour {
         Vector3 rootPos = _cam.transform.localPosition;
         Vector3 rootRole = _cam.transform.localEulerAngles;
 
-        float cameraToPlaneDis = Mathf.Abs((rootPos.z + role_camera_distance) / Mathf.Cos(rootRole.x));
+        float cameraToPlaneDis = Mathf.Abs((rootPos.z + role_camera_distance) / Mathf.Cos(rootRole.x * Mathf.Deg2Rad));
 
         Vector3[] fovPoints = BraneRex.CameraE.CameraE.GetCameraFovPositionByDistance(_cam.transform, _cam.fieldOfView, size.x/size.y, cameraToPlaneDis);
         Vector3 angle = _cam.transform.forward * (_cam.transform.localPosition - rootPos).magnitude;
@@ -86,7 +86,7 @@ public class FakeRoom : MonoBehaviour {
 
         Vector2 planeSize = new Vector2((fovPoints[1] - fovPoints[0]).magnitude, (fovPoints[2] - fovPoints[0]).magnitude);
         
-        Vector3 planeCenter = role_pinker.localPosition + (role_pinker.localPosition - rootPos).normalized * role_camera_distance * Mathf.Abs(Mathf.Cos(rootRole.x)) + transform.parent.position;
+        Vector3 planeCenter = role_pinker.localPosition + (role_pinker.localPosition - rootPos).normalized * role_camera_distance * Mathf.Abs(Mathf.Cos(rootRole.x * Mathf.Deg2Rad)) + transform.parent.position;
 
         // The wall is never narrower than the view plane. For example, with planeSize.x = 300 and
         // a distance of 558, 558 / 1.395 = 400, so finalSize is 400.
