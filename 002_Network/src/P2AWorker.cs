@@ -191,7 +191,7 @@ public class P2AWorker : MonoBehaviour
             GetBundleInfo(headbundle_ptr, headbytes.Length, name, out data);
             if (callback != null)
             {
-                callback(data as T[], "");
+                callback(data == null ? null : new string[] { data } as T[], "");
             }
         }
         target_template_data_handle.Free();
@@ -206,6 +206,10 @@ public class P2AWorker : MonoBehaviour
         if (info != 0)
         {
             DebugE.Log("P2A fuP2AGetInfo " + name + " Error:" + Marshal.PtrToStringAnsi(fuP2AGetErrorString(info)));
+            Marshal.FreeHGlobal(data_ptr);
+            Marshal.FreeHGlobal(length_ptr);
+            data = null;
+            return;
         }
         int data_bytes_Length = length == -1 ? Marshal.ReadInt32(length_ptr) / sizeof(float) : length;
         data = new float[data_bytes_Length];
@@ -223,6 +227,10 @@ public class P2AWorker : MonoBehaviour
         if (info != 0)
         {
             DebugE.Log("P2A fuP2AGetInfo " + name + " Error:" + Marshal.PtrToStringAnsi(fuP2AGetErrorString(info)));
+            Marshal.FreeHGlobal(data_ptr);
+            Marshal.FreeHGlobal(length_ptr);
+            data = null;
+            return;
         }
         int data_bytes_Length = length == -1 ? Marshal.ReadInt32(length_ptr) / sizeof(int) : length;
         data = new int[data_bytes_Length];
@@ -240,6 +248,10 @@ public class P2AWorker : MonoBehaviour
         if (info != 0)
         {
             DebugE.Log("P2A fuP2AGetInfo " + name + " Error:" + Marshal.PtrToStringAnsi(fuP2AGetErrorString(info)));
+            Marshal.FreeHGlobal(data_ptr);
+            Marshal.FreeHGlobal(length_ptr);
+            data = null;
+            return;
         }
         byte[] bytes_data = new byte[Marshal.ReadInt32(length_ptr)];
         Marshal.Copy(data_ptr, bytes_data, 0, bytes_data.Length);
@@ -361,6 +373,7 @@ public class P2AWorker : MonoBehaviour
     public static IEnumerator LoadTexture(IntPtr headbundle_ptr, int headbundle_bytes_Length, System.Action<Texture2D, string> callback)
     {
         byte[] bytes_data = null;
+        string error = "";
         yield return Asyncer.RunAsyncCoroutine(() =>
         {
             IntPtr texture_ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(byte)));
@@ -368,7 +381,11 @@ public class P2AWorker : MonoBehaviour
             int info = fuP2AGetFaceTexture(ref texture_ptr, length_ptr, headbundle_ptr, headbundle_bytes_Length);
             if (info != 0)
             {
-                DebugE.Log("P2A fuP2AGetFaceTexture Error:" + Marshal.PtrToStringAnsi(fuP2AGetErrorString(info)));
+                error = "P2A fuP2AGetFaceTexture Error:" + Marshal.PtrToStringAnsi(fuP2AGetErrorString(info));
+                DebugE.Log(error);
+                Marshal.FreeHGlobal(texture_ptr);
+                Marshal.FreeHGlobal(length_ptr);
+                return;
             }
             int texture_bytes_Length = Marshal.ReadInt32(length_ptr);
             bytes_data = new byte[texture_bytes_Length];
@@ -376,6 +393,14 @@ public class P2AWorker : MonoBehaviour
             Marshal.FreeHGlobal(texture_ptr);
             Marshal.FreeHGlobal(length_ptr);
         });
+        if (bytes_data == null)
+        {
+            if (callback != null)
+            {
+                callback(null, error);
+            }
+            yield break;
+        }
         Texture2D datTex = new Texture2D(512, 256);
         datTex.wrapMode = TextureWrapMode.Clamp;
         datTex.LoadImage(bytes_data);
@@ -395,6 +420,7 @@ public class P2AWorker : MonoBehaviour
     public static IEnumerator LoadTextureByte(IntPtr headbundle_ptr, int headbundle_bytes_Length, System.Action<byte[], string> callback)
     {
         byte[] bytes_data = null;
+        string error = "";
         yield return Asyncer.RunAsyncCoroutine(() =>
         {
             IntPtr texture_ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(byte)));
@@ -402,7 +428,11 @@ public class P2AWorker : MonoBehaviour
             int info = fuP2AGetFaceTexture(ref texture_ptr, length_ptr, headbundle_ptr, headbundle_bytes_Length);
             if (info != 0)
             {
-                DebugE.Log("P2A fuP2AGetFaceTexture Error:" + Marshal.PtrToStringAnsi(fuP2AGetErrorString(info)));
+                error = "P2A fuP2AGetFaceTexture Error:" + Marshal.PtrToStringAnsi(fuP2AGetErrorString(info));
+                DebugE.Log(error);
+                Marshal.FreeHGlobal(texture_ptr);
+                Marshal.FreeHGlobal(length_ptr);
+                return;
             }
             int texture_bytes_Length = Marshal.ReadInt32(length_ptr);
             bytes_data = new byte[texture_bytes_Length];
@@ -412,7 +442,7 @@ public class P2AWorker : MonoBehaviour
         });
         if (callback != null)
         {
-            callback(bytes_data, "");
+            callback(bytes_data, error);
         }
     }
     
@@ -457,7 +487,16 @@ public class P2AWorker : MonoBehaviour
         int info2 = fuP2AProcessHeadVertexOnly(ref final_bundle_data_ptr, final_bundle_length_ptr, serverbytes_ptr, serverbytes.Length, 0);
         if (info2 != 0)
         {
-            DebugE.Log("P2A fuP2AProcessHeadVertexOnly Error:" + Marshal.PtrToStringAnsi(fuP2AGetErrorString(info2)));
+            string error = "P2A fuP2AProcessHeadVertexOnly Error:" + Marshal.PtrToStringAnsi(fuP2AGetErrorString(info2));
+            DebugE.Log(error);
+            Marshal.FreeHGlobal(final_bundle_data_ptr);
+            Marshal.FreeHGlobal(final_bundle_length_ptr);
+            target_template_data_handle.Free();
+            if (callback != null)
+            {
+                callback(null, error);
+            }
+            return;
         }
         byte[] final_bundle_bytes = new byte[Marshal.ReadInt32(final_bundle_length_ptr)];
         Marshal.Copy(final_bundle_data_ptr, final_bundle_bytes, 0, final_bundle_bytes.Length);
@@ -514,6 +553,7 @@ public class P2AWorker : MonoBehaviour
 
         int skin_color_index = -1;  //默认值-1
         int info = -1;
+        string error = null;
         try
         {
             info = fuP2AProcessHeadFacePup(ref out_bundle_data_ptr, out_bundle_length_ptr, headbundle_ptr, headbytes.Length, coeffi_ptr, coeffi.Length, skin_color_index, 0);
@@ -521,10 +561,24 @@ public class P2AWorker : MonoBehaviour
         catch(System.Exception ex)
         {
             DebugE.LogError(ex.Message+"\n"+ex.StackTrace);
+            error = ex.Message;
         }
         if (info != 0)
         {
-            DebugE.Log("P2A fuP2AProcessHeadFacePup Error:" + Marshal.PtrToStringAnsi(fuP2AGetErrorString(info)));
+            if (error == null)
+            {
+                error = "P2A fuP2AProcessHeadFacePup Error:" + Marshal.PtrToStringAnsi(fuP2AGetErrorString(info));
+                DebugE.Log(error);
+            }
+            Marshal.FreeHGlobal(out_bundle_data_ptr);
+            Marshal.FreeHGlobal(out_bundle_length_ptr);
+            headbundle_handle.Free();
+            coeffi_handle.Free();
+            if (callback != null)
+            {
+                callback(null, error);
+            }
+            return;
         }
         byte[] out_bundle_bytes = new byte[Marshal.ReadInt32(out_bundle_length_ptr)];
         Marshal.Copy(out_bundle_data_ptr, out_bundle_bytes, 0, out_bundle_bytes.Length);
