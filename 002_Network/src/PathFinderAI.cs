@@ -73,6 +73,7 @@ public class PathFinderAI : AIPath
     {
         this.destination = GetFeetPosition();
         onReachTarget?.Invoke();
+        isAtDestination = true;
     }
 
     public bool IsInSlowRange()
@@ -111,6 +112,7 @@ public class PathFinderAI : AIPath
         {
             this.destination = GetFeetPosition();
             onReachTarget?.Invoke();
+            isAtDestination = true;
         }
     }
 
