@@ -50,6 +50,8 @@ public class PetBase : MonoBehaviour
     private bool inStopwatching = false;
     private OnePetAnimPart lastCustomAnimPart;
     private int[] customAnimIDs = new int[1];
+    private Coroutine restartAnimStateCoroutine;
+    private Coroutine restartStopwatchCoroutine;
 
     /// <summary>
     /// ai, inputHandle, customSkinnedMesh and customAnimator must be assigned, and a
@@ -331,10 +333,9 @@ public class PetBase : MonoBehaviour
     {
         if (gameObject.activeInHierarchy)
         {
-            // String-based StopCoroutine only stops coroutines started by name; this one starts by
-            // IEnumerator.
-            StopCoroutine("RestartAnimStateAsync");
-            StartCoroutine(RestartAnimStateAsync(secs));
+            // Any pending reset from an earlier action is stopped before the new one starts.
+            if (restartAnimStateCoroutine != null) { StopCoroutine(restartAnimStateCoroutine); }
+            restartAnimStateCoroutine = StartCoroutine(RestartAnimStateAsync(secs));
         }
         else
         {
@@ -403,8 +404,8 @@ public class PetBase : MonoBehaviour
     {
         if (gameObject.activeInHierarchy)
         {
-            StopCoroutine("RestartStopwatchAsync");
-            StartCoroutine(RestartStopwatchAsync(secs));
+            if (restartStopwatchCoroutine != null) { StopCoroutine(restartStopwatchCoroutine); }
+            restartStopwatchCoroutine = StartCoroutine(RestartStopwatchAsync(secs));
         }
         else
         {
@@ -417,7 +418,7 @@ public class PetBase : MonoBehaviour
     /// </summary>
     protected void PauseStopwatch()
     {
-        StopCoroutine("RestartStopwatchAsync");
+        if (restartStopwatchCoroutine != null) { StopCoroutine(restartStopwatchCoroutine); }
         inStopwatching = false;
         stopwatch.Stop();
         stopwatch.Reset();
