@@ -98,11 +98,17 @@ public class PetController : MonoBehaviour
 		{ 
 			// The load finishes later; the table may have changed during the wait, so the name is
 			// checked again inside the callback.
+			var table = pets;
 			AssetsManager.Ins.LoadPetFromLocalAB(petData.type, petData.petID, (obj) =>
 			{ 
 				if (obj == null)
 				{
 					DebugE.LogError("加载宠物为空：" + petData.name);
+					callback?.Invoke(false);
+					return;
+				}
+				if (table != pets)
+				{
 					callback?.Invoke(false);
 					return;
 				}
@@ -125,6 +131,7 @@ public class PetController : MonoBehaviour
 				// Registering before the callback lets code run from the callback find the pet in
 				// the table.
 				pets.Add(petData.name, petBase);
+				currentPet = petBase;
 				petBase.LookCamera();
 				callback?.Invoke(true);
 				roomer.shadowDrawer.UpdateDrawer();
@@ -142,6 +149,7 @@ public class PetController : MonoBehaviour
 		// Replaces the table instead of clearing it, leaving any enumerator over the old table
 		// untouched.
 		pets = new Dictionary<string, PetBase>();
+		currentPet = null;
 		roomer.shadowDrawer.UpdateDrawer();
 	}
 
