@@ -18,6 +18,7 @@ public class RecordCamera
     private Texture2D texture2D;
     private RecordCameraMono recordMono;
     private RenderTexture renderTexture;
+    private RenderTexture previousTarget;
     public StringDelegate OnRecordAllDone;
 
     public RecordCamera(Camera camera, string path, string nativeID, int width, int height)
@@ -31,6 +32,7 @@ public class RecordCamera
         this.width = width;
         this.height = height;
         renderTexture = new RenderTexture(width, height, 8);
+        previousTarget = camera.targetTexture;
         camera.targetTexture = renderTexture;
 
         recordMono = camera.gameObject.AddComponent<RecordCameraMono>();
@@ -41,6 +43,17 @@ public class RecordCamera
         // When encoding finishes, the per-frame reader is removed, which stops the readback.
         GameObject.DestroyImmediate(recordMono);
         texture2D = null;
+        NativeReceiver.onEncodeForRecordDone -= OnEncodeDone;
+        if (camera != null && camera.targetTexture == renderTexture)
+        {
+            camera.targetTexture = previousTarget;
+        }
+        if (renderTexture != null)
+        {
+            renderTexture.Release();
+            GameObject.Destroy(renderTexture);
+            renderTexture = null;
+        }
     }
     public void SenderLoop(RenderTexture rt)
     {
