@@ -32,6 +32,10 @@ public class RoleAnimController : MonoBehaviour
     /// </summary>
     private OneAnimPart lastCustomAnimPart;
 
+    private Coroutine setAnimCoroutine;
+    private int setAnimSerial = 0;
+    private Coroutine restartStopwatchCoroutine;
+
     public void Init(Role rl, RoleController controller)
     {
         role = rl;
@@ -164,11 +168,9 @@ public class RoleAnimController : MonoBehaviour
         }
         else
         {
-            // StopCoroutine with a string name only stops coroutines started with the string
-            // overload; this one was started from an IEnumerator, so an earlier SetAnimAsync can
-            // keep running alongside the new one.
-            StopCoroutine("SetAnimAsync");
-            StartCoroutine(SetAnimAsync(type, ID, callback));
+            // Stops any earlier SetAnimAsync still running before starting the new one.
+            if (setAnimCoroutine != null) StopCoroutine(setAnimCoroutine);
+            setAnimCoroutine = StartCoroutine(SetAnimAsync(type, ID, callback));
         }
     }
     /// <summary>
@@ -181,13 +183,14 @@ public class RoleAnimController : MonoBehaviour
     private IEnumerator SetAnimAfterRoleInit(AnimType type,int ID,Action<AnimationClip,float> callback = null)
     {
         yield return new WaitUntil(()=> { return rc.initDone; });
-        StopCoroutine("SetAnimAsync");
-        StartCoroutine(SetAnimAsync(type,ID,callback));
+        if (setAnimCoroutine != null) StopCoroutine(setAnimCoroutine);
+        setAnimCoroutine = StartCoroutine(SetAnimAsync(type,ID,callback));
     }
     public IEnumerator SetAnimAsync(AnimType type, int ID, Action<AnimationClip, float> callback = null)
     {
         // Only one custom motion object is kept; the previous one is destroyed before any new
         // load, even for ID <= -1.
+        int serial = ++setAnimSerial;
         if(lastCustomAnimPart != null)
         {
             lastCustomAnimPart.DestroySelf();
@@ -218,6 +221,12 @@ public class RoleAnimController : MonoBehaviour
 
         RoleConfigLoader.LoadAnimClipFromLocalAB(type, ID, (GameObject obj) =>
         {
+            // A load that finishes after a newer SetAnimAsync has begun is discarded.
+            if (serial != setAnimSerial && obj != null)
+            {
+                obj.GetComponent<OneAnimPart>().DestroySelf();
+                obj = null;
+            }
             newObj = obj;
             loadDone = true;
         });
@@ -455,16 +464,17 @@ public class RoleAnimController : MonoBehaviour
     /// <param name="secs"></param>
     protected void RestartStopwatch(float secs)
     {
-        // Same string-name rule: StartCoroutine below passes an IEnumerator, so this call does not
-        // cancel a pending RestartStopwatchAsync, and two delayed restarts can both fire.
-        StopCoroutine("RestartStopwatchAsync");
-        StartCoroutine(RestartStopwatchAsync(secs));
+        // Cancels a pending delayed restart before starting a new one.
+        if (restartStopwatchCoroutine != null) StopCoroutine(restartStopwatchCoroutine);
+        restartStopwatchCoroutine = StartCoroutine(RestartStopwatchAsync(secs));
     }
     /// <summary>
     /// 停止无聊动画计时器
     /// </summary>
     protected void PauseStopwatch()
     {
+        if (restartStopwatchCoroutine != null) StopCoroutine(restartStopwatchCoroutine);
+        restartStopwatchCoroutine = null;
         inStopwatching = false;
         stopwatch.Stop();
         stopwatch.Reset();
