@@ -33,6 +33,10 @@ public class RoleAnimator : MonoBehaviour {
     /// 播放Clip的ID
     /// </summary>
     private int idIndex = 0;
+    /// <summary>
+    /// 正在执行的自定义动画协程
+    /// </summary>
+    private Coroutine customAnimCoroutine = null;
 
     public void InitData(RolePresenter rolePresenter) {
         // A second call is ignored, so the handler is subscribed at most once and the first
@@ -130,8 +134,10 @@ public class RoleAnimator : MonoBehaviour {
     /// 自定义的动画模式
     /// </summary>
     public void SwitchCustomAnimationMode(AnimType type, int ID, Action<AnimationClip, float> callback = null) {
-        StopCoroutine("SwitchCustomAnimationModeAsync");
-        StartCoroutine(SwitchCustomAnimationModeAsync(type, ID, callback));
+        if (customAnimCoroutine != null) {
+            StopCoroutine(customAnimCoroutine);
+        }
+        customAnimCoroutine = StartCoroutine(SwitchCustomAnimationModeAsync(type, ID, callback));
 
     }
     private IEnumerator SwitchCustomAnimationModeAsync(AnimType type, int ID, Action<AnimationClip, float> callback = null) {
