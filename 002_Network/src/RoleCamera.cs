@@ -334,10 +334,10 @@ public class RoleCamera : MonoBehaviour
     public void ShotCamera(string filePath, string fileName, int width, int height, Action<bool, string> callback)
     {
         // Refuses to shoot while the camera is disabled or already rendering into a texture. Note
-        // that the callback still reports true here, with the message in place of a path.
+        // that the callback reports false here, with the message in place of a path.
         if (!cam.enabled || cam.targetTexture != null)
         {
-            callback?.Invoke(true, "相机暂时不能截图");
+            callback?.Invoke(false, "相机暂时不能截图");
             return;
         }
         StartCoroutine(ShotCameraAsync(filePath, fileName, width, height, callback));
