@@ -430,11 +430,11 @@ public class RoleController : MonoBehaviour
 
         InitRuntimeData(role.roleData);
 
-        // The role is hidden while outfit parts reload and shown again even if loading failed.
+        // The role is hidden while outfit parts reload and returned to its visibility state even if loading failed.
         SetVisiableNow(false);
         StartCoroutine(InitSuitupAsync((suc) =>
         {
-            SetVisiableNow(true);
+            SetVisiableNow(isVisible);
             callback?.Invoke(suc);
         }));
     }
@@ -637,7 +637,8 @@ public class RoleController : MonoBehaviour
         headTex = cameraCpy.targetTexture.RenderTexToTex2D();
 
         // The previous target is restored before the camera is destroyed; the temporary render
-        // texture taken from GetTemporary is not released here.
+        // texture taken from GetTemporary is released here.
+        RenderTexture.ReleaseTemporary(cameraCpy.targetTexture);
         cameraCpy.targetTexture = lastTex;
         GameObject.DestroyImmediate(cameraCpy.gameObject);
         role.roomer.AutoResizeWall(false);
