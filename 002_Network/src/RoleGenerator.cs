@@ -382,9 +382,9 @@ public class RoleGenerator : MonoBehaviour
         }
         if (rolePresenter != currentRolePresenter)
         {
-            // When switching to a different role, the callback can be invoked twice, once for
-            // deactivating the old role and once for activating the new one.
-            SetRoleActive(currentRolePresenter, false, BSGeneratorMode.END, callback);
+            // When switching to a different role, the callback reports the activation of the new
+            // role, or the deactivation of the old one when no new role is given.
+            SetRoleActive(currentRolePresenter, false, BSGeneratorMode.END, rolePresenter == null ? callback : null);
             currentRolePresenter = rolePresenter;
         }
 
