@@ -133,6 +133,7 @@ public class RoleManager {
 
         currentGenerater = data;
 
+        ExitTPT();
         // Captured before switching so a failed build can roll back to the role that was shown
         // before.
         string lastRoleID = currentRoleID;
@@ -1080,6 +1081,15 @@ public class RoleManager {
 
                 if (roles.ContainsKey(removeID))
                 {
+                    if (currentRoleID == removeID)
+                    {
+                        currentRoleID = "";
+                    }
+                    var removeRole = roles[removeID];
+                    if (removeRole != null)
+                    {
+                        removeRole.Dispose();
+                    }
                     roles.Remove(removeID);
                 }
             }
