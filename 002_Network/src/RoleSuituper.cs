@@ -1806,7 +1806,7 @@ public class RoleSuituper : MonoBehaviour {
                     }
                     // A material whose shader failed to load is given the slot's default shader.
                     // If there is none, the material is left off the renderer.
-                    if ("Hidden/InternalErrorShader" == rolePartCS.materials[i].shader.name) {
+                    else if ("Hidden/InternalErrorShader" == rolePartCS.materials[i].shader.name) {
                         DebugE.LogError($"Shader丢失：{smr.name}");
                         needFix = true;
                     }
@@ -1822,6 +1822,9 @@ public class RoleSuituper : MonoBehaviour {
                     }
                     else {
                         resFindShader = ShaderManager.Ins.Find(rolePartCS.materials[i].shader.name);
+                    }
+                    if (rolePartCS.materials[i] == null) {
+                        rolePartCS.materials[i] = new Material(resFindShader);
                     }
                     rolePartCS.materials[i].shader = resFindShader;
                     matRes.Add(rolePartCS.materials[i]);
@@ -1864,7 +1867,7 @@ public class RoleSuituper : MonoBehaviour {
         }
         catch (Exception e) {
             DebugE.LogErrorFormat("{0}组装有误:{1} /n{2}", rolePartCS.name, e.Message, e.StackTrace);
-            return true;
+            return false;
         }
     }
 
@@ -1978,6 +1981,10 @@ public class RoleSuituper : MonoBehaviour {
         int count = 0;
         for (int i = 0; i < needDeformACC.Length; i++) {
             var tmpPart = FindPart(needDeformACC[i]);
+            if (tmpPart == null) {
+                count++;
+                continue;
+            }
             if (force) {
                 tmpPart.ResetDeformed();
             }
