@@ -131,9 +131,8 @@ public class RoomController : RoomEntity
         {
             DebugE.LogError(error);
         }
-        // Reports true even when some parts failed. The concatenated messages in error are the
-        // only sign of a failure.
-        callback?.Invoke(true, error);
+        // Reports false when any part failed. The concatenated messages are passed in error.
+        callback?.Invoke(string.IsNullOrEmpty(error), error);
     }
 
     public void SetWallType(int type, Action<bool, string> callback = null)
