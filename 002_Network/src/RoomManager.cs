@@ -57,7 +57,7 @@ public class RoomManager
 
                 // The loop breaks right after Remove, since changing a Dictionary invalidates its
                 // enumerator.
-                Object.Destroy(kv.Value);
+                Object.Destroy(kv.Value.gameObject);
                 roomes.Remove(kv.Key);
                 break;
             }
