@@ -37,6 +37,12 @@ public class ScalablePanelPresent : MonoBehaviour
 		origin_screen_w = ApplicationE.screenWidth;
 		origin_screen_h = ApplicationE.screenHeight;
 
+		if (roleCamera != null && roleCamera != rolecamera)
+		{
+			roleCamera.ExitScalableMode();
+			if (scalableRT != null)
+				rolecamera.StartScalableMode(scalableRT);
+		}
 		roleCamera = rolecamera;
 
 		// A size of zero or less means the full screen size.
