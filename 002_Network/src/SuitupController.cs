@@ -1699,9 +1699,8 @@ public class SuitupController
     /// </summary>
     private bool BuildDefaultSMR(OneRolePart rolePartCS, bool hasDynamicBone)
     {
-        // Every path out of this method returns true, including the catch. A failure inside the
-        // build is only logged, and the part is still added to bodyParts with whatever renderer
-        // state was reached.
+        // A failure inside the build is logged and reported as false, so the part is not added
+        // to bodyParts.
         try
         {
             SkinnedMeshRenderer smr = rolePartCS.gameObject.AddComponent<SkinnedMeshRenderer>();
@@ -1716,15 +1715,14 @@ public class SuitupController
                 {
                     bool fixShader = false;
                     Shader shader = null;
-                    // A null material sets fixShader, but the next line still reads .shader on
-                    // that null entry. That throws into the catch below, so the remaining
-                    // materials and bones are not assigned.
+                    // A null material sets fixShader and gets a new material with the default
+                    // shader below.
                     if (rolePartCS.materials[mIndex] == null)
                     {
                         DebugE.LogError("材质丢失：" + smr.name + "的第" + mIndex + "个材质");
                         fixShader = true;
                     }
-                    if ("Hidden/InternalErrorShader" == rolePartCS.materials[mIndex].shader.name)
+                    else if ("Hidden/InternalErrorShader" == rolePartCS.materials[mIndex].shader.name)
                     {
                         DebugE.LogError("Shader丢失：" + smr.name);
                         fixShader = true;
@@ -1751,6 +1749,10 @@ public class SuitupController
                         // uses Shader.Find. The two renderer paths can therefore end up with
                         // different shader instances.
                         shader = ShaderManager.Ins.Find(rolePartCS.materials[mIndex].shader.name);
+                    }
+                    if (rolePartCS.materials[mIndex] == null)
+                    {
+                        rolePartCS.materials[mIndex] = new Material(shader);
                     }
                     rolePartCS.materials[mIndex].shader = shader;
                     validMats.Add(rolePartCS.materials[mIndex]);
@@ -1804,7 +1806,7 @@ public class SuitupController
         catch (System.Exception ex)
         {
             DebugE.LogErrorFormat("{0}组装有误:{1} /n{2}", rolePartCS.name, ex.Message, ex.StackTrace);
-            return true;
+            return false;
         }
         return true;
     }
@@ -1854,14 +1856,14 @@ public class SuitupController
             {
                 // When a dynamic bone exists, every bone is looked up only in the part's own
                 // chain, with no fallback to the skeleton. When none exists, a name missing from
-                // bonesMap reaches the else branch and dereferences rolePartCS.dynamicBone.
+                // bonesMap reaches the else branch and is only logged.
                 if (!hasDynamicBone && bonesMap.ContainsKey(rolePartCS.bones_name[boneIndex]))
                 {
                     bones.Add(bonesMap[rolePartCS.bones_name[boneIndex]]);
                 }
                 else
                 {
-                    Transform result = rolePartCS.dynamicBone.GetBone(rolePartCS.bones_name[boneIndex]);
+                    Transform result = hasDynamicBone ? rolePartCS.dynamicBone.GetBone(rolePartCS.bones_name[boneIndex]) : null;
                     if (hasDynamicBone && result != null)
                     {
                         bones.Add(result);
