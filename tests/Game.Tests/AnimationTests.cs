@@ -156,6 +156,13 @@ public class AnimationTests : RoleSessionTests
         Assert.Equal(b.roomer.role_pinker_invisible, b.transform.parent);
         Assert.Equal(Vector3.zero, a.transform.localPosition);
         Assert.Equal("tpt1", RoleManager.Ins.currentRole.roleID);
+
+        // A build of a loaded role during the group shot ends it with only that role on show.
+        var c = Make("tpt5");
+        Assert.True((bool)Session.Call("StartTPT", new { roleIDs = new[] { "tpt1", "tpt2" }, relativePath = "/tpt/tpt_1.u3d" })["success"]);
+        Assert.True((bool)Session.Call("GenerateRole", new { roleID = "tpt5", mode = "ElnoriaFacedrive", isMale = true, trackerType = "ElnoriaOfAndroid" })["success"]);
+        EngineLoop.RunFor(1f);
+        Assert.True(c.isVisible && !a.isVisible && !b.isVisible);
     }
 
     /// <summary>A role named twice dances with a copy of itself (destroyed on exit); the slot count must match and

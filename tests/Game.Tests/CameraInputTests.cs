@@ -101,7 +101,8 @@ public class CameraInputTests : RoleSessionTests
     }
 
     /// <summary>The screenshot is a screen-sized JPG at directory/filename.jpg, its path in the reply; the camera is
-    /// rebuilt after it and still takes drags.</summary>
+    /// rebuilt after it and still takes drags. An unknown role, or a camera that renders the scalable view, answers
+    /// false.</summary>
     [Fact]
     public void CameraShotcut_WritesAScreenSizedJpg()
     {
@@ -119,6 +120,12 @@ public class CameraInputTests : RoleSessionTests
         Player.Handle("drag 330 640 390 640");
         EngineLoop.RunFor(0.5f);
         Assert.NotEqual(0f, TurnOf(role));
+
+        Assert.False((bool)Session.Call("CameraShotcut", new { roleID = "nobody", directory = dir, filename = "none" })["success"]);
+        Assert.True((bool)Session.Call("StartScalableMode", new { roleID = "shot1", width = 200, height = 300 })["success"]);
+        Assert.False((bool)Session.Call("CameraShotcut", new { roleID = "shot1", directory = dir, filename = "busy" })["success"]);
+        Player.Handle("ExitScalableMode {}");
+        Assert.False(File.Exists(Path.Combine(dir, "busy.jpg")));
     }
 
     /// <summary>A hidden role is shown for the shot and hidden again.</summary>

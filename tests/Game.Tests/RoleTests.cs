@@ -129,6 +129,9 @@ public class RoleTests : RoleSessionTests
         File.WriteAllBytes(empty, new byte[0]);
         reply = Session.Call("LocalGenerateRole", new { roleID = "local2", serverBundlePath = empty });
         Assert.Equal("P2AProcessHead错误：serverbytes is null", (string)reply["errorMsg"]);
+        File.WriteAllBytes(empty, new byte[64]);
+        reply = Session.Call("LocalGenerateRole", new { roleID = "local2", serverBundlePath = empty });
+        Assert.StartsWith("P2AProcessHead错误：P2A fuP2AProcessHeadVertexOnly Error:", (string)reply["errorMsg"]);
         Assert.Null(RoleManager.Ins.FindRole("local2"));
     }
 
