@@ -1,433 +1,729 @@
-using Newtonsoft.Json;
-using UnityEngine;
-using UnityEngine.Events;
-using BraneRex;
-using BraneRex.IO;
 using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using UnityEngine;
+using UnityEngine.UI;
+using BraneRex;
+using Object = UnityEngine.Object;
 
-/// <summary>
-/// 初始化角色的数据
-/// </summary>
-[System.Serializable]
-public class InitRoleData
+public class Role
 {
+    public DelegateE.BoolDelegate onActiveChange;
+
+    protected BaseRoleData _roleData;
+    protected bool _isVisible;
+    protected InitRoleData currentLoadRole;
+    protected bool inSaving;
+
+    public string roleID { get { return _roleData.ID; } }
+    public bool sex { get { return _roleData.gender == 1; } }
+
+    protected Dictionary<string, RolePresenter> rolePresenters { get { return roleGenerator == null ? null : roleGenerator.rolePresenters; } }
+    public BSGeneratorMode currentMode
+    {
+        get
+        {
+            if (roleGenerator == null)
+                return BSGeneratorMode.END;
+
+            if (roleGenerator.currentRolePresenter == null)
+                return BSGeneratorMode.END;
+
+            return roleGenerator.currentRolePresenter.mode;
+        }
+    }
+    public FaceTrackerType trackerType { get; protected set; }
+    protected Dictionary<BSGeneratorMode, RoleController> controllers = new Dictionary<BSGeneratorMode, RoleController>();
+
+    public BaseRoleData roleData { get { return _roleData; } }
+    public bool mirror { get; protected set; }
+    public bool isLiveMode
+    {
+        get
+        {
+            if (roleGenerator == null)
+                return false;
+            if (roleGenerator.currentRolePresenter == null)
+                return false;
+            return roleGenerator.currentLiveRolePresenter != null;
+        }
+    }
+
+    #region 业务服务数据
+    public int proxyID { get { return _roleData.proxyID; } }
+    public bool isVisible
+    {
+        get { return _isVisible; }
+        set
+        {
+            if (value != _isVisible)
+            {
+                _isVisible = value;
+                if (onActiveChange != null)
+                    onActiveChange(_isVisible);
+            }
+        }
+    }
+    public RolePresenter currentRolePresenter { get { return roleGenerator == null ? null : roleGenerator.currentRolePresenter; } }
+    public RolePresenter currentLiveRolePresenter { get; protected set; }
+    public ElnoriaBlendShapeGenerator bsGenerator { get; protected set; }
+    public FaceTrackerBase tracker { get; protected set; }
+    public InitRoleData lastLoadRoleInitData { get; protected set; }
+    #endregion
+
+    #region 房间数据
+    public RoomController roomer { get; protected set; }
+    public RoleCamera roleCamera { get { return roomer == null ? null : roomer.role_camera; } }
+    public RoomPathFinder pathFinder { get { return roomer == null ? null : roomer.pathFinder; } }
+    public PetController petController { get { return roomer == null ? null : roomer.petController; } }
+    public RoleGenerator roleGenerator { get { return roomer == null ? null : roomer.roleGenerator; } }
+    #endregion
+
+    public void InitRole(InitRoleData data, Action<bool> roleInitCallback)
+    {
+        lastLoadRoleInitData = data;
+
+        InitRoom(data.roleID);
+        //初始化前的操作由InitRoleData对象进行控制, Role仅处理初始化逻辑和必须数据设置
+        roomer.StartCoroutine(Init(data, roleInitCallback));
+    }
+
+
+
+    #region 角色初始化前置条件 Start
+    protected virtual IEnumerator Init(InitRoleData data, Action<bool> roleInitCallback)
+    {
+        Stopwatch watch1 = new Stopwatch();
+        Stopwatch watch2 = new Stopwatch();
+        Stopwatch watch3 = new Stopwatch();
+        watch1.Restart();
+        watch2.Start();
+
+        //保证操作依次进行
+        yield return new WaitUntil(delegate ()
+        {
+            return !inSaving && currentLoadRole == null;
+        });
+
+        watch3.Start();
+        watch1.Stop();
+        DebugE.LogStopwatch("Role.Init等待时长", watch1);
+
+        data.StartLoad();
+        currentLoadRole = data;
+        // currentLoadRole is cleared only through the init callback. If a load ends without
+        // LoadFinish being called, every later Init stays blocked at the WaitUntil above.
+        data.initCallback += (suc) => currentLoadRole = null;
+
+        data.rebuildRoleBundle = data.rebuildRoleBundle || data.resetAll;
+        data.rebuildFaceupBundle = data.rebuildFaceupBundle || data.resetAll;
+
+        bool needSaveNow = false;
+
+        this.trackerType = data.trackerType;
+        this.mirror = data.mirror;
+        // InitRoleData may switch resetAll to true, because it is passed by ref. That happens when
+        // no saved data can be read, so the rebuild flags are worked out again right after it.
+        this.InitRoleData(data.roleID, ref data.resetAll);
+
+        //已存在角色数据但没有头部数据包
+        data.rebuildRoleBundle = data.resetAll || data.rebuildRoleBundle;
+        // These rebuild flags are recomputed because resetAll may have changed inside
+        // InitRoleData. For example, a first load with no saved file turns both rebuild flags on.
+        data.rebuildFaceupBundle = data.resetAll || data.rebuildFaceupBundle;
+        //只有重生过后的数据才同步前端值
+        if (data.resetAll || data.rebuildFaceupBundle || data.rebuildRoleBundle)
+            this._roleData.isMale = data.isMale;
+        else data.isMale = this._roleData.isMale;
+
+        // A saved role that has no head bundle must be rebuilt from the base bundle, even when no
+        // rebuild was asked for.
+        if (_roleData.headBundleBytes == null)
+            data.rebuildRoleBundle = true;
+
+        //已存在角色数据，没有重建，但没有头部数据包
+        if (data.resetAll || data.rebuildFaceupBundle || data.rebuildRoleBundle)
+        {
+            //初始化需要的UV贴图数据
+            if (data.headBundleBytes == null)
+            {
+                bool done_baseBundle = false;
+                AssetsManager.Ins.GetBaseElnoriaBundle(data.isMale, delegate (byte[] bundleData)
+                {
+                    data.headBundleBytes = bundleData;
+                    done_baseBundle = true;
+                });
+                yield return new WaitUntil(delegate () { return done_baseBundle; });
+            }
+        }
+        // This check runs after the base bundle request but before InitBSGenerator stores the
+        // bytes. It marks roles whose head data has never been stored, so they get saved once
+        // generation finishes.
+        needSaveNow = _roleData.headBundleBytes == null;
+
+        if (_roleData.eyes_mix_color == null)
+            _roleData.eyes_mix_color = ColorConfig.Ins.GetColorDataByIndex(ACCPart.PupilColor, 0).GetColor();
+
+        if (_roleData.pupil_scale <= 0 || data.resetAll || data.rebuildFaceupBundle || data.rebuildRoleBundle)
+            _roleData.SetPupilScale(1);
+
+        bool done = false;
+        bool success = false;
+        //初始化人头生成器
+        InitBSGenerator(data.roleID,
+                        data.resetAll || data.rebuildFaceupBundle || data.rebuildRoleBundle,
+                        data.headBundleBytes,
+                        delegate (bool suc)
+                        {
+                            success = suc;
+                            done = true;
+                        });
+
+        yield return new WaitUntil(delegate () { return done; });
+        if (!success)
+        {
+            data.LoadFinish(false, "BSGenerator初始化失败");
+            yield break;
+        }
+
+        // The saved gender may disagree with the head the generator built. In that case the whole
+        // role data is regenerated, and it is saved at the end.
+        bool sexChange = sex != bsGenerator.isMale;
+        data.resetAll = data.resetAll || sexChange;
+
+        success = InitFromBundleInfoData(data.rebuildRoleBundle, data.rebuildFaceupBundle, data.resetAll, sexChange);
+        if (!success)
+        {
+            data.LoadFinish(false, "InitFromBundleInfoData初始化失败");
+            yield break;
+        }
+
+        data.proxyID = this.roleData.proxyID;
+        yield return CustomMono.Ins.StartCoroutine(InitBundleInfoBaseFile(data.rebuildRoleBundle));
+
+        watch2.Stop();
+        DebugE.LogStopwatch("Role.Init时长", watch2);
+
+        //生成角色
+        yield return (CustomMono.Ins.StartCoroutine(GeneratorRole(data, roleInitCallback)));
+        roomer.pathFinder.ReScan();
+        roomer.shadowDrawer.UpdateDrawer();
+
+        if (data.resetAll || sexChange || needSaveNow)
+            SaveConfig();
+        
+        if (!GameConfig.Ins.useHybridNativeTec)     //开启wasm，切换display时，输入会在display间传来传去，导致出现一个房间内的房间模型没法响应交互
+            roomer.roomInputHandle.Active(true);
+    }
     /// <summary>
-    /// 角色ID的GUID标识，如果为空则使用默认大眼形象
+    /// Saved data is kept unless a reset is asked for and data already exists. If nothing can be
+    /// read, a fresh record is created and resetRoleData is set to true, telling the caller to
+    /// rebuild.
     /// </summary>
-    public string roleID;
+    protected void InitRoleData(string roleID, ref bool resetRoleData)
+    {
+        if (!resetRoleData || _roleData == null)
+        {
+            _roleData = RoleConfigLoader.ReadRoleData(roleID);
+            if (_roleData != null) return;
+        }
+
+        resetRoleData = true;
+        _roleData = new BaseRoleData();
+        _roleData.ID = roleID;
+    }
 
     /// <summary>
-    /// 角色使用的控制器类型
+    /// The room is only looked up or created once per Role. Later calls reuse the same roomer.
     /// </summary>
-    public BSGeneratorMode mode;
+    protected void InitRoom(string roleID)
+    {
+        if (roomer == null)
+        {
+            //找到角色对应的房间，没有则创建
+            roomer = RoomManager.Ins.GetRoom(roleID);
+            if (roomer == null)
+                roomer = RoomManager.Ins.AddRoom(roleID);
+            roomer.InitData();
+
+            //关联房间与角色
+            roomer.InitRole(this);
+            // The fake wall is switched on only for the first room created during the session.
+            if (RoleManager.Ins.isFirstLoad)
+            {
+                RoleManager.Ins.isFirstLoad = false;
+                roomer.fake_wall.gameObject.SetActive(true);
+            }
+        }
+    }
+    /// <summary>
+    /// Without rebuild, an existing generator is reused as it is. A rebuild with no bytes reports
+    /// failure and leaves the generator and data unchanged. The callback may be null.
+    /// </summary>
+    protected void InitBSGenerator(string roleID, bool rebuild, byte[] rebuildBytes, Action<bool> callback)
+    {
+        Stopwatch watch2 = new Stopwatch();
+        watch2.Start();
+
+        //生成角色的修型数据
+        if (rebuild == false && bsGenerator != null)
+        {
+            watch2.Stop();
+            DebugE.LogStopwatch("P2A", "BSGenerator初始化时长", watch2);
+            if (callback != null)
+                callback(true);
+            return;
+        }
+
+        if (bsGenerator == null)
+            bsGenerator = new ElnoriaBlendShapeGenerator();
+
+        //生成角色的修型数据
+        if (rebuild)
+        {
+            //保存角色的贴图和BS数据
+            if (rebuildBytes == null)
+            {
+                watch2.Stop();
+                DebugE.LogStopwatch("P2A", "BSGenerator初始化时长", watch2);
+                if (callback != null)
+                    callback(false);
+                return;
+            }
+            _roleData.headBundleBytes = rebuildBytes;
+        }
+
+        //重生后更新数据
+        if (rebuild)
+            bsGenerator.InitFromHeadBundle(rebuildBytes, delegate (bool suc)
+            {
+                if (!suc) DebugE.LogError("InitBSGenerator初始化失败");
+                // bundleInfo is refreshed only after a rebuild. A plain load keeps the bundleInfo
+                // already saved.
+                _roleData.bundleInfo = bsGenerator.GetBundleInfo();
+                watch2.Stop();
+                DebugE.LogStopwatch("P2A", "BSGenerator初始化时长", watch2);
+                if (callback != null)
+                    callback(suc);
+            });
+        else
+            bsGenerator.InitFromHeadBundle(this.roleData, delegate (bool suc)
+            {
+                if (!suc) DebugE.LogError("InitBSGenerator初始化失败");
+                watch2.Stop();
+                DebugE.LogStopwatch("P2A", "BSGenerator初始化时长", watch2);
+                if (callback != null)
+                    callback(suc);
+            });
+    }
 
     /// <summary>
-    /// 表情来源类型
+    /// Fills in bundleInfo and proxyID only when bundleInfo is missing. Returns false when
+    /// RoleConfiger cannot apply the bundle.
     /// </summary>
-    public FaceTrackerType trackerType;
+    protected bool InitFromBundleInfoData(bool rebuildRoleBundle, bool rebuildFaceupBundle, bool rebuildData, bool sexChange)
+    {
+        if (_roleData.bundleInfo == null)
+        {
+            _roleData.bundleInfo = new BundleInfo(bsGenerator.GetBundleInfo());
+            _roleData.proxyID = bsGenerator.proxyID;
+        }
 
+        // The check for a null generator gives -1 as the proxy ID when there is no generator.
+        int proxyID = bsGenerator == null ? -1 : bsGenerator.proxyID;
+        return RoleConfiger.InitByBundleInfo(ref _roleData, _roleData.bundleInfo, sex, proxyID, rebuildRoleBundle, rebuildFaceupBundle, rebuildData, sexChange);
+    }
     /// <summary>
-    /// 是否镜像
+    /// The brow texture is requested again after a rebuild or when it is missing. Otherwise the
+    /// stored bytes are kept.
     /// </summary>
-    public bool mirror;
+    protected IEnumerator InitBundleInfoBaseFile(bool rebuildBundle)
+    {
+        Stopwatch watch1 = new Stopwatch();
 
-    /// <summary>
-    /// 是否需要渲染头像
-    /// </summary>
-    public bool needHeadPortait { get { return portraitCallback != null; } }
+        //眨眼贴图
+        if (rebuildBundle || _roleData.autoBrowTexBytes == null)
+        {
+            bool done = false;
+            bsGenerator.GetAutoBrowBytes(delegate (byte[] _texBytes)
+            {
+                done = true;
+                _roleData.autoBrowTexBytes = _texBytes;
+            });
+            yield return new WaitUntil(delegate () { return done; });
+        }
 
-    /// <summary>
-    /// 重新生成混合AssetBundle的饰品
-    /// </summary>
-    public bool rebuildRoleBundle;
+        watch1.Stop();
+        DebugE.LogStopwatch("P2A", "P2AWorker.LoadTextureByte时长", watch1);
+    }
+    protected IEnumerator GeneratorRole(InitRoleData data, Action<bool> roleInitCallback)
+    {
+        //等待一帧,保证shader数据与预制体数据分离
+        yield return new WaitForEndOfFrame();
 
-    /// <summary>
-    /// 重新生成云脸的AssetBundle
-    /// </summary>
-    public bool rebuildFaceupBundle;
-
-    /// <summary>
-    /// 重新生成全部
-    /// </summary>
-    public bool resetAll;
-    /// <summary>
-    /// 等待扩展部件完成才创建角色
-    /// </summary>
-    public bool waitForFullInit;
-
-    /// <summary>
-    /// Set only when a rebuild was asked for and the bundle file was read. CanInit refuses to start
-    /// while a rebuild flag is set and this is null.
-    /// </summary>
-    public byte[] headBundleBytes;
-
-    /// <summary>
-    /// 角色是否创建成功
-    /// </summary>
-    public bool initSuccess { get; private set; }
-
-    /// <summary>
-    /// 初始化回调
-    /// </summary>
-    public Action<bool> initCallback;
-
-    /// <summary>
-    /// 渲染截图的回调
-    /// </summary>
-    public Action<string> portraitCallback;
-
-    /// <summary>
-    /// 角色数据
-    /// </summary>
-    public UnityEngine.GameObject roleGameObj;
-
-    public RoleController roleController;
-
-    public RolePresenter rolePresenter;
-
-    #region 一些默认参数
-
-    /// <summary>
-    /// 直播采用的表情方式(如果每次生成角色传递新的TrackerType，可能导致大量重新生成混合基)
-    /// </summary>
-    public FaceTrackerType trackerTypeOfLive = FaceTrackerType.ElnoriaOfUnity;
-
-    /// <summary>
-    /// 性别
-    /// </summary>
-    public bool isMale = true;
-
-    /// <summary>
-    /// 是否预加载
-    /// </summary>
-    public bool isPreload = true;
-
-    /// <summary>
-    /// 是否需要做基础动作
-    /// </summary>
-    public bool needAnimation = true;
-
-    /// <summary>
-    /// 角色是否旋转
-    /// </summary>
-    public bool needRotate = true;
-
-    /// <summary>
-    /// 渲染截图的宽度
-    /// </summary>
-    public int portraitWidth = 1024;
-
-    /// <summary>
-    /// 渲染截图的高度
-    /// </summary>
-    public int portraitHeight = 1024;
-
-    /// <summary>
-    /// 小屏幕渲染的宽度
-    /// </summary>
-    public int miniViewWidth = 360;
-
-    /// <summary>
-    /// 小屏幕渲染的高度
-    /// </summary>
-    public int miniViewHeight = 640;
-
-    /// <summary>
-    /// 角色使用的宠物的类型(-1表示不加载，0表示加载数据默认的类型)
-    /// </summary>
-    public int proxyID = -1;
+        bool suc = false;
+        //生成角色的预制体
+        yield return roomer.StartCoroutine(roleGenerator.GeneratorRoleAsync(this, data, delegate (RolePresenter roleP)
+        {
+            suc = roleP != null;
+            if (roleInitCallback != null)
+                roleInitCallback(suc);
+        }));
+    } 
     #endregion
 
     /// <summary>
-    /// 加载的时间
+    /// The tracker is released first, then the presenters, and then the room object itself.
+    /// roleGenerator is reached through roomer, so the room must still exist when the presenters
+    /// are destroyed.
     /// </summary>
-    System.Diagnostics.Stopwatch role_load_watch = new System.Diagnostics.Stopwatch();
-
-    /// <summary>
-    /// 初始化角色
-    /// </summary>
-    /// <param name="roleID"></param>
-    /// <param name="mode"></param>
-    /// <param name="trackerType"></param>
-    /// <param name="isPreload">功能统未使用</param>
-    public InitRoleData(string roleID, BSGeneratorMode mode, FaceTrackerType trackerType, bool isPreload = false)
+    public void Dispose()
     {
-        initDone = false;
-        this.roleID = roleID;
-        this.mode = mode;
-        this.trackerType = trackerType;
-        this.mirror = GetMirrorByTrackerType(trackerType);
-        this.isPreload = isPreload;
-        RigiestMonoListen();
+        if (tracker != null)
+            FaceTrackManager.Ins.RemoveFaceTrackerAndDispose(tracker);
+        tracker = null;
+
+        //销毁角色
+        roleGenerator.DestoryAllRolePresenter();
+
+        if (roomer != null)
+        {
+            RoomManager.Ins.RemoveRoom(roleID);
+            if (roomer.gameObject != null)
+                Object.Destroy(roomer.gameObject);
+        }
     }
 
     /// <summary>
-    /// 根据客户端发送的数据创建
+    /// Only wall and floor changes are passed on to presenters. Any other part type is ignored.
     /// </summary>
-    /// <param name="data"></param>
-    public InitRoleData(NativeConnect.GenerateRoleData data)
+    public void UpdateRoomPartTypeToAllRole(ACCPart type, int ID)
     {
-        initDone = false;
-        this.roleID = data.roleID;
-        this.mode = data.mode;
-        this.isMale = data.isMale;
-        this.isPreload = data.isPreload;
-        // resetAll implies both rebuilds, and CanInit and the presenter's rebuildHeadMesh depend
-        // on this.
-        this.rebuildFaceupBundle = data.rebuildFaceupBundle || data.resetAll;
-        this.rebuildRoleBundle = data.rebuildRoleBundle || data.resetAll;
-        this.resetAll = data.resetAll;
-        this.waitForFullInit = data.waitForFullInit;
-        this.trackerType = data.trackerType;
-        this.mirror = GetMirrorByTrackerType(data.trackerType);
-        this.portraitWidth = data.portraitWidth;
-        this.portraitHeight = data.portraitHeight;
-        // Reads the bundle only when some rebuild is requested. A missing path or a failed read
-        // leaves headBundleBytes null, so CanInit returns false.
-        if (data.resetAll || data.rebuildRoleBundle || data.rebuildFaceupBundle)
+        if (this.rolePresenters == null)
+            return;
+
+        if (type != ACCPart.Wall && type != ACCPart.Floor)
+            return;
+
+        // Null presenters are cleared before going through the dictionary, so kvp.Value can be
+        // used without a null check.
+        roleGenerator.ClearNullRole();
+        foreach (KeyValuePair<string, RolePresenter> kvp in rolePresenters) 
+            kvp.Value.UpdateRoomPartType(type, ID);
+    }
+
+    public bool HasRoleModify()
+    {
+        if (this.rolePresenters == null)
+            return false;
+
+        roleGenerator.ClearNullRole();
+        foreach (KeyValuePair<string, RolePresenter> kvp in rolePresenters)
+            if (kvp.Value.HasRoleModify()) return true;
+        return false;
+    }
+
+    public RolePresenter FindSelfRolePresenter()
+    {
+        return roleGenerator == null ? null : roleGenerator.FindRolePresenter(roleID);
+    }
+    /// <summary>
+    /// inSaving holds back any new Init until the presenter reports back. The data is written to
+    /// disk only on success, but inSaving is cleared in both cases. If there is no presenter,
+    /// nothing happens and the callback is never called.
+    /// </summary>
+    public void SaveConfig(Action<bool> callback = null)
+    {
+        if (currentRolePresenter == null)
+            return;
+
+        inSaving = true;
+        currentRolePresenter.SaveConfig(delegate (bool suc)
         {
-            if (!string.IsNullOrEmpty(data.bundlePath))
+            if (suc)
             {
-                var bytes = FileExpansion.ReadBytes(data.bundlePath);
-                if (bytes != null)
+                RoleConfigLoader.WriteRoleData(_roleData, roleID);
+            }
+            inSaving = false;
+            if (callback != null) callback(suc);
+        });
+    }
+
+    public void SyncRuntimeRoleDataModifyToRole(BaseRoleData sourceData)
+    {
+        // These fields keep the target's own values. This way the ID and the eye and pupil tuning
+        // are never overwritten by the source.
+        string[] propertyNames = new string[] { "ID", "pupil_scale", "eyes_scale", "eyes_offset" };
+        System.Reflection.FieldInfo[] infos = sourceData.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public); ;
+        for (int i = 0; i < infos.Length; i++)
+        {
+            bool skip = false;
+            for (int j = 0; j < propertyNames.Length; j++)
+            {
+                if (infos[i].Name == propertyNames[j])
                 {
-                    this.headBundleBytes = bytes;
+                    skip = true;
+                    break;
+                }
+            }
+
+            if (!skip)
+            {
+                try
+                {
+                    object value = infos[i].GetValue(sourceData);
+                    // Null source fields are skipped, so they never clear a value the target
+                    // already has.
+                    if (value == null) continue;
+                    infos[i].SetValue(_roleData, value);
+                }
+                catch (Exception e)
+                {
+                    DebugE.LogException(e);
                 }
             }
         }
-        RigiestMonoListen();
     }
 
     /// <summary>
-    /// 根据Unity客户端发送的本地的数据
+    /// A null buffer means the head data has not arrived yet. Nothing is stored or written in that
+    /// case.
     /// </summary>
-    /// <param name="data"></param>
-    public InitRoleData(NativeConnect.LocalGenerateRoleData data)
+    public void UpdateHeadBundle(byte[] headBytes)
     {
-        // Unlike the other constructor, this one does not copy isMale or waitForFullInit, so those
-        // fields keep their defaults.
-        initDone = false;
-        this.roleID = data.roleID;
-        this.mode = data.mode;
-        this.isPreload = data.isPreload;
-        this.rebuildFaceupBundle = data.rebuildFaceupBundle || data.resetAll;
-        this.rebuildRoleBundle = data.rebuildRoleBundle || data.resetAll;
-        this.mirror = GetMirrorByTrackerType(data.trackerType);
-        this.resetAll = data.resetAll;
-        this.trackerType = data.trackerType;
-        this.portraitWidth = data.portraitWidth;
-        this.portraitHeight = data.portraitHeight;
-        if (data.resetAll || data.rebuildRoleBundle || data.rebuildFaceupBundle)
-        {
-            if (!string.IsNullOrEmpty(data.bundlePath))
-            {
-                var bytes = FileExpansion.ReadBytes(data.bundlePath);
-                if (bytes != null)
-                {
-                    this.headBundleBytes = bytes;
-                }
-            }
-        }
-        RigiestMonoListen();
-    }
-
-    public void StartLoad()
-    {
-        role_load_watch.Restart();
-    }
-
-    public bool CanInit()
-    {
-        if (resetAll || rebuildFaceupBundle || rebuildRoleBundle)
-        {
-            if (this.headBundleBytes == null)
-            {
-                return false;
-            }
-        }
-        return true;
-    }
-
-    bool initDone = false;
-
-    /// <summary>
-    /// 角色结束加载
-    /// </summary>
-    public void LoadFinish(bool success, string error = "")
-    {
-        if (initDone)
+        //还未获取到头部数据，停止
+        if (headBytes == null)
         {
             return;
         }
-        initDone = true;
-        this.initSuccess = success;
-        UnRigiestMonoListen();
-        if (!string.IsNullOrEmpty(error))
-        {
-            errorMsg = error;
-            DebugE.LogError(errorMsg);
-        }
-        role_load_watch.Stop();
-        DebugE.LogStopwatch($"角色{roleID}生成总时长", role_load_watch);
-        if (initCallback != null)
-        {
-            initCallback(success);
-        }
-        // Clearing the callback drops captured references and blocks any repeat call.
-        initCallback = null;
 
-        if (needHeadPortait && !success)
-        {
-            if (portraitCallback != null)
-            {
-                portraitCallback("");
-            }
-        }
+        this.roleData.headBundleBytes = headBytes;
+        RoleConfigLoader.WriteRoleData(_roleData, roleID);
     }
 
-    /// <summary>
-    /// 将另一个InitData加入到当前的数据中一起生成，使用同一个角色
-    /// 回调中会保留两个数据的所有值
-    /// 如果需要渲染头像，会将本次生成的头像统一使用，并不重新生成
-    /// 角色ID不同的数据不能混合
-    /// </summary>
-    /// <param name="target"></param>
-    public bool AttachToAnother(InitRoleData target)
+    public void ActiveClick(bool enable)
     {
-        // Merging works only for the same roleID. This data then finishes when the target
-        // finishes, and receives the target's portrait path.
-        if (roleID != target.roleID)
+        // In live mode, clicking and rotating are always turned off, whatever value is passed in.
+        if (isLiveMode)
+            enable = false;
+
+        foreach (KeyValuePair<string, RolePresenter> kvp in roleGenerator.rolePresenters)
         {
-            // 角色ID不同则不同进行
+            if (kvp.Value == null)
+                continue;
+
+            kvp.Value.ActiveClick(enable);
+        }
+    }
+    public void ActiveRotate(bool enable)
+    {
+        if (isLiveMode)
+            enable = false;
+
+        foreach (KeyValuePair<string, RolePresenter> kvp in roleGenerator.rolePresenters)
+        {
+            if (kvp.Value == null)
+                continue;
+
+            kvp.Value.ActiveRotate(enable);
+        }
+    }
+    public void ResetRotate()
+    {
+        if (currentRolePresenter == null)
+            return;
+
+        currentRolePresenter.ResetRotate();
+    }
+
+    public void SetMirror(bool mirror)
+    {
+        this.mirror = mirror;
+    }
+
+    public bool DoCustomAction(NativeConnect.NativeAction action, bool force = false)
+    {
+        if (currentRolePresenter == null || !currentRolePresenter.isVisible)
+        {
+            DebugE.LogError("DoAction无效，角色还未显示");
             return false;
         }
-        target.initCallback += (bool suc) => { LoadFinish(suc); };
-        if (needHeadPortait)
+
+        switch (action)
         {
-            // Copies this request's portrait size onto the target, overwriting the target's own
-            // size.
-            target.portraitWidth = portraitWidth;
-            target.portraitHeight = portraitHeight;
-            target.portraitCallback += (string path) =>
-            {
-                if (portraitCallback != null)
-                {
-                    portraitCallback(path);
-                }
-            };
+            case NativeConnect.NativeAction.EnterNormalMode:
+                this.roomer.roomInputHandle.Active(true);
+                currentRolePresenter.SwitchRoleAnimationMode(RoleAnimationMode.Normal, force);
+                break;
+            case NativeConnect.NativeAction.EnterFaceup:
+                this.roomer.roomInputHandle.Active(false);
+                currentRolePresenter.SwitchRoleAnimationMode(RoleAnimationMode.Faceup, force);
+                break;
+            case NativeConnect.NativeAction.EnterFacetrack:
+                this.roomer.roomInputHandle.Active(false);
+                currentRolePresenter.SwitchRoleAnimationMode(RoleAnimationMode.Facetrack, force);
+                break;
+            default:
+                DebugE.LogError("DoCustomAction Action不支持: " + action);
+                return false;
         }
         return true;
     }
-
-    public string errorMsg = "";
-
-    private void RigiestMonoListen()
+    public void CreateAnimationGIF(NativeConnect.CreateAnimationGIFMsg msg, Action<string> errorCallback, Action<string, string> doneCallback)
     {
-    }
-
-    private void UnRigiestMonoListen()
-    {
+        RoleAnimGifer gifer = RoleAnimGifer.CreatGifer(this);
+        gifer.StartCoroutine(gifer.Init(msg, errorCallback, doneCallback));
     }
 
     /// <summary>
-    /// InitRoleData is not a MonoBehaviour, so Unity does not call these methods by itself.
+    /// Any earlier tracker is only dropped, not disposed. Passing null leaves the role with no
+    /// tracker and returns false.
     /// </summary>
-    void OnApplicationPause(bool pause)
+    public bool AttachFaceTracker(FaceTrackerBase newTracker)
     {
-        if (pause)
+        if (tracker != null)
+            tracker = null;
+
+        if (newTracker == null)
+            return false;
+        
+        this.tracker = newTracker;
+        return true;
+    }
+    /// <summary>
+    /// Every presenter goes back to Normal animation before the tracker reference is dropped.
+    /// </summary>
+    public void UnattachFaceTracker()
+    {
+        roleGenerator.ClearNullRole();
+        foreach (KeyValuePair<string, RolePresenter> kvp in rolePresenters)
         {
-            LoadFinish(false, $"Application Pause and Destory:{roleID} {mode}");
+            if (kvp.Value != null)
+                kvp.Value.SwitchRoleAnimationMode(RoleAnimationMode.Normal, false);
         }
-    }
 
-    void OnApplicationQuit()
-    {
-        LoadFinish(false, $"Application Quit and Destory:{roleID} {mode}");
+        tracker = null;
     }
-
-    private static bool GetMirrorByTrackerType(FaceTrackerType type)
+    public bool StartFaceTracker(BSGeneratorMode bsmode)
     {
-        switch (type)
+        RolePresenter rolePresenter = this.FindSelfRolePresenter();
+        if (tracker != null && rolePresenter != null)
         {
-            case FaceTrackerType.ARKit:
-                return true;
-            case FaceTrackerType.ElnoriaOfAndroid:
-            case FaceTrackerType.ElnoriaOfiOS:
-            case FaceTrackerType.ElnoriaOfUnity:
-            default:
-                return false;
+            rolePresenter.SwitchRoleAnimationMode(RoleAnimationMode.Facetrack, true);
+            return true;
         }
-    }
-}
 
-/// <summary>
-/// 初始化角色View的数据
-/// </summary>
-
-public class InitRolePresenterData
-{
-    /// <summary>
-    /// 角色
-    /// </summary>
-    public Role role;
-
-    /// <summary>
-    /// 角色使用的控制器类型
-    /// </summary>
-    public BSGeneratorMode mode;
-
-    /// <summary>
-    /// 是否镜像
-    /// </summary>
-    public bool mirror;
-
-    /// <summary>
-    /// 是否需要渲染(重建)头像的网格体
-    /// </summary>
-    public bool rebuildHeadMesh;
-
-    /// <summary>
-    /// 是否需要渲染头像
-    /// </summary>
-    public bool needHeadPortait;
-
-    /// <summary>
-    /// 等待扩展部件初始化完成在初始化View
-    /// </summary>
-    public bool waitForFullInit;
-
-    /// <summary>
-    /// 渲染截图的回调
-    /// </summary>
-    public Action<string> portraitCallback;
-
-    /// <summary>
-    /// 渲染截图的宽度
-    /// </summary>
-    public int portraitWidth = 1024;
-
-    /// <summary>
-    /// 渲染截图的高度
-    /// </summary>
-    public int portraitHeight = 1024;
-
-    public InitRolePresenterData()
-    {
-
+        if (tracker == null)
+            DebugE.LogError("StartFaceTracker: tracker == null");
+        else DebugE.LogError("StartFaceTracker: ctrl == null 未找到指定的roleController, 没有可以追踪的角色");
+        return false;
     }
 
-    public InitRolePresenterData(Role role, InitRoleData initRoleData)
+    public bool SwitchModeAndActive(BSGeneratorMode mode, Action<bool> callback = null)
     {
-        this.role = role;
-        this.mode = initRoleData.mode;
-        this.mirror = initRoleData.mirror;
-        // Any rebuild or reset means the head mesh has to be rebuilt.
-        this.rebuildHeadMesh = initRoleData.resetAll || initRoleData.rebuildFaceupBundle || initRoleData.rebuildRoleBundle;
-        this.needHeadPortait = initRoleData.needHeadPortait;
-        this.portraitCallback = initRoleData.portraitCallback;
-        this.waitForFullInit = initRoleData.waitForFullInit;
-        this.portraitWidth = initRoleData.portraitWidth;
-        this.portraitHeight = initRoleData.portraitHeight;
+        // Visibility follows whether activation worked, and room input is turned on only on
+        // success.
+        bool suc = roleGenerator.ActiveRole(roleID, mode, callback);
+        isVisible = suc;
 
+        if (suc)
+            this.roomer.roomInputHandle.Active(true);
+        return suc;
+    }
+    /// <summary>
+    /// Returns false when live mode is already running, so a second call does not activate it
+    /// again.
+    /// </summary>
+    public bool SwitchModeOfLive()
+    {
+        if (roleGenerator.currentLiveRolePresenter != null)
+            return false;
+        bool suc = roleGenerator.ActiveLiveMode();
+        isVisible = suc;
+        return suc;
+    }
+    public bool ExitLiveMode()
+    {
+        if (roleGenerator.currentLiveRolePresenter == null)
+            return false;
+        roleGenerator.DisactiveLiveMode();
+        isVisible = false;
+        return true;
+    }
+
+    public bool Active()
+    {
+        bool suc = roleGenerator.ActiveCurrentRole();
+        this.isVisible = suc;
+        if (suc)
+            this.roomer.roomInputHandle.Active(true);
+        return suc;
+    }
+    public bool DisActive()
+    {
+        // Leaves TPT and turns off input before hiding all presenters.
+        roleGenerator.ExitTPT();
+        this.roomer.roomInputHandle.Active(false);
+        this.isVisible = false;
+
+        roleGenerator.DisActiveAllRole();
+        return true;
+    }
+
+    public RolePresenter ActiveRoleForGif()
+    {
+        return roleGenerator.ActiveRoleForGif(this.roleID);
+    }
+    public void DisactiveRoleForGif()
+    {
+        roleGenerator.DisactiveRoleForGif();
+    }
+    public void GeneratorTPTRoleAsync(OneAnimPart animPart, int[] tptIndex, Transform pinker, Action<bool> callback)
+    {
+        // An empty index array fails at once through the callback. Otherwise the role counts as
+        // visible only when the first index is 0.
+        if (tptIndex.Length == 0)
+        {
+            if (callback != null)
+                callback(false);
+            return;
+        }
+
+        this.isVisible = tptIndex[0] == 0;
+        roleGenerator.StartCoroutine(roleGenerator.GeneratorTPTRoleAsync(roleID, animPart, tptIndex, pinker, callback));
+    }
+
+    public void ShotCamera(string filePath, string fileName, int width, int height, Action<bool, string> callback)
+    {
+        roomer.StartCoroutine(ShotCameraAsync(filePath, fileName, width, height, callback));
+    }
+    /// <summary>
+    /// A hidden role is shown for the shot and then hidden again. Two end-of-frame waits let the
+    /// camera and the role settle first. The callback runs before visibility is restored.
+    /// </summary>
+    public IEnumerator ShotCameraAsync(string filePath, string fileName, int width, int height, Action<bool, string> callback)
+    {
+        bool lastVisiable = isVisible;
+
+        //显示角色
+        if (lastVisiable == false)
+            this.Active();
+
+        //等待镜头和角色位置调整完毕
+        yield return UnityE.endOfFrame;
+        yield return UnityE.endOfFrame;
+
+        bool done = false;
+        roleCamera.ShotCamera(filePath, fileName, width, height, (delegate (bool suc, string path)
+        {
+            done = true;
+            if (callback != null) callback(suc, path);
+        }));
+        yield return new WaitUntil(delegate () { return done; });
+
+        //恢复
+        if (lastVisiable == false)
+            this.DisActive();
     }
 }
