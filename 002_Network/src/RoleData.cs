@@ -172,7 +172,7 @@ public class SerializableACCMesh: SerializableMesh
     /// Copies vertices, normals and tangents from the shared mesh; a null renderer leaves the
     /// fields unchanged.
     /// </summary>
-    public void Set111(SkinnedMeshRenderer meshRenderer)
+    public void CopyFromSharedMesh(SkinnedMeshRenderer meshRenderer)
     {
         if (meshRenderer == null)
         {
