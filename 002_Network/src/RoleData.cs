@@ -142,7 +142,8 @@ public class BaseRoleData
     }
 
     /// <summary>
-    /// Applies the edge pass again to bytes SetAutoBrow already processed.
+    /// Applies the edge pass to the stored bytes, which every writer takes unprocessed from the
+    /// blend-shape generator (SetAutoBrow has no caller).
     /// </summary>
     public Texture2D GetAutoBrow()
     {
