@@ -169,7 +169,7 @@ public class DeviceCameraController
         if (!isPlaying)
         {
             // A zero pointer signals that no frame is available.
-            return (IntPtr)0;
+            return IntPtr.Zero;
         }
         EnsureCamTexBuffer();
         camTexture.GetPixels32(camTexDatas);
