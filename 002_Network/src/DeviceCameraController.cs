@@ -100,19 +100,7 @@ public class DeviceCameraController
                 camTexture = new WebCamTexture(currentCam.name, defaultWidth, defaultHeight, defaultFPS);
                 camTexture.wrapMode = TextureWrapMode.Repeat;
                 camTexture.Play();
-                // Any previous pinned buffer is freed before a new one is allocated, so only one
-                // handle is held at a time.
-                if (camTexHandle.IsAllocated)
-                {
-                    camTexHandle.Free();
-                }
-                // The buffer starts at the requested dimensions and is resized to the delivered
-                // size before each read.
-                camTexDatas = new Color32[defaultWidth * defaultHeight];
-                // The array is pinned so camTexPtr stays valid for native readers until
-                // ReleaseResource frees the handle.
-                camTexHandle = GCHandle.Alloc(camTexDatas, GCHandleType.Pinned);
-                camTexPtr = camTexHandle.AddrOfPinnedObject();
+                EnsureCamTexBuffer();
             }
             else
             {
@@ -148,6 +136,11 @@ public class DeviceCameraController
         camTexPtr = IntPtr.Zero;
     }
 
+    /// <summary>
+    /// Keeps one pinned buffer the size of the delivered frame: any previous handle is freed
+    /// before a new one is allocated, and camTexPtr stays valid for native readers until the size
+    /// changes or ReleaseResource frees the handle.
+    /// </summary>
     private void EnsureCamTexBuffer()
     {
         int size = camTexture.width * camTexture.height;
