@@ -95,11 +95,11 @@ public class GameMain : MonoBehaviour
             InitTimeDebuger.StopWatch_SceneLoad();
             if (packToMobile)
             {
-                StartCoroutine(Init_Editor());
+                StartCoroutine(Init_Mobile());
             }
             else
             {
-                StartCoroutine(Init_Mobile());
+                StartCoroutine(Init_Editor());
             }            
         }
 		// Unsubscribes after the first scene load whatever its name, so only the first loaded
@@ -124,12 +124,12 @@ public class GameMain : MonoBehaviour
     {
         DontDestroyOnLoad(this.gameObject);
         bool isHybridNative = false;
-        GameConfig.Ins.useHybridNativeTec = isHybridNative;
         if (faceMode == FaceMode.Elnoria_FromNative)
         {
             isHybridNative = true;
             gameObject.AddComponent<NativeAPIDebug>();
         }
+        GameConfig.Ins.useHybridNativeTec = isHybridNative;
 
         if (packToMobile)
         {

@@ -299,7 +299,7 @@ public class DebugScreenTests : RoleSessionTests
             ["FunctionReturn g1 "] = new[] { "DestoryRole " + role + "}", "gui CheckRoleIDs", "wait 0.5", "gui edbg1", "wait 3", "ShowRole " + role + ",\"funcID\":\"s1\"}" },
             ["FunctionReturn s1 "] = new[] { "gui Clear", "wait 0.5", "ShowRole " + role + ",\"funcID\":\"s2\"}" },
             ["FunctionReturn s2 "] = new[] { "key Escape", "wait 2.5", "key Escape", "GetColorConfig {\"funcID\":\"c1\"}" },
-            ["FunctionReturn c1 "] = new[] { "key Escape" },
+            ["FunctionReturn c1 "] = new[] { "look Custom Mono Runer FaceunityWorker.enabled", "key Escape" },
         };
         var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "Player.dll"), "--editor", "--face-mode", "Elnoria_FromNative",
@@ -310,7 +310,7 @@ public class DebugScreenTests : RoleSessionTests
         DataReceivedEventHandler follow = (s, e) =>
         {
             if (e.Data == null) return;
-            lock (lines) if (e.Data.StartsWith("FunctionReturn")) lines.Add(e.Data);
+            lock (lines) if (e.Data.StartsWith("FunctionReturn") || e.Data.StartsWith("look ")) lines.Add(e.Data);
             foreach (var step in steps)
                 if (e.Data.StartsWith(step.Key)) foreach (var line in step.Value) p.StandardInput.WriteLine(line);
         };
@@ -330,11 +330,13 @@ public class DebugScreenTests : RoleSessionTests
         return JObject.Parse(line.Substring(line.IndexOf('{')));
     }
 
-    /// <summary>The GenerateRole button calls the receiver with the text box's JSON; the host gets the reply.</summary>
+    /// <summary>The GenerateRole button calls the receiver with the text box's JSON; the host gets the reply.
+    /// Face work is the host's, so the FaceUnity tracker is not started.</summary>
     [Fact]
     public void NativeAPIDebug_EditorPath_MethodButtonSendsTheTextBox()
     {
         Assert.True((bool)EditorReply("g1")["success"]);
+        Assert.Contains("look Custom Mono Runer FaceunityWorker.enabled = null", editor.Value.lines);
     }
 
     /// <summary>GenerateRole_Debug lists the saved roles (ConfigData beside the bundle folder) and builds the

@@ -6,9 +6,11 @@ public class StartTests
 {
     public StartTests() { Session.Start(); }
 
+    /// <summary>The host's path is the mobile build's (packToMobile).</summary>
     [Fact]
     public void Start_ReportsLoadThenMain()
     {
+        Assert.True(GameMain.Ins.packToMobile);
         int load = Session.Printed("SceneReady load");
         Assert.True(load >= 0 && Session.Printed("SceneReady main") > load);
     }
