@@ -22,9 +22,8 @@ internal class BlendShapeCompress
     /// </summary>
     public static byte[] CompressBlendShape(float[] aryBlendShape, int nBlendShapeCount)
     {
-        // The bounds come from the stored x, but each x is quantised negated further down.
-        // DecompressBlendShape adds these bounds back unchanged, so the round trip is only
-        // consistent when the x values are symmetric enough for that to hold.
+        // Each x is stored negated, so its bounds are taken from the negated values too, and
+        // DecompressBlendShape gives back the negated x.
         float minX = float.MaxValue;
         float minY = float.MaxValue;
         float minZ = float.MaxValue;
@@ -34,7 +33,7 @@ internal class BlendShapeCompress
         int index = 0;
         while (index < aryBlendShape.Length)
         {
-            float x = aryBlendShape[index++];
+            float x = -aryBlendShape[index++];
             float y = aryBlendShape[index++];
             float z = aryBlendShape[index++];
             minX = Math.Min(minX, x);
@@ -242,6 +241,12 @@ public class ElnoriaBlendShapeGenerator : BlendShapeGeneratorBase
     public IntPtr headbundle_ptr { get; private set; }
 
     /// <summary>
+    /// Keeps the head bytes that headbundle_ptr points at pinned, until the next head or the end
+    /// of this generator.
+    /// </summary>
+    private GCHandle pinned_head_bytes;
+
+    /// <summary>
     /// Fixed layout of this head format: 63 expression shapes followed by 70 faceup shapes, plus
     /// fixed vertex indices for the feature points.
     /// </summary>
@@ -260,6 +265,14 @@ public class ElnoriaBlendShapeGenerator : BlendShapeGeneratorBase
         Feature_eyeR = new int[] { 381, 380, 199, 189 };
     }
 
+    ~ElnoriaBlendShapeGenerator()
+    {
+        if (pinned_head_bytes.IsAllocated)
+        {
+            pinned_head_bytes.Free();
+        }
+    }
+
     /// <summary>
     /// 直接使用bundle创建出BlendShapeGenerator的后续流程
     /// </summary>
@@ -276,12 +289,16 @@ public class ElnoriaBlendShapeGenerator : BlendShapeGeneratorBase
         origin_bs_bytes = head_bytes;
 
         //捏脸头原始数据的内存绑定
-        GCHandle pinned_head_bytes = GCHandle.Alloc(origin_bs_bytes, GCHandleType.Pinned);
+        if (pinned_head_bytes.IsAllocated)
+        {
+            pinned_head_bytes.Free();
+        }
+        pinned_head_bytes = GCHandle.Alloc(origin_bs_bytes, GCHandleType.Pinned);
         headbundle_ptr = pinned_head_bytes.AddrOfPinnedObject();
-        pinned_head_bytes.Free();
 
         // Copies the bundle info instead of keeping the caller's reference.
         this.bundleInfo = new BundleInfo(bundleInfo);
+        this.autoBrowBytes = autoBrowBytes;
         this.proxyID = proxyID;
         this.isMale = isMale;
     }
@@ -327,12 +344,16 @@ public class ElnoriaBlendShapeGenerator : BlendShapeGeneratorBase
             return;
         }
         loadFinished = false;
+        autoBrowBytes = null;
         origin_bs_bytes = roleData.headBundleBytes;
 
         //捏脸头原始数据的内存绑定
-        GCHandle pinned_head_bytes = GCHandle.Alloc(origin_bs_bytes, GCHandleType.Pinned);
+        if (pinned_head_bytes.IsAllocated)
+        {
+            pinned_head_bytes.Free();
+        }
+        pinned_head_bytes = GCHandle.Alloc(origin_bs_bytes, GCHandleType.Pinned);
         headbundle_ptr = pinned_head_bytes.AddrOfPinnedObject();
-        pinned_head_bytes.Free();
 
         //头型信息
         if (roleData.bundleInfo == null)
@@ -375,9 +396,12 @@ public class ElnoriaBlendShapeGenerator : BlendShapeGeneratorBase
         origin_bs_bytes = datas;
 
         //捏脸头原始数据的内存绑定
-        GCHandle pinned_head_bytes = GCHandle.Alloc(origin_bs_bytes, GCHandleType.Pinned);
+        if (pinned_head_bytes.IsAllocated)
+        {
+            pinned_head_bytes.Free();
+        }
+        pinned_head_bytes = GCHandle.Alloc(origin_bs_bytes, GCHandleType.Pinned);
         headbundle_ptr = pinned_head_bytes.AddrOfPinnedObject();
-        pinned_head_bytes.Free();
 
         //头型信息
         sw.Start();
@@ -564,9 +588,8 @@ public class ElnoriaBlendShapeGenerator : BlendShapeGeneratorBase
 
         //获取Face-Teeth-EyeLeft-EyeRight的表情偏移量
         IntPtr mesh_bs_data;
-        // Space is reserved for one pointer-sized value; the native call overwrites mesh_bs_data
-        // with its own buffer address through ref.
-        mesh_bs_data = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(float)));
+        // The native call writes the address of its own buffer into mesh_bs_data through ref.
+        mesh_bs_data = IntPtr.Zero;
         IntPtr mesh_bs_data_count = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(int)));
 
         sw.Start();
@@ -576,7 +599,7 @@ public class ElnoriaBlendShapeGenerator : BlendShapeGeneratorBase
         if (ret != 0)
         {
             DebugE.LogErrorFormat("BlendShapeType:{0} ,P2A fuP2AGetBlendshape Error:{1}", type, Marshal.PtrToStringAnsi(P2AWorker.fuP2AGetErrorString(ret)));
-            // On this early return the two HGlobal blocks above are not freed.
+            Marshal.FreeHGlobal(mesh_bs_data_count);
             return null;
         }
         sw.Stop();

@@ -316,6 +316,25 @@ public class OutfitTests : RoleSessionTests
         Assert.Equal("找不到此角色", (string)Session.Call("SaveFaceup", new { roleID = "nobody" })["errorMsg"]);
     }
 
+    /// <summary>After GetRoleData has baked the weights, SaveFaceup takes that head with its brow texture, also
+    /// for a role loaded from its saved data, so the next GetRoleData still holds the brow.</summary>
+    [Fact]
+    public void SaveFaceup_AfterGetRoleDataTakesTheBakedHeadWithItsBrow()
+    {
+        Generated("pupbrow1");
+        Player.Handle("DestoryRole {\"roleID\":\"pupbrow1\"}");
+        EngineLoop.RunFor(0.1f);
+        Assert.True((bool)GenerateReply("pupbrow1", new { rebuildRoleBundle = false })["success"]);
+        Assert.True((bool)Session.Call("ShowRole", new { roleID = "pupbrow1", mode = "ElnoriaFacepup" })["success"]);
+        var p = RoleManager.Ins.FindRole("pupbrow1").FindSelfRolePresenter();
+        Assert.True(EngineLoop.RunUntil(() => p.isFaceupMode && p.headMesher.loadFinished, 10));
+        SetFaceup("pupbrow1", "faceup_3", 0.5f);
+        Assert.True((bool)Session.Call("GetRoleData", new { roleID = "pupbrow1" }, 60)["success"]);
+        Assert.True((bool)Session.Call("SaveFaceup", new { roleID = "pupbrow1" }, 60)["success"]);
+        Assert.True((bool)Session.Call("GetRoleData", new { roleID = "pupbrow1" }, 60)["success"]);
+        Assert.NotNull(RoleConfigLoader.ReadData<BaseRoleData>("role_backup", "pupbrow1").autoBrowTexBytes);
+    }
+
     /// <summary>A new start of the program shows the face values saved in the last one.</summary>
     [Fact]
     public void SaveFaceup_NextStartShowsTheSavedValues()
