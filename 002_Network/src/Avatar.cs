@@ -659,8 +659,10 @@ public class Avatar:AvatarGeneraterBase
                 newVertices2[j].z = aryData[orgIdx + 2];
             }
             newMesh.vertices = newVertices2;
-            // Normals are not recalculated for each frame. This reads the mesh's current normals
-            // and applies the same seam overrides before taking the difference.
+            // Each frame's normals are recalculated, then the same seam overrides are applied
+            // before taking the difference.
+            newMesh.RecalculateNormals();
+            newMesh.RecalculateTangents();
             Vector3[] newNormal1 = newMesh.normals;
             Vector4[] newTangent1 = newMesh.tangents;
 

@@ -245,11 +245,11 @@ public class RoleConfigLoader
         try
         {
             string path = string.Format("{0}{1}/", ConfigDataBasePath, role);
-            return TextureExpansion.ReadTexture2DFromPng(fileName, path);
+            return TextureExpansion.ReadTexture2DFromJpg(fileName, path);
         }
         catch(Exception e)
         {
-            DebugE.LogError("ReadPNG of "+role+" failed!");
+            DebugE.LogError("ReadJPG of "+role+" failed!");
             DebugE.LogError(e.Message+" "+e.StackTrace);
             return null;
         }

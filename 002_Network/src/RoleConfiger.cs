@@ -195,10 +195,10 @@ public class RoleConfiger {
         } else {
             result = 0;
         }
-        // Only results from 1 to 6 get through. A result of 0 (female, or a label of 0 or below)
-        // ends as -1.
+        // Only results from 1 to 6 get through, one lower. A result of 0 (female, or a label of 0
+        // or below) ends as -1.
         if ((result >= 1) && (result <= 6)) {
-            return result--;
+            return result - 1;
         }
         return -1;
     }

@@ -62,6 +62,11 @@ public class RoleHeadMesher : MonoBehaviour
             float[] aryEyeRData = rolePresenter.bsGenerator.GetExpressionBlendShapeData(BlendShapeType.EyeR);
             yield return StartCoroutine(InitThisAvatarAsync(rolePresenter.bsGenerator.Expression_Blendshape_Count, aryFaceData, aryToothData, aryEyeLData, aryEyeRData, callback));
         }
+        // A failed build keeps no mode, so the next request for it builds again.
+        if (!loadFinished)
+        {
+            lastMode = BSGeneratorMode.END;
+        }
     }
 
     //生成形象资源
@@ -447,6 +452,8 @@ public class RoleHeadMesher : MonoBehaviour
             // reused every frame, so the offsets must be computed before the next frame overwrites
             // it.
             mesh.vertices = aryBlendshapeVertex;
+            mesh.RecalculateNormals();
+            mesh.RecalculateTangents();
             // Seam vertices get the base normal and tangent, and so does vNormal, so their normal
             // and tangent offsets are zero and the seams stay matched in every frame.
             Vector3[] aryNewVertexNormal = mesh.normals;
@@ -489,6 +496,8 @@ public class RoleHeadMesher : MonoBehaviour
             }
         }
 
+        // The mesh replaced here is the seam pass's copy made for this build.
+        Destroy(skinnedMeshRender.sharedMesh);
         skinnedMeshRender.sharedMesh = mesh;
 
         //将隐藏的部位显示出来
@@ -702,14 +711,14 @@ public class RoleHeadMesher : MonoBehaviour
         Vector2[] aryUV = mesh.uv;
 
         Mesh newMesh = new Mesh();
+        //从Unity2017.3开始提供此方法以支持大于65535个顶点mesh
+        newMesh.indexFormat = mesh.indexFormat;
         newMesh.vertices = aryVertices;
         newMesh.normals = aryNormals;
         newMesh.tangents = aryTangents;
         newMesh.boneWeights = aryBoneWeight;
         newMesh.triangles = aryIndex;
         newMesh.uv = aryUV;
-        //从Unity2017.3开始提供此方法以支持大于65535个顶点mesh
-        newMesh.indexFormat = mesh.indexFormat;
         newMesh.bindposes = mesh.bindposes;
         newMesh.bounds = mesh.bounds;
 

@@ -28,7 +28,12 @@ public class RoleTests : RoleSessionTests
         var reply = GenerateReply("gen1", new { needPortrait = true, portraitWidth = 256, portraitHeight = 256 });
         Assert.True((bool)reply["success"], (string)reply["errorMsg"]);
         Assert.Equal((256, 256), JpgSize((string)reply["portraitPath"]));
+        Assert.Equal(256, RoleConfigLoader.ReadJPG("portrait", "gen1").width);
         Assert.Equal(0, (int)reply["proxyID"]);
+        var head = Presenter("gen1").head_smr.sharedMesh;
+        var normals = new Vector3[head.vertexCount];
+        head.GetBlendShapeFrameVertices(1, 0, new Vector3[head.vertexCount], normals, null);
+        Assert.Contains(normals, n => n.sqrMagnitude > 1e-8f);
         Assert.True(EngineLoop.RunUntil(() => File.Exists(Path.Combine(Session.persistent, "ConfigData", "gen1", "role.data")), 10));
         Assert.True(Shown("gen1"));
     }
@@ -96,7 +101,7 @@ public class RoleTests : RoleSessionTests
         Assert.True((bool)reply["b"]["success"]);
     }
 
-    /// <summary>The sample server bundle names proxy 7, hair 8, glasses_9 and beard_5, and its face reshapes the head,
+    /// <summary>The sample server bundle names proxy 7, hair 8, glasses_9 and beard label 3 (beard 4), and its face reshapes the head,
     /// so the hair is fitted to it.</summary>
     [Fact]
     public void LocalGenerateRole_BuildsTheRoleFromTheServerBundle()
@@ -117,7 +122,7 @@ public class RoleTests : RoleSessionTests
         Assert.Equal(before.Length, after.Length);
         Assert.Contains(Enumerable.Range(0, before.Length), i => (before[i] - after[i]).magnitude > 1e-4f);
         Assert.NotNull(p.meshs_root.Find("Glasses_9"));
-        Assert.Equal(5, p.runtimeRoleData.beard_type);
+        Assert.Equal(4, p.runtimeRoleData.beard_type);
     }
 
     [Fact]

@@ -104,7 +104,7 @@ public class RulesTests
         Assert.True(RoleConfiger.InitByBundleInfo(ref data, info, true, 42, false, false, true, false));
         Assert.Equal(42, data.proxyID);
         Assert.Equal(8, data.hair_type);
-        Assert.Equal(4, data.beard_type);
+        Assert.Equal(3, data.beard_type);
         Assert.Equal(3, data.glasses_type);
         Assert.Equal(info.dst_transfer_color.Append(255f), data.auto_skin_color);
         Assert.Equal(new[] { 0.25f, 596f / 1024f }, data.auto_brow_offset);

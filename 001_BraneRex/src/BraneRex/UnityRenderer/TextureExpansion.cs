@@ -53,7 +53,19 @@ namespace BraneRex.UnityRenderer
         /// </summary>
         public static Texture2D ReadTexture2DFromPng(string name, string dir)
         {
-            string path = Path.Combine(dir, name + ".png");
+            return ReadTexture(Path.Combine(dir, name + ".png"));
+        }
+
+        /// <summary>
+        /// Decodes dir + name + ".jpg"; null when the file is missing.
+        /// </summary>
+        public static Texture2D ReadTexture2DFromJpg(string name, string dir)
+        {
+            return ReadTexture(Path.Combine(dir, name + ".jpg"));
+        }
+
+        static Texture2D ReadTexture(string path)
+        {
             if (!File.Exists(path))
             {
                 return null;
