@@ -175,8 +175,14 @@ public class MeshBuilder
             int fuP2AGetBlendshapesResult = P2AWorker.fuP2AGetBlendshapes(ref result_blendshape_ptr, length_ptr,
                 headbundle_ptr, headbundle_bytes_Length, objname);
             if (fuP2AGetBlendshapesResult != 0)
+            {
                 DebugE.LogFormat("objname:{0} ,P2A fuP2AGetBlendshape Error:{1}", objname,
                 Marshal.PtrToStringAnsi(P2AWorker.fuP2AGetErrorString(fuP2AGetBlendshapesResult)));
+                // On failure no result is written, so fpa stays null.
+                Marshal.FreeHGlobal(result_blendshape_ptr);
+                Marshal.FreeHGlobal(length_ptr);
+                return;
+            }
 
             fullSize = Marshal.ReadInt32(length_ptr);
             fpa = new float[fullSize];
@@ -189,7 +195,7 @@ public class MeshBuilder
         // arrSize 3000, so fullSize 9000 means 3 frames and 9001 is rejected.
         int arrSize = vsize * 3;
         int bsnum = fullSize / arrSize;
-        if (bsnum * arrSize != fullSize)
+        if (fpa == null || bsnum * arrSize != fullSize)
         {
             DebugE.LogErrorFormat("数据校验失败！objname:{0}, fullSize is not arrSize * N! bsnum:{1},arrSize:{2},fullSize:{3}", objname, bsnum, arrSize, fullSize);
             callback?.Invoke(null, "数据校验失败！ fullSize is not arrSize * N!");
@@ -353,8 +359,14 @@ public class MeshBuilder
             int fuP2AGetBlendshapesResult = P2AWorker.fuP2AGetBlendshapes(ref result_blendshape_ptr, length_ptr,
                 headbundle_ptr, headbundle_bytes_Length, objname);
             if (fuP2AGetBlendshapesResult != 0)
+            {
                 DebugE.LogFormat("objname:{0} ,P2A fuP2AGetBlendshape Error:{1}", objname,
                 Marshal.PtrToStringAnsi(P2AWorker.fuP2AGetErrorString(fuP2AGetBlendshapesResult)));
+                // On failure no result is written, so fpa stays null.
+                Marshal.FreeHGlobal(result_blendshape_ptr);
+                Marshal.FreeHGlobal(length_ptr);
+                return;
+            }
 
             fullSize = Marshal.ReadInt32(length_ptr);
             fpa = new float[fullSize];
@@ -367,7 +379,7 @@ public class MeshBuilder
         int arrSize = vsize * 3;
         int bsnum = fullSize / arrSize;
         int fix_blendshape_begin = blendshape_begin;
-        if (bsnum * arrSize != fullSize)
+        if (fpa == null || bsnum * arrSize != fullSize)
         {
             DebugE.LogErrorFormat("数据校验失败！objname:{0}, fullSize is not arrSize * N! bsnum:{1},arrSize:{2},fullSize:{3}", objname, bsnum, arrSize, fullSize);
             callback?.Invoke(null, "数据校验失败！ fullSize is not arrSize * N!");
@@ -827,6 +839,7 @@ public class MeshBuilder
         Vector3[] verts_origin = new Vector3[vertNum];
 
         Vector3[] verts_new = new Vector3[vertNum];
+        string deformError = null;
 
         yield return CustomThread.Asyncer.RunAsyncCoroutine(
         () =>
@@ -855,8 +868,12 @@ public class MeshBuilder
                 headbundle_ptr, headbytes.Length, pin_verts_origin_ptr, vertNum * 3);
             if (fuP2AProcessDeformVerticesReuslt != 0)
             {
-                DebugE.LogErrorFormat("From verts. P2A fuP2AProcessDeformVertices Error:{0}",
-                     Marshal.PtrToStringAnsi(P2AWorker.fuP2AGetErrorString(fuP2AProcessDeformVerticesReuslt)));
+                deformError = Marshal.PtrToStringAnsi(P2AWorker.fuP2AGetErrorString(fuP2AProcessDeformVerticesReuslt));
+                DebugE.LogErrorFormat("From verts. P2A fuP2AProcessDeformVertices Error:{0}", deformError);
+                h_verts_origin.Free();
+                Marshal.FreeHGlobal(result_vertices_ptr);
+                handle.Free();
+                return;
             }
             //Destroy
             h_verts_origin.Free();
@@ -878,6 +895,13 @@ public class MeshBuilder
 
         }
         );
+        // A failed deformation leaves the hair as it was and reports the native error.
+        if (deformError != null)
+        {
+            UnityEngine.Object.Destroy(mesh);
+            callback?.Invoke(deformError);
+            yield break;
+        }
 
         mesh.vertices = verts_new;
         mesh.RecalculateNormals();
@@ -973,8 +997,15 @@ public class MeshBuilder
             headbundle_ptr, headbytes.Length, pin_srcverts_ptr, vertNum * 3);
         if (fuP2AProcessDeformVerticesReuslt != 0)
         {
-            DebugE.LogErrorFormat("From verts. P2A fuP2AProcessDeformVertices Error:{0}",
-                 Marshal.PtrToStringAnsi(P2AWorker.fuP2AGetErrorString(fuP2AProcessDeformVerticesReuslt)));
+            string deformError = Marshal.PtrToStringAnsi(P2AWorker.fuP2AGetErrorString(fuP2AProcessDeformVerticesReuslt));
+            DebugE.LogErrorFormat("From verts. P2A fuP2AProcessDeformVertices Error:{0}", deformError);
+            // The hair is left as it was.
+            h_srcverts.Free();
+            Marshal.FreeHGlobal(result_vertices_ptr);
+            handle.Free();
+            UnityEngine.Object.Destroy(mesh);
+            callback?.Invoke(deformError);
+            yield break;
         }
         //Destroy
         h_srcverts.Free();
@@ -1005,13 +1036,15 @@ public class MeshBuilder
 
             int fuP2AProcessDeformVerticesReuslt_2 = P2AWorker.fuP2AProcessDeformVertices(ref result_vertices_ptr,
                 headbundle_ptr, headbytes.Length, pin_srcverts_ptr_2, vertNum * 3);
+            //Destroy
+            h_srcverts_2.Free();
             if (fuP2AProcessDeformVerticesReuslt_2 != 0)
             {
                 DebugE.LogErrorFormat("From blendShape {0}. P2A fuP2AProcessDeformVertices Error:{1}", i,
                      Marshal.PtrToStringAnsi(P2AWorker.fuP2AGetErrorString(fuP2AProcessDeformVerticesReuslt_2)));
+                // This shape keeps the delta it had before.
+                continue;
             }
-            //Destroy
-            h_srcverts_2.Free();
 
             float[] result_vertices_2 = new float[vertNum * 3];
             Marshal.Copy(result_vertices_ptr, result_vertices_2, 0, result_vertices_2.Length);
