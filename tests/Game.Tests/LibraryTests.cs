@@ -13,8 +13,8 @@ using Xunit;
 /// <summary>Rules of 001_BraneRex the jobs rest on: bundles, JSON, enums, comparing, dates, listeners.</summary>
 public class LibraryTests : IDisposable
 {
-    // The manager is the game's singleton: its paths, cache size and cache are set aside per test and put back.
-    static readonly FieldInfo[] config = { Field("_localSDABPath"), Field("_streamAssetABPath"), Field("cacheSize") };
+    // The manager is the game's singleton: its paths, cache size, manifest and cache are set aside per test and put back.
+    static readonly FieldInfo[] config = { Field("_localSDABPath"), Field("_streamAssetABPath"), Field("cacheSize"), Field("_manifest") };
     readonly AssetBundleManager ab = AssetBundleManager.Ins;
     readonly string dir = Path.Combine(Path.GetTempPath(), "lib-tests-" + Guid.NewGuid().ToString("N"));
     readonly object[] saved;
@@ -102,6 +102,28 @@ public class LibraryTests : IDisposable
         Assert.True(asset == null);
         Assert.Empty(ab.cache_bundles);
         Assert.False(ab.bundles.ContainsKey(name));
+    }
+
+    /// <summary>A bundle holds its dependencies while it is loaded or cached, and gives them back once it is
+    /// unloaded for good: forced, or evicted from the cache.</summary>
+    [Fact]
+    public void Bundle_UnloadReleasesItsDependencies()
+    {
+        File.WriteAllText(Path.Combine(dir, "sd", "AssetBundleManifest"),
+            "{\"$type\":\"AssetBundleManifest\",\"dependencies\":{\"lib-a.u3d\":[\"lib-d.u3d\"],\"lib-b.u3d\":[\"lib-d.u3d\"]}}");
+        var d = Bundle("lib-d.u3d");
+        Load(Bundle("lib-a.u3d"));
+        Load(Bundle("lib-b.u3d"));
+        Assert.Equal(2, ab.bundles[d].refCount);
+        ab.UnloadBundle("lib-a.u3d", true);
+        ab.UnloadBundle("lib-b.u3d");
+        Assert.Equal(1, ab.bundles[d].refCount);
+        foreach (var n in new[] { Bundle("lib-c.u3d"), Bundle("lib-e.u3d") })
+        {
+            Load(n);
+            ab.UnloadBundle(n);
+        }
+        Assert.False(ab.bundles.ContainsKey(d));
     }
 
     [Fact]

@@ -433,6 +433,7 @@ namespace BraneRex.AB
                 else
                 {
                     bundles[bundleName].UnloadForce();
+                    UnloadDependenceBundles(bundleName);
                 }
                 bundles.Remove(bundleName);
             }
@@ -542,8 +543,27 @@ namespace BraneRex.AB
             cache_bundles.Add(bundleData);
             if (cache_bundles.Count > cacheSize)
             {
+                string oldest = cache_bundles[0].name;
                 cache_bundles[0].Unload();
                 cache_bundles.RemoveAt(0);
+                UnloadDependenceBundles(oldest);
+            }
+        }
+
+        /// <summary>
+        /// 释放依赖包: once a bundle is unloaded, each dependency gives back the reference that the
+        /// bundle took when it was read from file.
+        /// </summary>
+        void UnloadDependenceBundles(string bundleName)
+        {
+            if (manifest == null)
+            {
+                return;
+            }
+            string[] dependence = manifest.GetAllDependencies(bundleName);
+            for (int i = 0; i < dependence.Length; i++)
+            {
+                UnloadBundle(dependence[i]);
             }
         }
 

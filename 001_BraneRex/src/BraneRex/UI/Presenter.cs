@@ -15,6 +15,10 @@ namespace BraneRex.UI
             {
                 return __intent;
             }
+            protected set
+            {
+                __intent = value;
+            }
         }
     }
 }
